@@ -125,9 +125,9 @@ internal class Program
         .Enrich.WithExceptionDetails()
         .Enrich.WithProperty("Application", typeof(Program).Assembly.GetName().Name /* current project name */)
         .WriteTo.Logger(l => l.WriteTo.Console(Formatters.CreateConsoleTextFormatter(TemplateTheme.Code)))
-        .WriteTo.Logger(l => l.WriteTo.Async(a => a.File(Path.Combine(rootDocsPath, @"Logs\updater_error_.log"), shared: true, restrictedToMinimumLevel: LogEventLevel.Warning, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 10_000_000, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: 28, retainedFileTimeLimit: TimeSpan.FromDays(14))
+        .WriteTo.Logger(l => l.WriteTo.Async(a => a.File(Path.Combine(rootDocsPath, "Logs", "updater_error_.log"), shared: true, restrictedToMinimumLevel: LogEventLevel.Warning, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 10_000_000, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: 28, retainedFileTimeLimit: TimeSpan.FromDays(14))
         , bufferSize: 100))
-        .WriteTo.Logger(l => l.WriteTo.Async(a => a.File(Path.Combine(rootDocsPath, @"Logs\updater_.log"), shared: true, restrictedToMinimumLevel: LogEventLevel.Verbose, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 10_000_000, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: 28, retainedFileTimeLimit: TimeSpan.FromDays(14))
+        .WriteTo.Logger(l => l.WriteTo.Async(a => a.File(Path.Combine(rootDocsPath, "Logs", "updater_.log"), shared: true, restrictedToMinimumLevel: LogEventLevel.Verbose, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 10_000_000, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: 28, retainedFileTimeLimit: TimeSpan.FromDays(14))
         , bufferSize: 100))
         .CreateLogger();
 
@@ -243,7 +243,7 @@ internal class Program
             WorkingDirectory = Path.GetDirectoryName(filePath),
             Arguments = arguments,
             UseShellExecute = true,
-            Verb = "runas",
+            Verb = OperatingSystem.IsWindows() ? "runas" : string.Empty,
             WindowStyle = ProcessWindowStyle.Minimized
         };
 
@@ -282,8 +282,8 @@ internal class Program
         {
             try
             {
-                // UseShellExecute with "runas" asks for elevation, and a declined prompt throws
-                // and is logged. Start can return null, which skips the wait. Otherwise the
+                // UseShellExecute with "runas" asks for elevation on Windows (other systems have no
+                // such verb and start it as is), and a declined prompt throws and is logged. Start can return null, which skips the wait. Otherwise the
                 // updater blocks until the launched program exits, and only then logs "Started".
                 logger.LogInformation("Starting {startApp} with arguments: {arguments} on working dir: {workingDir}, verb: {verb}", startInfo.FileName, startInfo.Arguments, startInfo.WorkingDirectory, startInfo.Verb);
                 (Process.Start(startInfo))?.WaitForExit();
