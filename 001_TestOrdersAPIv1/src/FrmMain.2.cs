@@ -59,7 +59,7 @@ namespace TestOrdersAPIv1
 
 		private void BtnPrepData_Click(object sender, EventArgs e)
 		{
-			this.PrepData();
+			this.Button1_Click_1(sender, e);
 		}
 
 		/// <summary>

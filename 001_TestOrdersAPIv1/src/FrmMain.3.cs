@@ -17,6 +17,8 @@ namespace TestOrdersAPIv1;
 
 public partial class FrmMain : System.Windows.Forms.Form
 {
+    private string strError;
+
     public void LstAddText(string str)
     {
         if (LstResults.InvokeRequired)
@@ -627,37 +629,6 @@ public partial class FrmMain : System.Windows.Forms.Form
         return result;
     }
 
-    public async Task<string> OrderPOSTAsync(string orderData)
-    {
-        string resultado;
-        try
-        {
-            GetValidationTokens();
-            HttpClient client = new HttpClient
-            {
-                BaseAddress = new Uri(SubsVars.mStrWebApiSvr + "/orders")
-            };
-            client.DefaultRequestHeaders.Accept.Clear();
-            client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-            client.Timeout = new TimeSpan(0, 0, 160);
-            client.DefaultRequestHeaders.Add("x-api-key", SubsVars.mApiKey);
-            StringContent content = new StringContent(orderData, System.Text.Encoding.UTF8, "application/json");
-            content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-            // Any failure returns the exception message in place of the response body. The caller
-            // then fails to parse it as JSON and reports that instead.
-            resultado = Conversions.ToString(await (await client.PostAsync(string.Empty, content)).Content.ReadAsStringAsync());
-        }
-        catch (Exception ex)
-        {
-            ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            resultado = ex2.Message;
-            ProjectData.ClearProjectError();
-        }
-
-        return resultado;
-    }
-
     public bool PrepDataTables()
     {
         bool result;
@@ -732,7 +703,7 @@ public partial class FrmMain : System.Windows.Forms.Form
             // Files are written next to the first OrderResponse.json found in the working folder,
             // then Historial, then ../../Historial.
             string directoryName = Path.GetDirectoryName(File.Exists("OrderResponse.json") ? "OrderResponse.json" : (File.Exists("Historial/OrderResponse.json") ? "Historial/OrderResponse.json" : (File.Exists("../../Historial/OrderResponse.json") ? "../../Historial/OrderResponse.json" : "OrderResponse.json")));
-            File.WriteAllText(directoryName + "/OrderRequest.json", SubsVars.mStrJsonRequest);
+            File.WriteAllText(Path.Combine(directoryName, "OrderRequest.json"), SubsVars.mStrJsonRequest);
             // The request is sent only if the zip file was created.
             if (ordenarNotazip.CreateJsonZipFile(directoryName, SubsVars.mStrJsonRequest))
             {

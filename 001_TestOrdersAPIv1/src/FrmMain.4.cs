@@ -269,6 +269,7 @@ public partial class FrmMain : Form
         dtIVA = new DataTable();
         dtPagosCat = new DataTable();
         int count = 0;
+        CatalogResponseHandler catalogs = new CatalogResponseHandler { Owner = this };
         Uri uri = new Uri(SubsVars.mStrWebApiSvr);
         // Only the path part of the configured server address is kept. The request routes are
         // built from it relative to BaseAddress.
@@ -293,32 +294,32 @@ public partial class FrmMain : Form
                 await FetchData(apiClient, strWebApiSvr + "/tables/salestype", delegate (string x)
                 {
                     count = checked(count + 1);
-                    GetTableTpoVenta(x);
+                    catalogs.OnSalesTypesReceived(x);
                 });
                 await FetchData(apiClient, strWebApiSvr + "/tables/ordertype", delegate (string x)
                 {
                     count = checked(count + 1);
-                    GetTableOrderType(x);
+                    catalogs.OnOrderTypesReceived(x);
                 });
                 await FetchData(apiClient, strWebApiSvr + "/plus", delegate (string x)
                 {
                     count = checked(count + 1);
-                    GetPluCat(x);
+                    catalogs.OnPluCatalogReceived(x);
                 });
                 await FetchData(apiClient, strWebApiSvr + "/tables/tax", delegate (string x)
                 {
                     count = checked(count + 1);
-                    GetTableIVA(x);
+                    catalogs.OnTaxRatesReceived(x);
                 });
                 await FetchData(apiClient, strWebApiSvr + "/employees", delegate (string x)
                 {
                     count = checked(count + 1);
-                    GetPagosCat(x);
+                    catalogs.OnEmployeesReceived(x);
                 });
                 await FetchData(apiClient, strWebApiSvr + "/store", delegate (string x)
                 {
                     count = checked(count + 1);
-                    CargarSucursal(x);
+                    catalogs.OnStoreHoursReceived(x);
                 });
             }
             catch (Exception ex)

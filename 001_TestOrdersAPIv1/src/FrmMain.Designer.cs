@@ -104,14 +104,11 @@ namespace TestOrdersAPIv1
         private Label _Label29;
         private TextBox _TxbComment;
         private DataGridView _DgvLocalOrd;
-        private Button _BtnGetLocOrd;
-        private Button _BtnShowLocalOrd;
         private TextBox _TxbUuid;
         private NumericUpDown _NudPlusCount;
         private ComboBox _CboLocalSta;
         private TextBox _TxbLocalServer;
         private ComboBox _CboLocalServer;
-        private Button _BtnLocalSta;
         private TextBox _TxbLocalSvr;
         private TextBox _TxbLocalSta;
         private Label _LblCount;

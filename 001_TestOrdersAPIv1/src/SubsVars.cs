@@ -79,7 +79,8 @@ namespace TestOrdersAPIv1
 
         public static byte[] mOTPSecretKey = Base32Encoding.ToBytes(mStrOTPSecretKey);
 
-        public static string mPathDocs = Path.GetPathRoot(Environment.SystemDirectory) + @"SierraDocs\";
+        // Mono leaves SystemDirectory empty; the file-system root stands in for the system drive there.
+        public static string mPathDocs = Path.GetPathRoot(Environment.SystemDirectory is "" ? "/" : Environment.SystemDirectory) + @"SierraDocs\";
 
         public static string mPathDocsPdv = mPathDocs + @"WebApi_Cloud_Pdv\Data";
 

@@ -205,7 +205,7 @@ namespace TestOrdersAPIv1
         /// Errors are written to the list and swallowed, so a caller reading several addresses in
         /// turn moves on to the next one after a failure.
         /// </summary>
-        private async Task ProcessDataAsync(HttpClient client, string address, Action<string> processAction)
+        private async Task FetchData(HttpClient client, string address, Action<string> processAction)
         {
             try
             {
