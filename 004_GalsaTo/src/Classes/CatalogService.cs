@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using System.Data;
 using System.Security.Cryptography;
 using System.Text;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo.Interfaces;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
 

@@ -40,3 +40,13 @@ namespace GalsaTo.Models
         public string TimeZoneOffset { get; set; } = string.Empty;
     }
 }
+
+namespace GalsaTo.Models
+{
+    /// <summary>
+    /// Marks the upload header values; no caller reads them through the interface.
+    /// </summary>
+    public interface IUploadDataValues
+    {
+    }
+}

@@ -6,25 +6,25 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using static ObroVio_Pdv_PublicVariables.Enums;
+using static GalsaTo.Enums;
 
 namespace GalsaTo.Services
 {
-    public class BackendPdvOnlineOrders: IBackendPdvOnlineOrders
+    public class BackendPdvOnlineOrders: IBackendPdvOnlineOrders, Interfaces.OnlineOrders.IBackendPdv
     {
         private readonly ILogger<BackendPdvOnlineOrders> _logger;
         private readonly IConfiguration _configuration;
         private readonly PublicVariables _publicVariables;
-        private readonly ObroVio_Pdv_PublicVariables.Interfaces.IContextService _contextService;
+        private readonly ElraTo.Interfaces.IContextService _contextService;
 
-        public BackendPdvOnlineOrders( ILogger<BackendPdvOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, ObroVio_Pdv_PublicVariables.Interfaces.IContextService contextService )
+        public BackendPdvOnlineOrders( ILogger<BackendPdvOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, ElraTo.Interfaces.IContextService contextService )
         {
             _logger = logger;
             _configuration = configuration;

@@ -5,8 +5,8 @@ using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services
 {
@@ -14,7 +14,7 @@ namespace GalsaTo.Services
     /// Builds the menu as a three-level tree from PdvPlu, where the level is the code length: one
     /// character for a top group, two for a group, three for a subgroup.
     /// </summary>
-    public class CategoriesOnlineOrders : ICategoriesOnlineOrders
+    public class CategoriesOnlineOrders : ICategoriesOnlineOrders, Interfaces.PdvData.ICategories
     {
         private readonly ILogger<CategoriesOnlineOrders> _logger;
         private readonly IConfiguration _configuration;

@@ -5,12 +5,12 @@ using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services
 {
-	public class EmployeesOnlineOrders : IEmployeesOnlineOrders
+	public class EmployeesOnlineOrders : IEmployeesOnlineOrders, Interfaces.PdvData.IEmployees
 	{
 		/// <summary>
 		/// Employee records are read from the vwEmp view, with the database name fixed in the
@@ -65,7 +65,7 @@ namespace GalsaTo.Services
     CAST( [aSta] AS INT ) AS [status],
     CAST( [aTur] AS INT ) AS on_duty,
     [aVec] AS vec,
-    [aVecEmpPos] AS vec_emp_pos,
+    [aVecEmpPos] AS vec_pmp_pos,
     [aMaxCta] AS max_orders
 FROM
     [BDPdv].[dbo].[vwEmp]

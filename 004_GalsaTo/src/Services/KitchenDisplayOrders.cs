@@ -3,12 +3,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services;
 
-public class KitchenDisplayOrders : IKitchenDisplayOrders
+public class KitchenDisplayOrders : IKitchenDisplayOrders, Interfaces.Kds.IKitchenDisplayOrders
 {
     private readonly ILogger<KitchenDisplayOrders> _logger;
     private readonly IConfiguration _configuration;
@@ -123,9 +123,11 @@ ORDER BY
     /// display. Returns an empty list when the sales date check fails and null when an exception is
     /// logged.
     /// </summary>
-    public async Task<List<KdsOrderDetail>> ReadKdsOrdersAsync(string? orderid, string? displayId, string? status, string? voidValue)
+    public async Task<List<KdsOrderDetail>> ReadKdsOrdersAsync(string? orderid, string? displayId, string? status, string? voidValue, bool? forceAll = null)
     {
         List<KdsOrderDetail> orders = new();
+        // forceAll true drops the status filter, so orders of every status are read.
+        if (forceAll == true) status = null;
 
         try
         {
@@ -292,7 +294,7 @@ ORDER BY
                     var retry = await CheckBDSalesDateAsync();
                     if (retry)
                     {
-                        return await ReadKdsOrdersAsync(orderid, displayId, status, voidValue);
+                        return await ReadKdsOrdersAsync(orderid, displayId, status, voidValue, forceAll);
                     }
                 }
                 catch { /* fall through to default logging */ }
@@ -302,6 +304,37 @@ ORDER BY
             var guid = _contextService.Guid;
             var ip = _contextService.Ip;
             _logger.LogCritical(ex, "GetKdsOrdersAsync - {ex} -- SessionID: {guid} ip: {ip} path: {path}", ex.Message, guid, ip, path);
+            return null;
+        }
+    }
+
+    Task<List<KdsOrderDetail>> IKitchenDisplayOrders.ReadKdsOrdersAsync(string id, string displayId, string status, string voidValue) => ReadKdsOrdersAsync(id, displayId, status, voidValue);
+
+    /// <summary>
+    /// Empties PdvCmxX; returns the rows deleted, or null on error.
+    /// </summary>
+    public Task<int?> CleanupCmxXAllAsync() => CleanupCmxXAsync("CleanupCmxXAllAsync", "DELETE FROM PdvCmxX;");
+
+    /// <summary>
+    /// Deletes the PdvCmxX rows before the last one with NumKds '0'; returns the rows deleted, or
+    /// null on error.
+    /// </summary>
+    public Task<int?> CleanupCmxXLastAsync() => CleanupCmxXAsync("CleanupCmxXLastAsync",
+        "DELETE FROM PdvCmxX WHERE PdvCmxX_Con < (SELECT MAX(PdvCmxX_Con) FROM PdvCmxX WHERE PdvCmxX_NumKds = '0');");
+
+    private async Task<int?> CleanupCmxXAsync(string step, string sql)
+    {
+        try
+        {
+            var connString = _contextService.MsSqlConn.TrimEnd(';') + ";" + $"Database={_contextService.PdvDbName}";
+            await using var connection = new SqlConnection(connString);
+            await connection.OpenAsync();
+            await using var command = new SqlCommand(sql, connection);
+            return await command.ExecuteNonQueryAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogCritical(ex, "{step} - {ex} -- SessionID: {guid} ip: {ip} path: {path}", step, ex.Message, _contextService.Guid, _contextService.Ip, _contextService.Path);
             return null;
         }
     }

@@ -4,8 +4,8 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services
 {
@@ -13,7 +13,7 @@ namespace GalsaTo.Services
     /// Writes one orderlog row per request, keyed by the context Guid, so a call made before the
     /// response and a later call with the response land in the same row.
     /// </summary>
-    public class LogOnlineOrders(ILogger<LogOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService) : ILogOnlineOrders
+    public class LogOnlineOrders(ILogger<LogOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService) : ILogOnlineOrders, Interfaces.OnlineOrders.ILog
     {
         private readonly ILogger<LogOnlineOrders> _logger = logger;
         private readonly IConfiguration _configuration = configuration;
@@ -25,12 +25,13 @@ namespace GalsaTo.Services
         /// </summary>
         /// <param name="orderTicket"> Datos de la orden </param>
         /// <param name="orderResponse"> Datos de respuesta: código de http status, folio, fecha </param>
+        /// <param name="guid"> Id de la petición; sin él se usa el del contexto </param>
         /// <returns> true si el registro se guardó, false si ocurrió un error </returns>
-        public async Task<bool> LogPostOrderAsync(OrderTicket? orderTicket = null, OrderResponse? orderResponse = null)
+        public async Task<bool> LogPostOrderAsync(OrderTicket? orderTicket = null, OrderResponse? orderResponse = null, string? guid = null)
         {
             var bolR = false;
             var path = _contextService.Path;
-            var guid = _contextService.Guid;
+            guid ??= _contextService.Guid;
             var ip = _contextService.Ip;
             try
             {
@@ -134,5 +135,7 @@ namespace GalsaTo.Services
 
             return bolR;
         }
+
+        Task<bool> ILogOnlineOrders.LogPostOrderAsync(OrderTicket orderTicket, OrderResponse orderResponse) => LogPostOrderAsync(orderTicket, orderResponse);
     }
 }

@@ -2,8 +2,8 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using GalsaTo.Interfaces;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 using System.Data;
 
 namespace GalsaTo.Services;
@@ -12,7 +12,7 @@ namespace GalsaTo.Services;
 /// Maintenance check that the product table in the point-of-sale database can be read with the
 /// context connection.
 /// </summary>
-public class MaintenanceOnlineOrders(ILogger<MaintenanceOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService) : IMaintenanceOnlineOrders
+public class MaintenanceOnlineOrders(ILogger<MaintenanceOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService) : IMaintenanceOnlineOrders, IMaintenance
 {
     private readonly ILogger<MaintenanceOnlineOrders> _logger = logger;
     private readonly IConfiguration _configuration = configuration;

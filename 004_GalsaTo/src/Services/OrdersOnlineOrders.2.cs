@@ -12,7 +12,7 @@ using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services
 {
@@ -23,7 +23,7 @@ namespace GalsaTo.Services
         /// </summary>
         /// <param name="orderTicket">The order ticket to insert.</param>
         /// <returns>A response indicating success or failure of the operation.</returns>
-        private async Task<OrderResponse> InsertNewLocalOrderAsync(OrderTicket orderTicket)
+        private protected async Task<OrderResponse> InsertNewLocalOrderAsync(OrderTicket orderTicket)
         {
             OrderResponse orderResponse = new OrderResponse
             {
@@ -279,7 +279,7 @@ SELECT requestbody FROM localorders WHERE id = @uniqueid;";
         /// The version number represented by the count of '1' characters in the version vector string.
         /// Returns 0 if no database or version information is found or if an error occurs.
         /// </returns>
-        private async Task<int> ReadBDVersion()
+        private protected async Task<int> ReadBDVersion()
         {
             int ver = 0;
             string strVec = new string('0', 100);
@@ -334,7 +334,7 @@ SELECT requestbody FROM localorders WHERE id = @uniqueid;";
             return ver;
         }
 
-        private async Task<bool> UpdatePluInv(string plu, decimal inv)
+        private protected async Task<bool> UpdatePluInv(string plu, decimal inv)
         {
             bool bolR = false;
             try
@@ -432,7 +432,7 @@ SELECT requestbody FROM localorders WHERE id = @uniqueid;";
         /// </summary>
         /// <param name="list">Lista de datos</param>
         /// <returns>Datatable que contiene los datos</returns>
-        private DataTable ListOfToDatatable<T>(IList<T> list)
+        private protected DataTable ListOfToDatatable<T>(IList<T> list)
         {
             PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(typeof(T));
             DataTable table = new DataTable();
@@ -464,7 +464,7 @@ SELECT requestbody FROM localorders WHERE id = @uniqueid;";
         /// <returns>
         /// A <see cref="DataTable"/> containing the data from the specified table, or an empty table if <paramref name="dtName"/> is not recognized.
         /// </returns>
-        private async Task<DataTable> CatDataTable(string dtName)
+        private protected async Task<DataTable> CatDataTable(string dtName)
         {
             DataTable dt = new DataTable();
 

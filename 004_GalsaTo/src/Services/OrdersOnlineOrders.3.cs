@@ -7,7 +7,6 @@ using GalsaTo.Models;
 using Microsoft.Data.SqlClient;
 using GalsaTo.Interfaces;
 using Microsoft.Extensions.Logging;
-using GalsaTo.Models.Requests;
 
 namespace GalsaTo.Services
 {

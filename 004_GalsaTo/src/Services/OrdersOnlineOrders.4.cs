@@ -21,7 +21,7 @@ public partial class OrdersOnlineOrders : Interfaces.IOrdersOnlineOrders
     /// <param name="server">The server to filter the orders. Use "all" to retrieve orders from all servers.</param>
     /// <param name="uniqueid">A unique identifier of a single order.</param>
     /// <returns>A list of LocalOrder objects, or null on error.</returns>
-    public async Task<List<Models.LocalOrder>?> ReadLocalOrderAsync(string orderStatus, string server, string uniqueid)
+    public async Task<List<Models.LocalOrder>?> ReadLocalOrderAsync(string uniqueid = "", string orderStatus = "all", string server = "all")
     {
         // Returned as-is when the query yields no rows, so an empty result is an empty list while
         // an error is null.

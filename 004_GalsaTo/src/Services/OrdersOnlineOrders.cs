@@ -5,28 +5,26 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services;
-public partial class OrdersOnlineOrders : IOrdersOnlineOrders
+public abstract partial class OrdersOnlineOrders : IOrdersOnlineOrders
 {
-    private readonly ILogger<OrdersOnlineOrders> _logger;
-    private readonly IConfiguration _configuration;
+    private protected readonly ILogger<OrdersOnlineOrders> _logger;
+    private protected readonly IConfiguration _configuration;
     private readonly PublicVariables _publicVariables;
-    private readonly IContextService _contextService;
-    private readonly IDbOrdersOperations _dbOrdersOperations;
-    private Dictionary<string, DataRow>? _idxPlu;
-    private Dictionary<string, DataRow>? _idxPos;
-    private Dictionary<string, DataRow>? _idxEmp;
+    private protected readonly IContextService _contextService;
+    private protected Dictionary<string, DataRow>? _idxPlu;
+    private protected Dictionary<string, DataRow>? _idxPos;
+    private protected Dictionary<string, DataRow>? _idxEmp;
 
-    public OrdersOnlineOrders(ILogger<OrdersOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService, IDbOrdersOperations dbOrdersOperations)
+    public OrdersOnlineOrders(ILogger<OrdersOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService)
     {
         _logger = logger;
         _configuration = configuration;
         _publicVariables = publicVariables;
         _contextService = contextService;
-        _dbOrdersOperations = dbOrdersOperations;
     }
     /// <summary>
     /// Saves an incoming order and returns the sales-system response. Only orders of type "ORDEN
@@ -74,116 +72,6 @@ public partial class OrdersOnlineOrders : IOrdersOnlineOrders
     }
 
     /// <summary>
-    /// Lists rows from localorders. When "all" is passed for orderStatus, no status filter is
-    /// applied. Returns null on any exception, and an empty list when no rows match.
-    /// </summary>
-    public async Task<List<LocalOrder>?> ReadLocalOrderAsync(string uniqueid = "", string orderStatus = "all", string server = "all")
-    {
-        try
-        {
-            List<LocalOrder>? localOrders = null;
-            // order_ prefers newrequestbody. It falls back to requestbody when newrequestbody is
-            // NULL or ''. For example, newrequestbody '' with requestbody '{...}' yields '{...}'.
-            string sqlQuery = "SELECT id,order_ = CASE WHEN COALESCE(localorders.newrequestbody,'') = '' THEN localorders.requestbody ELSE localorders.newrequestbody END,createdate,orderstatus,amount,title,[folio],balance,[employee],server,[response],accepteddate,[type],[printed],printcount,localorders.[user],[name],negocio_de_origen FROM localorders ";
-
-            Microsoft.Data.SqlClient.SqlCommand command;
-            // Any trailing ';' is trimmed before appending, so the result never holds ";;". The
-            // appended Database= names the orders database, which is BDOrders_Pdv unless
-            // OrdersDbName is configured.
-            string conn = _configuration["ConnectionStrings:MSSqlConnection"]!.TrimEnd(';') + ";";
-            conn += "Database=" + (_configuration["OrdersDbName"] ?? "BDOrders_Pdv") + ";";
-            using (SqlConnection connection = new SqlConnection(conn))
-            {
-                await connection.OpenAsync();
-                command = new(sqlQuery, connection);
-
-                if (!string.Equals(orderStatus, "all", StringComparison.OrdinalIgnoreCase))
-                {
-                    // Makes the middle SELECT read the order_ column from the JsonOrder CTE
-                    // instead of the base table. It must run before sqlQuery is spliced into the
-                    // CTE text below.
-                    sqlQuery = sqlQuery.Replace("localorders.", "JsonOrder.");
-
-                    // JsonOrder prefilters by status and pulls $.File out of the order JSON.
-                    // JsonOrderData then swaps requestbody for the matching
-                    // file_process_success.file and attaches the print counters from
-                    // ordersprintcount.
-                    command.CommandText = "WITH JsonOrder AS (SELECT id,[server],createdate,title,balance,[folio],[user],[name],negocio_de_origen,orderstatus,[type],is_test, order_ = CASE WHEN COALESCE(localorders.newrequestbody, '') = '' THEN localorders.requestbody ELSE localorders.newrequestbody END, JSON_VALUE(COALESCE(localorders.newrequestbody, localorders.requestbody), '$.File') as xmlFile FROM localorders WHERE orderstatus = @orderstatus)" +
-                        sqlQuery +
-
-                        ", JsonOrderData AS (SELECT JsonOrder.*, CASE WHEN xmlFile is not null THEN file_process_success.file @cnv2 ELSE NULL END AS [file], ordersprintcount.printed, ordersprintcount.printcount FROM JsonOrder LEFT JOIN file_process_success ON JsonOrder.xmlFile = file_process_success.[file_name] @cnv1 LEFT JOIN ordersprintcount ON JsonOrder.id = ordersprintcount.folio) " +
-                        "SELECT id,order_,createdate,orderstatus,[file] as requestbody,title,[folio],balance,employee,[server],response,accepteddate,[type],is_test,printed,printcount,[user],[name],negocio_de_origen FROM JsonOrderData";
-
-                    command.Parameters.Add("@orderstatus", SqlDbType.Int);
-                    command.Parameters[@"orderstatus"].Value = orderStatus;
-                }
-
-                // The server filter is spliced in by splitting on the CTE markers "FROM JsonOrder"
-                // and "FROM JsonOrderData". The unfiltered query built for "all" contains neither
-                // marker, so the server filter takes effect only when a specific orderStatus is
-                // also given.
-                if (!string.Equals(server, "all", StringComparison.OrdinalIgnoreCase))
-                {
-                    var aux = command.CommandText.Split("FROM JsonOrder");
-
-                    if (aux.Length > 1)
-                    {
-                        var pars = aux[1].Split("FROM JsonOrderData");
-
-                        if (pars.Length > 1)
-                        {
-                            // Orders with status 0 pass this filter whatever their server value,
-                            // so they appear to every server.
-                            command.CommandText = aux[0] + "FROM JsonOrder" + pars[0] + "WHERE ([server] = @server OR orderstatus = 0) FROM JsonOrderData" + pars[1];
-
-                            command.Parameters.Add("@server", SqlDbType.NVarChar);
-                            command.Parameters[@"server"].Value = server;
-                        }
-                    }
-                }
-
-                await using (var reader = await command.ExecuteReaderAsync())
-                {
-                    localOrders = new();
-                    while (reader.Read())
-                    {
-                        LocalOrder localOrderClass = new();
-                        // Each column is read by name. A column missing from the active SELECT
-                        // throws and ends the whole read through the catch.
-                        localOrderClass.Id = (long)(reader["id"] is DBNull ? 0 : reader["id"]);
-                        localOrderClass.Order = (string)(reader["order_"] is DBNull ? null : reader["order_"]);
-                        localOrderClass.CreateDate = (DateTime)(reader["createdate"] is DBNull ? null : reader["createdate"]);
-                        localOrderClass.OrderStatus = (int)(reader["orderstatus"] is DBNull ? null : reader["orderstatus"]);
-                        localOrderClass.RequestBody = (string)(reader["requestbody"] is DBNull ? null : reader["requestbody"]);
-                        localOrderClass.Title = (string)(reader["title"] is DBNull ? null : reader["title"]);
-                        localOrderClass.LocalFolio = (string)(reader["folio"] is DBNull ? null : reader["folio"]);
-                        localOrderClass.Balance = (decimal)(reader["balance"] is DBNull ? 0 : reader["balance"]);
-                        localOrderClass.Employee = (string)(reader["employee"] is DBNull ? null : reader["employee"]);
-                        localOrderClass.Server = (string)(reader["server"] is DBNull ? null : reader["server"]);
-                        localOrderClass.Response = (string)(reader["response"] is DBNull ? null : reader["response"]);
-                        localOrderClass.AcceptedDate = (DateTime)(reader["accepteddate"] is DBNull ? null : reader["accepteddate"]);
-                        localOrderClass.Type = (string)(reader["type"] is DBNull ? null : reader["type"]);
-                        localOrderClass.IsTest = (bool)(reader["is_test"] is DBNull ? null : reader["is_test"]);
-                        localOrderClass.Printed = (bool)(reader["printed"] is DBNull ? null : reader["printed"]);
-                        localOrderClass.PrintCount = (int)(reader["printcount"] is DBNull ? null : reader["printcount"]);
-                        localOrderClass.User = (string)(reader["user"] is DBNull ? null : reader["user"]);
-                        localOrderClass.Name = (string)(reader["name"] is DBNull ? null : reader["name"]);
-                        localOrderClass.FromTerminal = (string)(reader["negocio_de_origen"] is DBNull ? null : reader["negocio_de_origen"]);
-
-                        localOrders.Add(localOrderClass);
-                    }
-                }
-            }
-            return localOrders;
-        }
-        catch (Exception exs)
-        {
-            _logger.LogCritical(exs, "ReadLocalOrderAsync - {uniqueId} - {orderstatus} {ex} -- SessionID: {guid} ip: {ip} path: {path}", uniqueid, orderStatus, exs.Message, _contextService.Guid, _contextService.Ip, _contextService.Path);
-            return null;
-        }
-    }
-
-    /// <summary>
     /// Sets status, server and accepted date on a local order. For status 1 it then registers the
     /// sale. The employee is validated before anything is written.
     /// </summary>
@@ -226,16 +114,16 @@ public partial class OrdersOnlineOrders : IOrdersOnlineOrders
                 "UPDATE localorders SET orderstatus = @orderstatus, [server] = @server, accepteddate = @accepteddate WHERE id = @uniqueid ", connection))
                 {
                     command.Parameters.Add("@orderstatus", SqlDbType.Int);
-                    command.Parameters[@"orderstatus"].Value = orderstatus;
+                    command.Parameters["@orderstatus"].Value = orderstatus;
 
                     command.Parameters.Add("@server", SqlDbType.NVarChar);
-                    command.Parameters[@"server"].Value = server;
+                    command.Parameters["@server"].Value = server;
 
                     command.Parameters.Add("@accepteddate", SqlDbType.DateTime2);
-                    command.Parameters[@"accepteddate"].Value = accepteddate;
+                    command.Parameters["@accepteddate"].Value = accepteddate;
 
                     command.Parameters.Add("@uniqueid", SqlDbType.BigInt);
-                    command.Parameters[@"uniqueid"].Value = uniqueIdLong;
+                    command.Parameters["@uniqueid"].Value = uniqueIdLong;
                     // The row is updated before the sale is registered. A failure in InsertOrder
                     // below does not undo the status already written.
                     int response = await command.ExecuteNonQueryAsync();
@@ -412,17 +300,17 @@ public partial class OrdersOnlineOrders : IOrdersOnlineOrders
                     await using (SqlCommand command = new(query, connection))
                     {
                         command.Parameters.Add("@orderstatus", SqlDbType.Int);
-                        command.Parameters[@"orderstatus"].Value = orderstatus;
+                        command.Parameters["@orderstatus"].Value = orderstatus;
 
                         command.Parameters.Add("@server", SqlDbType.NVarChar);
-                        command.Parameters[@"server"].Value = server;
+                        command.Parameters["@server"].Value = server;
 
                         command.Parameters.Add("@accepteddate", SqlDbType.DateTime2);
-                        command.Parameters[@"accepteddate"].Value = accepteddate;
+                        command.Parameters["@accepteddate"].Value = accepteddate;
                         command.Parameters.Add("@uniqueid", SqlDbType.BigInt);
-                        command.Parameters[@"uniqueid"].Value = uniqueIdLong;
+                        command.Parameters["@uniqueid"].Value = uniqueIdLong;
                         command.Parameters.Add("@newrequestbody", SqlDbType.NVarChar);
-                        command.Parameters[@"newrequestbody"].Value = newRequestBody;
+                        command.Parameters["@newrequestbody"].Value = newRequestBody;
 
                         int response = await command.ExecuteNonQueryAsync();
                         if (response > 0)
@@ -486,13 +374,17 @@ public partial class OrdersOnlineOrders : IOrdersOnlineOrders
     }
 
     /// <summary>
-    /// Thin pass-through to IDbOrdersOperations. insertNewLocalOrderPdv defaults to false.
+    /// Thin pass-through to the sale insert. insertNewLocalOrderPdv defaults to false.
     /// </summary>
     private async Task<OrderResponse?> InsertOrder(OrderTicket orderTicket, bool insertNewLocalOrderPdv = false)
     {
-        var response = await _dbOrdersOperations.CommitInsertOrderAsync(orderTicket, insertNewLocalOrderPdv);
+        var response = await CommitInsertOrderAsync(orderTicket, insertNewLocalOrderPdv);
         return response;
     }
+    /// <summary>
+    /// The sale insert itself: Orders.InsertOrder, the fullest copy (kiosk, assist and voice orders).
+    /// </summary>
+    private protected abstract Task<OrderResponse?> CommitInsertOrderAsync(OrderTicket orderTicket, bool insertNewLocalOrderPdv);
     /// <summary>
     /// Upserts the customer into PdvCli in the sales database from the context service, not the
     /// orders database. Returns false on a null client or any exception, and true once the MERGE

@@ -9,12 +9,12 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services;
 
-public class PlusOnlineOrders : IPlusOnlineOrders
+public class PlusOnlineOrders : IPlusOnlineOrders, Interfaces.PdvData.IPlus
 {
     private readonly ILogger<PlusOnlineOrders> _logger;
     private readonly IConfiguration _configuration;

@@ -2,11 +2,10 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using GalsaTo.Helpers;
 using GalsaTo.Interfaces;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 using System.Collections.Generic;
 using System.Data;
 
@@ -18,7 +17,7 @@ namespace GalsaTo.Services;
 /// </summary>
 public class TablesOnlineOrders(ILogger<TablesOnlineOrders> logger, IConfiguration configuration,
     PublicVariables publicVariables, IContextService contextService
-        ) : ITablesOnlineOrders
+        ) : ITablesOnlineOrders, Interfaces.PdvData.ITables
 {
     private readonly ILogger<TablesOnlineOrders> _logger = logger;
     private readonly IConfiguration _configuration = configuration;
@@ -74,6 +73,42 @@ public class TablesOnlineOrders(ILogger<TablesOnlineOrders> logger, IConfigurati
         {
             _logger.LogCritical(ex, $"{nameof(ReadTaxAsync)} - {{ex}} -- SessionID: {{guid}} ip: {{ip}} path: {{path}}",
                 ex.Message, guid, ip, path);
+            return null;
+        }
+    }
+    #endregion
+    //--------------------------------------------------------
+    #region ReadTerminalAsync
+    /// <summary>
+    /// Lists the terminals of PdvPos; its columns are taken in the order of Terminal's properties
+    /// (PdvPos_Cve is Id), trimmed. Returns null on failure.
+    /// </summary>
+    public async Task<List<Terminal>> ReadTerminalAsync()
+    {
+        try
+        {
+            DataTable dt = new();
+            string connectionString = _contextService.MsSqlConn?.TrimEnd(';') + ";" + "Database=" + _contextService.PdvDbName;
+            await using (SqlConnection connection = new(connectionString))
+            {
+                await using SqlCommand command = new("SELECT * FROM PdvPos ORDER BY PdvPos_Cve ASC;", connection);
+                using var sda = new SqlDataAdapter(command);
+                await Task.Run(() => sda.Fill(dt));
+            }
+
+            var properties = typeof(Terminal).GetProperties();
+            for (int i = 0; i < Math.Min(properties.Length, dt.Columns.Count); i++)
+            {
+                dt.Columns[i].ColumnName = properties[i].Name;
+            }
+
+            string dtJson = JsonConvert.SerializeObject(SubsFuncsGeneric.Trim_Datatable(dt));
+            return JsonConvert.DeserializeObject<List<Terminal>>(dtJson, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogCritical(ex, $"{nameof(ReadTerminalAsync)} - {{ex}} -- SessionID: {{guid}} ip: {{ip}} path: {{path}}",
+                ex.Message, _contextService.Guid, _contextService.Ip, _contextService.Path);
             return null;
         }
     }

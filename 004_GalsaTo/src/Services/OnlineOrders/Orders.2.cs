@@ -5,19 +5,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SharpCompress;
-using SharpCompress.Archives;
-using SharpCompress.Archives.Zip;
 using GalsaTo.Interfaces.OnlineOrders;
 using GalsaTo.Models;
-using GalsaTo.Models.Charge;
-using GalsaTo.Models.ChargeCash;
-using GalsaTo.Models.ChargeForeign;
-using GalsaTo.Models.Config;
-using GalsaTo.Models.op;
-using GalsaTo.Models.OrderCancel;
-using GalsaTo.Models.StockGral;
-using GalsaTo.Models.ttc;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,15 +16,13 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using static GalsaTo.Models.ChargeForeign.TicketChargeForeign;
-using static GalsaTo.Models.StockImgs_DTO;
 
 namespace GalsaTo.Services.OnlineOrders;
 
 public partial class Orders : IOrders
 {
     public async Task<UpdatePagoResult> UpdatePagoEnPdvCta_v2Async(
-    TicketPedido orderTicket,
+    OrderTicket orderTicket,
     string? server,
     decimal charge,
     string paymentPlu,
@@ -218,8 +205,8 @@ WHERE PdvCta_Pos = @Pos AND PdvCta_Cta = @Cta AND PdvCta_StaAbi = 0", conn);
                     {
                         decSubTotalCalc += plu.SubTotal;
                         decIvaCalc += plu.Tax;
-                        subTotal += decSubTotalCalc + decIvaCalc;
                     }
+                    subTotal += decSubTotalCalc + decIvaCalc;
                 }
             }
         }

@@ -10,12 +10,21 @@ using GalsaTo.Interfaces.OnlineOrders;
 using GalsaTo.Models;
 using System.Linq;
 using Microsoft.VisualBasic;
+using ElraTo;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services.OnlineOrders
 {
-    public partial class Orders : IOrders
+    /// <summary>
+    /// The new-generation orders service: the local-order members come from OrdersOnlineOrders, and
+    /// every sale insert reaches InsertOrder below.
+    /// </summary>
+    public partial class Orders(ILogger<OrdersOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService)
+        : OrdersOnlineOrders(logger, configuration, publicVariables, contextService), IOrders
     {
-        public async Task<OrderResponse> InsertOrder(Order orderTicket)
+        private protected override Task<OrderResponse?> CommitInsertOrderAsync(OrderTicket orderTicket, bool insertNewLocalOrderPdv) => InsertOrder(orderTicket, insertNewLocalOrderPdv);
+
+        public async Task<OrderResponse> InsertOrder(OrderTicket orderTicket, bool insertNewLocalOrderPdv = false)
         {
             var responseOrder = new OrderResponse
             {
@@ -624,7 +633,7 @@ namespace GalsaTo.Services.OnlineOrders
                     {
                         for (int i_pay = 1; i_pay <= 9; i_pay++)
                         {
-                            var expression = $"Sum(Amount)";
+                            var expression = $"Sum(UnitPrice)";
                             var filterExpression = "PLU like '9" + i_pay + "%'";
                             var result = payDataTable.Compute(expression, filterExpression);
                             if (result is not DBNull)
@@ -718,8 +727,8 @@ namespace GalsaTo.Services.OnlineOrders
                         {
                             subTotalCalc += plus.SubTotal;
                             ivaCalc += plus.Tax;
-                            sub_Total += subTotalCalc + ivaCalc;
                         }
+                        sub_Total += subTotalCalc + ivaCalc;
                     }
                 }
                 catch (Exception)
@@ -1349,9 +1358,9 @@ namespace GalsaTo.Services.OnlineOrders
                                     plu = Convert.ToString(row_pay["Plu"]);
                                 }
 
-                                if (row_pay.Table.Columns.Contains("Amount"))
+                                if (row_pay.Table.Columns.Contains("UnitPrice"))
                                 {
-                                    Amount = Convert.ToDecimal(row_pay["Amount"]);
+                                    Amount = Convert.ToDecimal(row_pay["UnitPrice"]);
                                 }
 
                                 string nameKey = plu != null && _idxPlu.TryGetValue(plu, out var pLuEntryRow) ? Convert.ToString(pLuEntryRow?[1])! : string.Empty;

@@ -3,9 +3,9 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces.PdvData;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo;
 using GalsaTo.Interfaces.Pdv;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo.Interfaces;
 
 namespace GalsaTo.Services.Pdv
 {

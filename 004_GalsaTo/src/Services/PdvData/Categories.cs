@@ -4,8 +4,8 @@ using Newtonsoft.Json;
 using System.Data;
 using GalsaTo.Interfaces.PdvData;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 using Microsoft.Data.SqlClient;
 using System.Xml;
 

@@ -1,10 +1,7 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using GalsaTo.Interfaces.PdvData;
-using GalsaTo.Interfaces.LordaTec.Cloud;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables.Models.Responses;
-using GalsaTo.Constants;
 using Microsoft.Data.SqlClient;
 using System.Security.Cryptography;
 using System.Threading;
@@ -13,11 +10,8 @@ using System.Text.Json;
 using Newtonsoft.Json.Linq;
 using System.Text.Json.Nodes;
 using System.IO.Compression;
-using SharpCompress.Archives.SevenZip;
 using System.Threading.Tasks;
 using System.Runtime.ExceptionServices;
-using SharpCompress.Readers.Tar;
-using SharpCompress.Common;
 
 namespace GalsaTo.Services.PdvData
 {
@@ -553,6 +547,72 @@ END";
                 _logger.LogCritical(ex, "CheckDatabaseSchemaAsync");
                 // Any step can throw, including cancellation of the three-minute token, so false
                 // covers every case of a schema left partly updated.
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// True when the server lets this login open the database.
+        /// </summary>
+        public async Task<bool> CheckDatabaseExists(string database)
+        {
+            try
+            {
+                var connectionString = _configuration["ConnectionStrings:MSSqlConnection"]?.TrimEnd(';') + ";" + $"Database={database}";
+                await using var connection = new SqlConnection(connectionString);
+                await connection.OpenAsync();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "CheckDatabaseExists - {Database}", database);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Restores the database from &lt;extractPath&gt;/&lt;name&gt;.bak; false when the file is missing or the
+        /// restore fails.
+        /// </summary>
+        public async Task<bool> RestoreBdAsync(string pdvSalesDbName, string extractPath)
+        {
+            var backupFile = Path.Combine(extractPath, pdvSalesDbName + ".bak");
+            if (!File.Exists(backupFile))
+            {
+                _logger.LogCritical("RestoreBdAsync - backup {BackupFile} not found", backupFile);
+                return false;
+            }
+
+            return await ExecuteOnServerAsync("RestoreBdAsync", $"RESTORE DATABASE [{pdvSalesDbName.Replace("]", "]]")}] FROM DISK = @file WITH REPLACE;", backupFile);
+        }
+
+        /// <summary>
+        /// Creates the empty sales database named by PdvSalesDbName.
+        /// </summary>
+        public Task<bool> CreateBdPdvVentasAsync()
+        {
+            var dbName = _configuration["PdvSalesDbName"] ?? "BDPdv_Ventas";
+            return ExecuteOnServerAsync("CreateBdPdvVentasAsync", $"CREATE DATABASE [{dbName.Replace("]", "]]")}];", null);
+        }
+
+        /// <summary>
+        /// Runs one server-level statement (no Database in the connection) with no timeout.
+        /// </summary>
+        private async Task<bool> ExecuteOnServerAsync(string step, string sql, string? file)
+        {
+            try
+            {
+                var connectionString = _configuration["ConnectionStrings:MSSqlConnection"]?.TrimEnd(';') + ";";
+                await using var connection = new SqlConnection(connectionString);
+                await connection.OpenAsync();
+                await using var command = new SqlCommand(sql, connection) { CommandTimeout = 0 };
+                if (file != null) command.Parameters.AddWithValue("@file", file);
+                await command.ExecuteNonQueryAsync();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogCritical(ex, "{Step}", step);
                 return false;
             }
         }

@@ -10,11 +10,8 @@ using System.Threading.Tasks;
 using GalsaTo.Interfaces;
 using GalsaTo.Interfaces.PdvData;
 using GalsaTo.Models;
-using GalsaTo.Models.PdvData;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo;
 
-using GalsaTo.CustomExceptions.CustomException;
-using GalsaTo.Models.PdvData.Write;
 
 namespace GalsaTo.Services.PdvData
 {
@@ -24,7 +21,7 @@ namespace GalsaTo.Services.PdvData
       /// Lists the uploaded folios that exist in more than one pdvcta row (duplicated folios),
       /// restricted to the configured PDV sales database and paginated.
       /// </summary>
-      public async Task<PaginatedResult<UploadedDuplicatedFolio>> ReadUploadedFoliosDuplicatesAsync(string filterBy, string filter, string sortBy, bool desc, int pageNumber, int pageSize)
+      public async Task<PaginatedResult<UploadedDuplicatedFolio>> ReadUploadedFoliosDuplicatesAsync(int pageNumber = 1, int pageSize = 100, string? filterBy = null, string? filter = null, string? sortBy = null, bool desc = false)
       {
           // These values are read before the try block so that the catch can log them even when
           // the query fails.
@@ -210,6 +207,70 @@ INNER JOIN (
       }
 
       /// <summary>
+      /// Lists the folios missing between the lowest and highest uploaded pdvcta folio (taken from
+      /// dbo.Numeros), each with the nearest uploaded folio and sales date on either side, paginated.
+      /// filterBy and sortBy name one of the result columns.
+      /// </summary>
+      public async Task<PaginatedResult<UploadedMissingFolio>> ReadUploadedFoliosMissingAsync(int pageNumber = 1, int pageSize = 100, string? filterBy = null, string? filter = null, string? sortBy = null, bool desc = false)
+      {
+          string[] columns = ["id", "missingfolio", "previousfolio", "previousdate", "nextfolio", "nextdate"];
+          try
+          {
+              var strConn = _contextService.MsSqlConn?.TrimEnd(';') + ";" + $"Database={_contextService.PdvSalesDbName}";
+              const string missingCte = @"WITH r AS (
+    SELECT MIN(pdvcta_fol) AS mn, MAX(pdvcta_fol) AS mx FROM dbo.pdvcta WHERE pdvcta_fol > 0
+), q AS (
+    SELECT ROW_NUMBER() OVER (ORDER BY n.Numero) AS id, n.Numero AS missingfolio,
+        p.pdvcta_fol AS previousfolio, p.pdvcta_fechaventa AS previousdate,
+        x.pdvcta_fol AS nextfolio, x.pdvcta_fechaventa AS nextdate
+    FROM dbo.Numeros n CROSS JOIN r
+    OUTER APPLY (SELECT TOP (1) pdvcta_fol, pdvcta_fechaventa FROM dbo.pdvcta WHERE pdvcta_fol < n.Numero ORDER BY pdvcta_fol DESC) p
+    OUTER APPLY (SELECT TOP (1) pdvcta_fol, pdvcta_fechaventa FROM dbo.pdvcta WHERE pdvcta_fol > n.Numero ORDER BY pdvcta_fol ASC) x
+    WHERE n.Numero BETWEEN r.mn AND r.mx
+      AND NOT EXISTS (SELECT 1 FROM dbo.pdvcta c WHERE c.pdvcta_fol = n.Numero)
+)
+";
+              var filterColumn = columns.Contains(filterBy?.ToLower()) ? filterBy!.ToLower() : null;
+              var where = filterColumn != null && filter != null
+                  ? (filter.Contains('%') ? $" WHERE {filterColumn} LIKE @filter" : $" WHERE {filterColumn} = @filter")
+                  : "";
+              var sortColumn = columns.Contains(sortBy?.ToLower()) ? sortBy!.ToLower() : "missingfolio";
+              var orderDir = desc ? "DESC" : "ASC";
+
+              await using var dbConnection = new SqlConnection(strConn);
+              await dbConnection.OpenAsync();
+
+              int totalCount;
+              await using (var countCmd = new SqlCommand(missingCte + "SELECT COUNT(*) FROM q" + where, dbConnection))
+              {
+                  if (where != "") countCmd.Parameters.AddWithValue("@filter", filter);
+                  totalCount = Convert.ToInt32(await countCmd.ExecuteScalarAsync() ?? 0);
+              }
+
+              var dt = new DataTable();
+              await using var cmd = new SqlCommand(missingCte + $"SELECT * FROM q{where} ORDER BY {sortColumn} {orderDir} OFFSET @offset ROWS FETCH NEXT @pageSize ROWS ONLY;", dbConnection);
+              cmd.Parameters.AddWithValue("@offset", Math.Max(0, (pageNumber - 1) * pageSize));
+              cmd.Parameters.AddWithValue("@pageSize", pageSize);
+              if (where != "") cmd.Parameters.AddWithValue("@filter", filter);
+              using var dataAdapter = new SqlDataAdapter(cmd);
+              dataAdapter.Fill(dt);
+              return new PaginatedResult<UploadedMissingFolio>
+              {
+                  Data = JsonConvert.DeserializeObject<List<UploadedMissingFolio>>(JsonConvert.SerializeObject(dt)) ?? [],
+                  PageNumber = pageNumber,
+                  PageSize = pageSize,
+                  TotalCount = totalCount,
+              };
+          }
+          catch (Exception ex)
+          {
+              _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - ReadUploadedFoliosMissingAsync // {Client}  {Site}",
+                  _contextService.Guid, _contextService.Ip, 500, _contextService.Method, _contextService.Path, _contextService.User, _publicVariables.Client, _publicVariables.Site);
+              return null;
+          }
+      }
+
+      /// <summary>
       /// Lists the uploaded pdvcta bitacora rows for a specific folio, restricted to the
       /// configured PDV sales database and paginated.
       /// </summary>
@@ -230,35 +291,26 @@ INNER JOIN (
               var strConn = _contextService.MsSqlConn?.TrimEnd(';') + ";";
               strConn += $"Database={_contextService.PdvSalesDbName}";              DataTable dt = new DataTable();
               StringBuilder stringBuilder = new StringBuilder();
-              stringBuilder.AppendLine(@"SELECT 
-    c.pdvcta_autoinc,
-    c.pdvcta_fol,
-    c.pdvcta_fechaventa,
-    c.pdvcta_uploaddate,
-    c.pdvcta_status,
-    c.pdvcta_now,
-    c.pdvcta_con,
-    c.pdvcta_fmp,
-    c.pdvcta_fec,
-    c.pdvcta_fecf,
-    c.pdvcta_pos,
-    c.pdvcta_abr,
-    c.pdvcta_caj,
-    c.pdvcta_sub,
-    c.pdvcta_iva,
-    c.pdvcta_cre,
-    c.pdvcta_cli,
-    c.pdvcta_pro,    
-    c.pdvcta_cam,
-    c.pdvcta_loc,
-    c.pdvcta_hrc,
-    c.pdvcta_dia,
-    c.pdvcta_supflag,
-    c.pdvcta_sup,
-    c.pdvcta_nota,
-    c.pdvcta_box,
-    c.pdvcta_equi,
-    c.pdvcta_typecambio
+              // The aliases are the UploadedOrderData property names; money columns come back as
+              // zero unless sales is true.
+              stringBuilder.AppendLine($@"SELECT
+    c.pdvcta_autoinc AS id,
+    c.pdvcta_fol AS invoice,
+    c.pdvcta_cta AS [order],
+    c.pdvcta_fec AS orderdatetime,
+    c.pdvcta_foltxt AS invoicetxt,
+    c.pdvcta_staabi AS isopen,
+    c.pdvcta_tpo AS salestype,
+    {(sales ? "c.pdvcta_sub" : "CAST(0.0 as decimal)")} AS subtotal,
+    {(sales ? "c.pdvcta_iva" : "CAST(0.0 as decimal)")} AS tax,
+    {(sales ? "c.pdvcta_dsccalc" : "CAST(0.0 as decimal)")} AS adjustments,
+    {(sales ? "(c.pdvcta_sub + c.pdvcta_iva - c.pdvcta_dsccalc)" : "CAST(0.0 as decimal)")} AS total,
+    {(sales ? "c.pdvcta_iepscalc" : "CAST(0.0 as decimal)")} AS ieps,
+    c.pdvcta_fechaventa AS salesdate,
+    c.pdvcta_status AS status,
+    c.pdvcta_now AS now,
+    c.pdvcta_dayofweek AS dayofweek,
+    c.pdvcta_uploaddate AS uploaddatetime
  FROM dbo.pdvcta c WHERE c.pdvcta_fol = @folio
 ");
 

@@ -27,14 +27,14 @@ namespace GalsaTo.Services.PdvData
         /// <param name="pageSize">Maximum number of records returned per page.</param>
         /// <returns>A <see cref="PaginatedResult{T}"/> containing the page of uploaded orders and the total record count.
         /// Returns <see langword="null"/> when the database query fails.</returns>
-        public async Task<PaginatedResult<UploadedOrderData?>?> ReadUploadedOrdersPaginatedWithFilterAsync(
-            bool sales,
-            string filterBy,
-            string filter,
-            string sortBy,
-            bool desc,
-            int pageNumber,
-            int pageSize)
+        public async Task<PaginatedResult<UploadedOrderData?>?> ReadUploadedOrdersAsync(
+            bool sales = false,
+            int pageNumber = 1,
+            int pageSize = 100,
+            string? filterBy = null,
+            string? filter = null,
+            string? sortBy = null,
+            bool desc = false)
         {
             // Request context is read before the try block so the catch handler can log it even
             // when building or running the query throws.

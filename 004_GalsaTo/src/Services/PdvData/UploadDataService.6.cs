@@ -18,8 +18,8 @@ namespace GalsaTo.Services.PdvData
         /// money and count columns come back as zero and cannot be filtered on. Any failure is
         /// logged and the method returns null.
         /// </summary>
-        public async Task<PaginatedResult<UploadedSalesData>> ReadUploadedSalesAsync(bool sales, string? filterBy, string? filter, 
-            string? sortBy, bool desc = false, int pageNumber = 1, int pageSize = 25)
+        public async Task<PaginatedResult<UploadedSalesData>> ReadUploadedSalesAsync(bool sales = false, int pageNumber = 1, int pageSize = 100,
+            string? filterBy = null, string? filter = null, string? sortBy = null, bool desc = false)
         {
             #region applicationLogs variables.
 
@@ -53,7 +53,7 @@ namespace GalsaTo.Services.PdvData
                 // reaches the query only through parameters.
                 dataQuerySb.AppendLine($"    {(sales ? "salestotals.salestotals_subtotal" : "CAST(0.0 as decimal)")} AS subtotal,");
                 dataQuerySb.AppendLine($"    {(sales ? "salestotals.salestotals_tax" : "CAST(0.0 as decimal)")} AS tax,");
-                dataQuerySb.AppendLine($"    {(sales ? "salestotals.salestotals_totalsales" : "CAST(0.0 as decimal)")} AS totalsales,");
+                dataQuerySb.AppendLine($"    {(sales ? "salestotals.salestotals_totalsales" : "CAST(0.0 as decimal)")} AS total,");
                 dataQuerySb.AppendLine($"    {(sales ? "salestotals.salestotals_ieps" : "CAST(0.0 as decimal)")} AS ieps,");
                 dataQuerySb.AppendLine($"    {(sales ? "salestotals.salestotals_pluscount" : "CAST(0.0 as decimal)")} AS pluscount,");
                 dataQuerySb.AppendLine($"    {(sales ? "salestotals.salestotals_personscount" : "CAST(0 as integer)")} AS personscount,");

@@ -1,17 +1,19 @@
 using System.Data;
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces.PdvData;
 using GalsaTo.Models;
-using SellaZo_PdvPublicVariables;
+using ElraTo;
 
 namespace GalsaTo.Services.PdvData;
 
 public partial class UploadDataService : IUploadDataService
 {
-    public async Task<UploadDataResponsev2> SaveUploadDataAsyncV2(UploadDatav2 datav2)
+    public async Task<UploadDataResponsev2> SaveUploadDataAsync(UploadDatav2 datav2)
 {
     var path = _contextService.Path;
     var guid = _contextService.Guid;
@@ -213,7 +215,7 @@ public partial class UploadDataService : IUploadDataService
                 await DeleteOldRowsAsync(conn, tx, table.TableName, tableHashDateValue);
 
                 // Bulk Insert with Truncation
-                await BulkInsertWithTruncationAsync(conn, tx, table, table.TableName);
+                await BulkInsertAsync(table.TableName, table, conn, tx);
 
                 // Upsert Hash
                 await UpsertTableHashAsync(conn, tx, client, site, tableHashDateValue, table.TableName, tableHash, table.Rows.Count);
@@ -251,4 +253,86 @@ public partial class UploadDataService : IUploadDataService
     return response;
 }
 
+    /// <summary>
+    /// SHA-256 of the text, as 64 lowercase hex characters (the width of datahashes.hash).
+    /// </summary>
+    private static string ComputeHash(string text) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+
+    /// <summary>
+    /// Adds the datahashes key (client, site, sales date, table) to a command.
+    /// </summary>
+    private static void AddHashKey(SqlCommand cmd, int client, int site, DateTime salesDate, string tableName)
+    {
+        cmd.Parameters.Add("@client", SqlDbType.Int).Value = client;
+        cmd.Parameters.Add("@site", SqlDbType.Int).Value = site;
+        cmd.Parameters.Add("@salesdate", SqlDbType.Date).Value = salesDate.Date;
+        cmd.Parameters.Add("@tablename", SqlDbType.VarChar, 64).Value = tableName;
+    }
+
+    private static async Task<string?> GetTableHashAsync(SqlConnection conn, SqlTransaction tx, int client, int site, DateTime salesDate, string tableName)
+    {
+        await using var cmd = new SqlCommand("SELECT [hash] FROM datahashes WHERE client = @client AND site = @site AND salesdate = @salesdate AND tablename = @tablename;", conn, tx);
+        AddHashKey(cmd, client, site, salesDate, tableName);
+        return await cmd.ExecuteScalarAsync() as string;
+    }
+
+    /// <summary>
+    /// Deletes the rows the upload replaces: those of the sales date when the table has a
+    /// [table]_fechaventa column, otherwise every row (catalog tables are sent whole).
+    /// </summary>
+    private static async Task DeleteOldRowsAsync(SqlConnection conn, SqlTransaction tx, string tableName, DateTime salesDate)
+    {
+        var safeTableName = tableName.Replace("]", "]]");
+        var dateColumn = $"{tableName}_fechaventa";
+        bool byDate;
+        await using (var probe = new SqlCommand($"SELECT * FROM [{safeTableName}] WHERE 1 = 0;", conn, tx))
+        await using (var reader = await probe.ExecuteReaderAsync())
+        {
+            byDate = Enumerable.Range(0, reader.FieldCount).Any(i => string.Equals(reader.GetName(i), dateColumn, StringComparison.OrdinalIgnoreCase));
+        }
+
+        var sql = byDate
+            ? $"DELETE FROM [{safeTableName}] WHERE [{dateColumn.Replace("]", "]]")}] = @salesdate;"
+            : $"DELETE FROM [{safeTableName}];";
+        await using var cmd = new SqlCommand(sql, conn, tx);
+        cmd.Parameters.Add("@salesdate", SqlDbType.DateTime).Value = salesDate;
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    private static async Task UpsertTableHashAsync(SqlConnection conn, SqlTransaction tx, int client, int site, DateTime salesDate, string tableName, string hash, int rowCount)
+    {
+        await using var update = new SqlCommand("UPDATE datahashes SET [hash] = @hash, [rowcount] = @rowcount, updatetime = @updatetime WHERE client = @client AND site = @site AND salesdate = @salesdate AND tablename = @tablename;", conn, tx);
+        AddHashKey(update, client, site, salesDate, tableName);
+        update.Parameters.Add("@hash", SqlDbType.VarChar, 64).Value = hash;
+        update.Parameters.Add("@rowcount", SqlDbType.Int).Value = rowCount;
+        update.Parameters.Add("@updatetime", SqlDbType.DateTime2).Value = DateTime.UtcNow;
+        if (await update.ExecuteNonQueryAsync() > 0) return;
+
+        await using var insert = new SqlCommand("INSERT INTO datahashes (client, site, salesdate, tablename, [hash], [rowcount], updatetime) VALUES (@client, @site, @salesdate, @tablename, @hash, @rowcount, @updatetime);", conn, tx);
+        AddHashKey(insert, client, site, salesDate, tableName);
+        insert.Parameters.Add("@hash", SqlDbType.VarChar, 64).Value = hash;
+        insert.Parameters.Add("@rowcount", SqlDbType.Int).Value = rowCount;
+        insert.Parameters.Add("@updatetime", SqlDbType.DateTime2).Value = DateTime.UtcNow;
+        await insert.ExecuteNonQueryAsync();
+    }
+
+    /// <summary>
+    /// Keeps the decompressed upload as &lt;RootDataPath&gt;/data/uploads/yyyyMMdd_guid.json. A failure
+    /// is only logged, so it never undoes the stored sales.
+    /// </summary>
+    private async Task SaveJsonDataAsync(string? json, DateTime salesDate, string guid, string ip, string method, string path, string user)
+    {
+        if (json == null || string.IsNullOrEmpty(_publicVariables.RootDataPath)) return;
+        try
+        {
+            var folder = Path.Combine(_publicVariables.RootDataPath, "data", "uploads");
+            Directory.CreateDirectory(folder);
+            await File.WriteAllTextAsync(Path.Combine(folder, $"{salesDate:yyyyMMdd}_{guid}.json"), json);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - SaveJsonDataAsync", guid, ip, 500, method, path, user);
+        }
+    }
 }

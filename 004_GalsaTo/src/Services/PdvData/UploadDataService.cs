@@ -5,9 +5,8 @@ using Newtonsoft.Json;
 using GalsaTo.Classes;
 using GalsaTo.Interfaces.PdvData;
 using GalsaTo.Models;
-using GalsaTo.Services.PdvWeb;
-using GalsaTo.Utils;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo;
+using ElraTo.Interfaces;
 using System;
 using System.Collections.Concurrent;
 using System.Data;
@@ -20,8 +19,18 @@ using System.Threading.Tasks;
 
 namespace GalsaTo.Services.PdvData
 {
-    public partial class UploadDataService : IUploadDataService
+    public partial class UploadDataService(ILogger<UploadDataService> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService) : IUploadDataService
     {
+        private readonly ILogger<UploadDataService> _logger = logger;
+        private readonly IConfiguration _configuration = configuration;
+        private readonly PublicVariables _publicVariables = publicVariables;
+        private readonly IContextService _contextService = contextService;
+
+        /// <summary>
+        /// Timeout of the start-up schema commands (CheckDatabaseSchemaAsync), in seconds.
+        /// </summary>
+        private const int StartupSqlCommandTimeoutSeconds = 120;
+
         /// <summary>
         /// Deletes sales, payment and hash rows older than monthsToKeep months in throttled
         /// batches, then shrinks the data and log files. It returns a summary string, or an error
