@@ -1,0 +1,88 @@
+-- Stands in for SQL Server's point-of-sale sample data on the test/dev machine: SQLite SQL run by
+-- SqlServerStandIn at start. A line "-- database: NAME" switches the target file (NAME.db in the data folder).
+-- Declared types decide the TDS types sent back (INT, BIGINT/INTEGER, DECIMAL(p,s), VARCHAR, DATETIME, ...).
+-- PdvPlu_Vec / PdvPrm_VecPdv are flag strings of '0' (hex(zeroblob(n)) gives 2n zeros); PLU flag 4 = online
+-- inventory, 5 = sold out. PLU codes: length 1 supercategory, 2 category, 3 subcategory, 5 product; '9…' excluded.
+
+-- database: BDPdv
+DROP VIEW IF EXISTS vwEmp;
+DROP VIEW IF EXISTS vwPlu;
+DROP TABLE IF EXISTS PdvPlu;
+DROP TABLE IF EXISTS PdvEmp;
+DROP TABLE IF EXISTS PdvIva;
+DROP TABLE IF EXISTS PdvTpo;
+DROP TABLE IF EXISTS PdvPrm;
+DROP TABLE IF EXISTS PdvImp;
+DROP TABLE IF EXISTS PdvPos;
+
+CREATE TABLE PdvPlu (
+    PdvPlu_Cve VARCHAR(10) PRIMARY KEY, PdvPlu_NomL VARCHAR(60), PdvPlu_NomC VARCHAR(20),
+    PdvPlu_Pre1 DECIMAL(18,4), PdvPlu_Pre2 DECIMAL(18,4), PdvPlu_Pre3 DECIMAL(18,4), PdvPlu_Pre4 DECIMAL(18,4),
+    PdvPlu_Pre5 DECIMAL(18,4), PdvPlu_Pre6 DECIMAL(18,4), PdvPlu_Pre7 DECIMAL(18,4), PdvPlu_Pre8 DECIMAL(18,4),
+    PdvPlu_Pre9 DECIMAL(18,4), PdvPlu_Tab VARCHAR(5), PdvPlu_Mod CHAR(1), PdvPlu_Vec VARCHAR(200), PdvPlu_Inv INT,
+    PdvPlu_TabIva VARCHAR(2),
+    PdvPlu_Prk1 DECIMAL(18,4), PdvPlu_Prk2 DECIMAL(18,4), PdvPlu_Prk3 DECIMAL(18,4), PdvPlu_Prk4 DECIMAL(18,4),
+    PdvPlu_Prk5 DECIMAL(18,4), PdvPlu_Prk6 DECIMAL(18,4), PdvPlu_Prk7 DECIMAL(18,4), PdvPlu_Prk8 DECIMAL(18,4),
+    PdvPlu_Prk9 DECIMAL(18,4), PdvPlu_Img VARCHAR(60), PdvPlu_CanPlu VARCHAR(10), PdvPlu_TxtPlu VARCHAR(100));
+
+INSERT INTO PdvPlu (PdvPlu_Cve, PdvPlu_NomL, PdvPlu_NomC, PdvPlu_Pre1, PdvPlu_Pre2, PdvPlu_Tab, PdvPlu_Mod, PdvPlu_Vec, PdvPlu_Inv, PdvPlu_TabIva, PdvPlu_CanPlu, PdvPlu_TxtPlu) VALUES
+    ('1',     'ALIMENTOS',           'ALIMENTOS',   0,     0,     '',    '0', hex(zeroblob(100)), 0,  '1', '1', ''),
+    ('11',    'TACOS',               'TACOS',       0,     0,     '',    '0', hex(zeroblob(100)), 0,  '1', '1', ''),
+    ('111',   'TACOS DE RES',        'TACOS RES',   0,     0,     '',    '0', hex(zeroblob(100)), 0,  '1', '1', ''),
+    ('11101', 'TACO DE BISTEC',      'T BISTEC',    25.50, 27.00, '001', '0', '0001' || substr(hex(zeroblob(100)), 5), 20, '1', '1', 'Con cebolla'),
+    ('11102', 'TACO AL PASTOR',      'T PASTOR',    22.00, 23.50, '',    '0', '00011' || substr(hex(zeroblob(100)), 6), 0,  '1', '1', ''),
+    ('11103', 'EXTRA QUESO',         'X QUESO',     8.00,  8.00,  '',    '1', hex(zeroblob(100)), 0,  '1', '1', ''),
+    ('2',     'BEBIDAS',             'BEBIDAS',     0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
+    ('21',    'REFRESCOS',           'REFRESCOS',   0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
+    ('211',   'REFRESCOS DE LATA',   'REF LATA',    0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
+    ('21101', 'REFRESCO COLA 355ML', 'COLA',        18.00, 18.00, '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
+    ('90001', 'EFECTIVO',            'EFECTIVO',    0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
+    ('90002', 'TARJETA',             'TARJETA',     0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', '');
+
+CREATE TABLE PdvEmp (
+    PdvEmp_Cve VARCHAR(10) PRIMARY KEY, PdvEmp_NomL VARCHAR(60), PdvEmp_NomC VARCHAR(20), PdvEmp_Aut VARCHAR(10),
+    PdvEmp_Cla VARCHAR(2), PdvEmp_Psw VARCHAR(20), PdvEmp_Email VARCHAR(80), PdvEmp_Sta CHAR(1), PdvEmp_Tur CHAR(1),
+    PdvEmp_Vec VARCHAR(100), PdvEmp_VecEmpPos VARCHAR(100), PdvEmp_MaxCta INT, pdvemp_deviceid VARCHAR(255));
+
+INSERT INTO PdvEmp VALUES
+    ('0001', 'JUAN PEREZ',   'JUAN',  '1', '8', '1234', 'juan@example.com',  '1', '1', hex(zeroblob(50)), hex(zeroblob(50)), 10, NULL),
+    ('0002', 'MARIA LOPEZ',  'MARIA', '2', '3', '5678', 'maria@example.com', '1', '1', hex(zeroblob(50)), hex(zeroblob(50)), 10, NULL),
+    ('0003', 'PEDRO GOMEZ',  'PEDRO', '1', '8', '0000', '',                  '0', '0', hex(zeroblob(50)), hex(zeroblob(50)), 5,  NULL);
+
+CREATE VIEW vwEmp AS
+SELECT PdvEmp_Cve AS aCve, PdvEmp_NomL AS aNomL, PdvEmp_NomC AS aNomC, PdvEmp_Aut AS aAut, PdvEmp_Psw AS aPsw,
+       PdvEmp_Email AS aEmail, PdvEmp_Sta AS aSta, PdvEmp_Tur AS aTur, PdvEmp_Vec AS aVec,
+       PdvEmp_VecEmpPos AS aVecEmpPos, PdvEmp_MaxCta AS aMaxCta
+FROM PdvEmp;
+
+CREATE VIEW vwPlu AS
+SELECT PdvPlu_Cve AS aCve, PdvPlu_NomL AS aNomL, PdvPlu_NomC AS aNomC, PdvPlu_Tab AS aTab, PdvPlu_Mod AS aMod,
+       PdvPlu_Pre1 AS aPre1, PdvPlu_Pre2 AS aPre2, PdvPlu_Pre3 AS aPre3, PdvPlu_Pre4 AS aPre4, PdvPlu_Pre5 AS aPre5,
+       PdvPlu_Pre6 AS aPre6, PdvPlu_Pre7 AS aPre7, PdvPlu_Pre8 AS aPre8, PdvPlu_Pre9 AS aPre9, LEN(PdvPlu_Cve) AS aLen,
+       PdvPlu_Vec AS aVec, PdvPlu_Inv AS aInv, PdvPlu_TabIva AS aTabIva, PdvPlu_Img AS aImg, PdvPlu_CanPlu AS aCan,
+       PdvPlu_TxtPlu AS aTxtPlu
+FROM PdvPlu ORDER BY aCve;
+
+CREATE TABLE PdvIva (PdvIva_Cve VARCHAR(2) PRIMARY KEY, PdvIva_Porc DECIMAL(18,2));
+INSERT INTO PdvIva VALUES ('1', 16.00), ('2', 8.00), ('3', 0.00);
+
+CREATE TABLE PdvTpo (PdvTpo_Cve INT PRIMARY KEY, PdvTpo_Des VARCHAR(40), PdvTpo_Tab INT);
+INSERT INTO PdvTpo VALUES (1, 'COMEDOR', 1), (2, 'PARA LLEVAR', 2), (3, 'A DOMICILIO', NULL);
+
+CREATE TABLE PdvPrm (
+    PdvPrm_Cve VARCHAR(4) PRIMARY KEY, PdvPrm_FecVta DATETIME, PdvPrm_HorCie VARCHAR(5), PdvPrm_Iva DECIMAL(18,2),
+    PdvPrm_Tca DECIMAL(18,4), PdvPrm_VecPdv VARCHAR(250), pdvprm_svrpdvc VARCHAR(80));
+INSERT INTO PdvPrm VALUES ('0001', date('now', 'localtime'), '06:00', 16.00, 1.0000, hex(zeroblob(125)), NULL);
+
+CREATE TABLE PdvImp (
+    PdvImp_Cve INT PRIMARY KEY, PdvImp_Des VARCHAR(40), PdvImp_Fmt INT, PdvImp_Min INT, PdvImp_Rec VARCHAR(120),
+    PdvImp_TipImp INT, PdvImp_Vec VARCHAR(50));
+INSERT INTO PdvImp VALUES
+    (1, 'COCINA', 2, 10, 'C:\Sonidos\campana.wav', 1, '000011' || substr(hex(zeroblob(25)), 7)),
+    (2, 'BARRA',  0, 5,  '',                       1, hex(zeroblob(25))),
+    (3, 'CAJA',   0, 0,  'EPSON',                  0, hex(zeroblob(25)));
+
+CREATE TABLE PdvPos (
+    PdvPos_Cve VARCHAR(2) PRIMARY KEY, PdvPos_Des VARCHAR(40), PdvPos_Tip INT, PdvPos_Imp INT, PdvPos_Caj VARCHAR(10),
+    PdvPos_Loc VARCHAR(2));
+INSERT INTO PdvPos VALUES ('01', 'TERMINAL 01', 1, 3, '0002', '1'), ('02', 'TERMINAL 02', 1, 3, '0002', '2');
