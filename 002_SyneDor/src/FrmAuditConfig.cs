@@ -110,10 +110,10 @@ namespace SyneDor
             // The value is clamped to the spinner's range because assigning an out-of-range Value
             // to a NumericUpDown throws; for example a stored 5000 becomes 3650 and a stored -3
             // becomes 0.
-            nudDaysToKeep.Value = Math.Clamp(auditSection.GetValue<int>("DaysToKeep", 1), (int)nudDaysToKeep.Minimum, (int)nudDaysToKeep.Maximum);
-            nudCleanupTimeoutMinutes.Value = Math.Clamp(
+            nudDaysToKeep.Value = Math.Min(Math.Max(auditSection.GetValue<int>("DaysToKeep", 1), (int)nudDaysToKeep.Minimum), (int)nudDaysToKeep.Maximum);
+            nudCleanupTimeoutMinutes.Value = Math.Min(Math.Max(
                 auditSection.GetValue<int>("CleanupTimeoutMinutes", 30),
-                (int)nudCleanupTimeoutMinutes.Minimum,
+                (int)nudCleanupTimeoutMinutes.Minimum),
                 (int)nudCleanupTimeoutMinutes.Maximum);
         }
 

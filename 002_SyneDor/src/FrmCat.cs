@@ -85,8 +85,8 @@ namespace SyneDor
                     // database name is simply appended after it. Only PdvDbName is used here, with
                     // "BdPdv" as the fallback.
                     connStr = connStr + "Database=" + pdvDbName;
-                    await using var connection = new SqlConnection(connStr);
-                    await using var command = new SqlCommand(sql, connection);
+                    using var connection = new SqlConnection(connStr);
+                    using var command = new SqlCommand(sql, connection);
                     command.CommandType = CommandType.Text; // optional
 
                     using var sda = new SqlDataAdapter(command);
@@ -127,8 +127,8 @@ namespace SyneDor
                 if (connStr != null)
                 {
                     connStr = connStr + "Database=" + pdvDbName;
-                    await using var connection = new SqlConnection(connStr);
-                    await using var command = new SqlCommand(sql, connection);
+                    using var connection = new SqlConnection(connStr);
+                    using var command = new SqlCommand(sql, connection);
                     command.CommandType = CommandType.Text; // optional
 
                     using var sda = new SqlDataAdapter(command);
@@ -163,8 +163,8 @@ namespace SyneDor
                 if (connStr != null)
                 {
                     connStr = connStr + "Database=" + pdvDbName;
-                    await using var connection = new SqlConnection(connStr);
-                    await using var command = new SqlCommand(sql, connection);
+                    using var connection = new SqlConnection(connStr);
+                    using var command = new SqlCommand(sql, connection);
                     command.CommandType = CommandType.Text; // optional
 
                     using var sda = new SqlDataAdapter(command);
@@ -203,8 +203,8 @@ namespace SyneDor
                     // fallback, instead of the PDV database. The same trailing-semicolon rule
                     // applies to the connection string.
                     connStr = connStr + "Database=" + ordersDbName;
-                    await using var connection = new SqlConnection(connStr);
-                    await using var command = new SqlCommand(sql, connection);
+                    using var connection = new SqlConnection(connStr);
+                    using var command = new SqlCommand(sql, connection);
                     command.CommandType = CommandType.Text; // optional
 
                     using var sda = new SqlDataAdapter(command);
@@ -238,8 +238,8 @@ namespace SyneDor
                 if (connStr != null)
                 {
                     connStr = connStr + "Database=" + ordersDbName;
-                    await using var connection = new SqlConnection(connStr);
-                    await using var command = new SqlCommand(sql, connection);
+                    using var connection = new SqlConnection(connStr);
+                    using var command = new SqlCommand(sql, connection);
                     command.CommandType = CommandType.Text; // optional
 
                     using var sda = new SqlDataAdapter(command);
@@ -273,8 +273,8 @@ namespace SyneDor
                 if (connStr != null)
                 {
                     connStr = connStr + "Database=" + ordersDbName;
-                    await using var connection = new SqlConnection(connStr);
-                    await using var command = new SqlCommand(sql, connection);
+                    using var connection = new SqlConnection(connStr);
+                    using var command = new SqlCommand(sql, connection);
                     command.CommandType = CommandType.Text; // optional
 
                     using var sda = new SqlDataAdapter(command);
@@ -308,8 +308,8 @@ namespace SyneDor
                 if (connStr != null)
                 {
                     connStr = connStr + "Database=" + ordersDbName;
-                    await using var connection = new SqlConnection(connStr);
-                    await using var command = new SqlCommand(sql, connection);
+                    using var connection = new SqlConnection(connStr);
+                    using var command = new SqlCommand(sql, connection);
                     command.CommandType = CommandType.Text; // optional
 
                     using var sda = new SqlDataAdapter(command);

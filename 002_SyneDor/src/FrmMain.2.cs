@@ -174,11 +174,11 @@ namespace SyneDor
                     MessageBox.Show(messageError, "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 _updateApp = new UpdateApp();
-                _serviceManager = new ServiceManager();
+                _serviceManager = new ServiceManager(Microsoft.Extensions.Logging.Abstractions.NullLogger<ServiceManager>.Instance);
                 versionData = new BuildVersion().GetBuildVersionData();
                 // The build version string is split on '|' and only its first part is shown in the
                 // title.
-                Text = "Configuracion Ordenes en Linea Sierra Pdv v" + versionData.Split("|")[0];
+                Text = "Configuracion Ordenes en Linea Sierra Pdv v" + versionData.Split('|')[0];
             }
             catch
             {

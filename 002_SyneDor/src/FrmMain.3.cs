@@ -15,49 +15,6 @@ namespace SyneDor;
 
 public partial class FrmMain : Form
 {
-    /// <summary>
-    /// Async void is required for a Form event handler. Any exception that reaches the outer try is
-    /// swallowed, so load failures surface only through messageError.
-    /// </summary>
-    private async void FrmMain_Load(object sender, EventArgs e)
-    {
-        try
-        {
-            // Reset before loading, so only errors collected during this run are shown in the
-            // message box below.
-            messageError = string.Empty;
-            UseWaitCursor = true;
-            Cursor.Current = Cursors.WaitCursor;
-            FrmLoading? loading = null;
-            try
-            {
-                loading = new FrmLoading("Cargando datos, por favor espere...");
-                loading.ShowCenteredOn(this);
-                loading.Update();
-
-                LoadConfiguration();
-                await LoadTextBoxes();
-            }
-            finally
-            {
-                // Runs even if LoadConfiguration or LoadTextBoxes throws, so the loading form
-                // never stays open and the wait cursor is always restored.
-                loading?.Close();
-                loading?.Dispose();
-                UseWaitCursor = false;
-                Cursor.Current = Cursors.Default;
-            }
-
-            // Shown only after the loading form is closed, so the error box is not hidden behind
-            // it.
-            if (!string.IsNullOrEmpty(messageError))
-                MessageBox.Show(messageError, "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
-        catch
-        {
-        }
-    }
-
     private async Task LoadTextBoxes()
     {
         try

@@ -1397,7 +1397,7 @@ public partial class FrmMain : Form
         Name = "FrmMain";
         StartPosition = FormStartPosition.CenterScreen;
         Text = "Configuracion Servicios en Linea Jalsanix Pdv";
-        Load += Form1_Load;
+        Load += FrmMain_Load;
         tabControl1.ResumeLayout(false);
         tabPage1.ResumeLayout(false);
         tabPage1.PerformLayout();

@@ -160,9 +160,9 @@ namespace SyneDor
                 {
                     cs += "Database=" + targetBd;
 
-                    await using var connection = new SqlConnection(cs);
+                    using var connection = new SqlConnection(cs);
 
-                    await using var command = new SqlCommand(sqlOpe, connection);
+                    using var command = new SqlCommand(sqlOpe, connection);
                     command.CommandType = System.Data.CommandType.Text;
                     command.Parameters.Add("@posicion", System.Data.SqlDbType.Int).Value = posicion;
 

@@ -96,7 +96,7 @@ public partial class FrmPdv : Form
          // string.
          connectionString += "Database=master";
 
-         await using SqlConnection connection = new SqlConnection(connectionString);
+         using SqlConnection connection = new SqlConnection(connectionString);
          connection.Open();
 
          // The name is passed as a parameter, never concatenated, so an odd database name cannot
@@ -104,11 +104,11 @@ public partial class FrmPdv : Form
          string sqlCommand = "SELECT * FROM master.dbo.sysdatabases WHERE name=@database";
 
          // Prepare query
-         await using SqlCommand command = new SqlCommand(sqlCommand, connection);
+         using SqlCommand command = new SqlCommand(sqlCommand, connection);
          command.Parameters.AddWithValue("@database", database);
 
          // Execute query
-         await using SqlDataReader reader = await command.ExecuteReaderAsync();
+         using SqlDataReader reader = await command.ExecuteReaderAsync();
          // Only the presence of a row matters; its columns are never read.
          bRet = reader.HasRows;
 
@@ -144,9 +144,9 @@ public partial class FrmPdv : Form
          if (_sales is true) // Lee la tabla de salestotals
             sqlCommand = "SELECT * FROM salestotals ORDER BY salestotals_fechaventa ASC;";
 
-         await using SqlConnection connection = new SqlConnection(connectionString);
+         using SqlConnection connection = new SqlConnection(connectionString);
 
-         await using SqlCommand? command = new SqlCommand(sqlCommand, connection);
+         using SqlCommand? command = new SqlCommand(sqlCommand, connection);
          command.CommandType = CommandType.Text;
 
          using SqlDataAdapter da = new SqlDataAdapter(command);
@@ -202,12 +202,12 @@ public partial class FrmPdv : Form
             WHERE pdvcta_fol = (SELECT MIN(pdvcta_fol) FROM pdvcta WHERE pdvcta_fol > 0);
          """;
 
-         await using SqlConnection connection = new SqlConnection(connectionString);
+         using SqlConnection connection = new SqlConnection(connectionString);
 
-         await using SqlCommand command = new SqlCommand(sqlCommand, connection);
+         using SqlCommand command = new SqlCommand(sqlCommand, connection);
          connection.Open();
 
-         await using SqlDataReader reader = await command.ExecuteReaderAsync();
+         using SqlDataReader reader = await command.ExecuteReaderAsync();
          if (reader.Read())
          {
             // When the table has no positive folio the subquery yields NULL, no row matches, and

@@ -25,13 +25,13 @@ partial class FrmPdv
 
          DataTable dt = new DataTable();
 
-         await using SqlConnection connection = new SqlConnection(connectionString);
+         using SqlConnection connection = new SqlConnection(connectionString);
          await connection.OpenAsync();
 
          // Rows are visited in sale date then pointer order, which is the order the progress label
          // walks through.
          string sqlCommand = "SELECT * FROM pdvcta ORDER BY pdvcta_fechaventa ASC, pdvcta_con ASC;";
-         await using SqlCommand command = new SqlCommand(sqlCommand, connection);
+         using SqlCommand command = new SqlCommand(sqlCommand, connection);
          using SqlDataAdapter da = new SqlDataAdapter(command);
          // All receipts are loaded into memory first; the per-row queries then reuse the same open
          // connection, which works because each reader is disposed before the next command runs.
@@ -67,11 +67,11 @@ partial class FrmPdv
                      WHERE aPtr = @ptr AND NOT aVod = 'V' AND aFecVta = @salesdate
                   """;
 
-               await using SqlCommand sumCommand = new SqlCommand(sumSql, connection);
+               using SqlCommand sumCommand = new SqlCommand(sumSql, connection);
                _ = sumCommand.Parameters.AddWithValue("@ptr", row["PdvCta_Con"]);
                _ = sumCommand.Parameters.Add("@salesdate", SqlDbType.DateTime2).Value = salesDate;
 
-               await using (SqlDataReader reader = await sumCommand.ExecuteReaderAsync())
+               using (SqlDataReader reader = await sumCommand.ExecuteReaderAsync())
                {
                   if (await reader.ReadAsync())
                   {
@@ -97,7 +97,7 @@ partial class FrmPdv
                         AND PdvCta_FechaVenta = @salesdate
                """;
 
-               await using SqlCommand sumCommand2 = new SqlCommand(updateCalcSql, connection);
+               using SqlCommand sumCommand2 = new SqlCommand(updateCalcSql, connection);
                // SqlDbType.Decimal without a set precision or scale lets the provider infer them
                // from each value.
                _ = sumCommand2.Parameters.Add("@subCalc", SqlDbType.Decimal).Value = subCalc;
@@ -231,9 +231,9 @@ partial class FrmPdv
                pdvcta.pdvcta_fol ASC;
          """;
 
-         await using SqlConnection connection = new SqlConnection(connectionString);
+         using SqlConnection connection = new SqlConnection(connectionString);
 
-         await using SqlCommand? command = new SqlCommand(sqlCommand, connection);
+         using SqlCommand? command = new SqlCommand(sqlCommand, connection);
          command.CommandType = CommandType.Text;
 
          using SqlDataAdapter da = new SqlDataAdapter(command);
@@ -325,9 +325,9 @@ partial class FrmPdv
 
             """;
 
-         await using SqlConnection connection = new SqlConnection(connectionString);
+         using SqlConnection connection = new SqlConnection(connectionString);
 
-         await using SqlCommand command = new SqlCommand(sqlCommand, connection);
+         using SqlCommand command = new SqlCommand(sqlCommand, connection);
          command.CommandType = CommandType.Text;
 
          await connection.OpenAsync();
@@ -416,9 +416,9 @@ partial class FrmPdv
             ORDER BY c.pdvcta_fol, c.pdvcta_fechaventa;
          """;
 
-         await using SqlConnection connection = new SqlConnection(connectionString);
+         using SqlConnection connection = new SqlConnection(connectionString);
 
-         await using SqlCommand command = new SqlCommand(sqlCommand, connection);
+         using SqlCommand command = new SqlCommand(sqlCommand, connection);
          command.CommandType = CommandType.Text;
 
          await connection.OpenAsync();
@@ -671,9 +671,9 @@ partial class FrmPdv
                DROP TABLE #ToCleanup;
             """;
 
-            await using SqlConnection connection = new SqlConnection(connectionString);
+            using SqlConnection connection = new SqlConnection(connectionString);
 
-            await using SqlCommand command = new SqlCommand(sqlCommand, connection);
+            using SqlCommand command = new SqlCommand(sqlCommand, connection);
             command.CommandType = CommandType.Text;
 
             await connection.OpenAsync();
