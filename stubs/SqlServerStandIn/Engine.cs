@@ -237,6 +237,9 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         sql = Regex.Replace(sql, @"\bTOP\s*\(\s*100\s*\)\s*PERCENT\b", "", I);
         var top = Regex.Match(sql, @"^(SELECT\s+(?:DISTINCT\s+)?)TOP\s*(?:\(\s*([^)]+?)\s*\)|(\d+))\s", I);
         if (top.Success) sql = top.Groups[1].Value + sql[top.Length..].TrimEnd() + " LIMIT " + top.Groups[2].Value + top.Groups[3].Value;
+        sql = Regex.Replace(sql, @"\bOFFSET\s+(\S+)\s+ROWS?\s+FETCH\s+(?:NEXT|FIRST)\s+(\S+)\s+ROWS?\s+ONLY\b", "LIMIT $2 OFFSET $1", I);
+        // SQL Server turns a quoted number compared with LEN() into a number; SQLite would compare text with integer.
+        sql = Regex.Replace(sql, @"(\bLEN\s*\([^()]*\)\s*(?:<=|>=|<>|=|<|>)\s*)'(\d+)'", "$1$2", I);
         sql = Regex.Replace(sql, @"\bISNULL\s*\(", "ifnull(", I);
         sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b", "last_insert_rowid()", I);
         sql = Regex.Replace(sql, @"\b(LEFT|RIGHT)\s*\(", "tsql_$1(", I);

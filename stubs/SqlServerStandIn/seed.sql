@@ -17,9 +17,9 @@ DROP TABLE IF EXISTS PdvPos;
 
 CREATE TABLE PdvPlu (
     PdvPlu_Cve VARCHAR(10) PRIMARY KEY, PdvPlu_NomL VARCHAR(60), PdvPlu_NomC VARCHAR(20),
-    PdvPlu_Pre1 DECIMAL(18,4), PdvPlu_Pre2 DECIMAL(18,4), PdvPlu_Pre3 DECIMAL(18,4), PdvPlu_Pre4 DECIMAL(18,4),
-    PdvPlu_Pre5 DECIMAL(18,4), PdvPlu_Pre6 DECIMAL(18,4), PdvPlu_Pre7 DECIMAL(18,4), PdvPlu_Pre8 DECIMAL(18,4),
-    PdvPlu_Pre9 DECIMAL(18,4), PdvPlu_Tab VARCHAR(5), PdvPlu_Mod CHAR(1), PdvPlu_Vec VARCHAR(200), PdvPlu_Inv INT,
+    PdvPlu_Pre1 DECIMAL(18,4) DEFAULT 0, PdvPlu_Pre2 DECIMAL(18,4) DEFAULT 0, PdvPlu_Pre3 DECIMAL(18,4) DEFAULT 0, PdvPlu_Pre4 DECIMAL(18,4) DEFAULT 0,
+    PdvPlu_Pre5 DECIMAL(18,4) DEFAULT 0, PdvPlu_Pre6 DECIMAL(18,4) DEFAULT 0, PdvPlu_Pre7 DECIMAL(18,4) DEFAULT 0, PdvPlu_Pre8 DECIMAL(18,4) DEFAULT 0,
+    PdvPlu_Pre9 DECIMAL(18,4) DEFAULT 0, PdvPlu_Tab VARCHAR(5), PdvPlu_Mod CHAR(1), PdvPlu_Vec VARCHAR(200), PdvPlu_Inv INT,
     PdvPlu_TabIva VARCHAR(2),
     PdvPlu_Prk1 DECIMAL(18,4), PdvPlu_Prk2 DECIMAL(18,4), PdvPlu_Prk3 DECIMAL(18,4), PdvPlu_Prk4 DECIMAL(18,4),
     PdvPlu_Prk5 DECIMAL(18,4), PdvPlu_Prk6 DECIMAL(18,4), PdvPlu_Prk7 DECIMAL(18,4), PdvPlu_Prk8 DECIMAL(18,4),
@@ -86,3 +86,36 @@ CREATE TABLE PdvPos (
     PdvPos_Cve VARCHAR(2) PRIMARY KEY, PdvPos_Des VARCHAR(40), PdvPos_Tip INT, PdvPos_Imp INT, PdvPos_Caj VARCHAR(10),
     PdvPos_Loc VARCHAR(2));
 INSERT INTO PdvPos VALUES ('01', 'TERMINAL 01', 1, 3, '0002', '1'), ('02', 'TERMINAL 02', 1, 3, '0002', '2');
+
+-- database: BDOrders_Pdv
+-- Orders database: order types and the queue of local (web) orders; orderstatus 0 queued, 1 accepted, 2 rejected.
+DROP TABLE IF EXISTS ordertype;
+DROP TABLE IF EXISTS localorders;
+
+CREATE TABLE ordertype (id INT PRIMARY KEY, description VARCHAR(60));
+INSERT INTO ordertype VALUES (1, 'ORDEN WEB ONLINE'), (2, 'ORDEN WEB LOCAL'), (3, 'ORDEN WEB EN SITIO');
+
+CREATE TABLE localorders (
+    id INTEGER PRIMARY KEY AUTOINCREMENT, production BIT, [order] VARCHAR(40), requestid VARCHAR(60), total DECIMAL(18,4),
+    clientid VARCHAR(20), [server] VARCHAR(10), requestdate DATETIME DEFAULT CURRENT_TIMESTAMP, orderstatus INT DEFAULT 0,
+    accepteddate DATETIME, requestbody VARCHAR(2147483647), newrequestbody VARCHAR(2147483647));
+INSERT INTO localorders ([production], [order], total, [server], requestdate, orderstatus, accepteddate, requestbody) VALUES
+    (1, 'W-100', 51.00, '0001', '2026-01-10 13:00:00', 1, '2026-01-10 13:05:00', '{"Order":"W-100"}'),
+    (1, 'W-101', 18.00, '0001', '2026-01-10 13:10:00', 0, NULL, '{"Order":"W-101"}'),
+    (1, 'W-102', 22.00, '0002', '2026-01-10 13:20:00', 2, '2026-01-10 13:21:00', '{"Order":"W-102"}');
+
+-- database: BDPdv_Ventas
+-- Sales database the PDV uploads into: daily totals (columns named <table>_<field>) and the hash of each uploaded table.
+DROP TABLE IF EXISTS salestotals;
+DROP TABLE IF EXISTS datahashes;
+
+CREATE TABLE salestotals (
+    salestotals_fechaventa DATETIME, salestotals_status INT, salestotals_uploaddate DATETIME DEFAULT CURRENT_TIMESTAMP,
+    salestotals_now INT, salestotals_dayofweek INT, salestotals_subtotal DECIMAL(18,4), salestotals_tax DECIMAL(18,4),
+    salestotals_totalsales DECIMAL(18,4), salestotals_ieps DECIMAL(18,4), salestotals_pluscount DECIMAL(18,4),
+    salestotals_personscount INT, salestotals_firstorder DATETIME, salestotals_lastorder DATETIME);
+
+CREATE TABLE datahashes (
+    client INT NOT NULL, site INT NOT NULL, salesdate DATE NOT NULL, tablename VARCHAR(64) NOT NULL, hash VARCHAR(64) NOT NULL,
+    hashtime FLOAT, [rowcount] INT, databytesize BIGINT, updatetime DATETIME2 NOT NULL, syncstatus SMALLINT DEFAULT 0,
+    PRIMARY KEY (client, site, salesdate, tablename));
