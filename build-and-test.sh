@@ -3,5 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-dotnet build Enterprise.sln
+dotnet build Enterprise.sln -clp:ErrorsOnly
 dotnet test tests/Enterprise.Tests/Enterprise.Tests.csproj --no-build

@@ -30,7 +30,10 @@ using Serilog;
 using Serilog.Events;
 using Serilog.Expressions;
 using SerilogTracing;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo;
+using ElraTo.Interfaces;
+using ElraTo.Services;
+using GalsaTo.Models;
 using SolviRo.Application;
 using SolviRo.Audit;
 using SolviRo.Authentication;
@@ -41,6 +44,8 @@ using SolviRo.Filters;
 using SolviRo.Hubs;
 using SolviRo.Interfaces;
 using SolviRo.Middleware;
+using SolviRo.Middlewares;
+using SolviRo.Extensions;
 using SolviRo.Models;
 using SolviRo.OpenApi;
 using SolviRo.Responses;
@@ -101,6 +106,13 @@ public class Program
             ContentRootPath = AppContext.BaseDirectory,
             WebRootPath = AppContext.BaseDirectory
         });
+
+        // Valores que la configuración ya nombra; los de arriba quedan como valores por defecto.
+        // Un RootDataPath relativo se toma desde la carpeta de la aplicación.
+        httpPort = builder.Configuration.GetValue("HttpPort", httpPort);
+        hUrl = builder.Configuration["HealthUrl"] ?? hUrl;
+        rootDataPath = Path.Combine(AppContext.BaseDirectory, builder.Configuration["RootDataPath"] ?? rootDataPath);
+        daysHistory = builder.Configuration.GetValue("LogDaysHistory", daysHistory);
 
         // Verifica se a execução é como Serviço Windows ou Console
         if (!System.Diagnostics.Debugger.IsAttached && !Environment.UserInteractive)
@@ -178,7 +190,7 @@ public class Program
                         l.WriteTo.Async(a =>
                         {
                             a.File(
-                            path: rootDataPath + "Logs\\webapi_error_.log",
+                            path: Path.Combine(rootDataPath, "Logs", "webapi_error_.log"),
                             restrictedToMinimumLevel: LogEventLevel.Error,
                             rollingInterval: RollingInterval.Day,
                             outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
@@ -209,7 +221,7 @@ public class Program
                         l.WriteTo.Async(a =>
                         {
                             a.File(
-                            path: rootDataPath + "Logs\\webapi_.log",
+                            path: Path.Combine(rootDataPath, "Logs", "webapi_.log"),
                             rollingInterval: RollingInterval.Day,
                             outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                             fileSizeLimitBytes: 10_000_000,
@@ -374,6 +386,43 @@ public class Program
 
         builder.Services.AddSignalR();
 
+        // Variables compartidas y contexto por request
+        builder.Services.AddSingleton(new PublicVariables
+        {
+            MsSqlConnectionString = builder.Configuration.GetConnectionString("MSSqlConnection"),
+            DbHangConnectionString = builder.Configuration.GetConnectionString("FiscoCloudConnection"),
+            MsSqlOpeConnectionString = builder.Configuration.GetConnectionString("MSSqlOpeConnection"),
+            SqlOpeLic = builder.Configuration["Ope:OpeLic"] ?? "",
+            PdvDbName = builder.Configuration["PdvDbName"],
+            OrdersDbName = builder.Configuration["OrdersDbName"],
+            PdvSalesDbName = builder.Configuration["PdvSalesDbName"],
+            AssistDbName = builder.Configuration["AssistDbName"],
+            AuthDbName = builder.Configuration["AuthDbName"],
+            AssistEnabled = builder.Configuration.GetValue<bool>("Assist:Enabled"),
+            ShowIpLogs = builder.Configuration.GetValue<bool>("ShowIpLogs"),
+            DebugMode = builder.Configuration.GetValue<bool>("DebugMode"),
+            LogToDb = builder.Configuration.GetValue<bool>("LogToDb"),
+            Url = builder.Configuration["Url"],
+            CacheDuration = cacheDuration,
+            RootDataPath = rootDataPath
+        });
+        builder.Services.AddScoped<IContextService, ContextService>();
+        builder.Services.Configure<StoreHoursOptions>(builder.Configuration);
+
+        // Servicios de datos (GalsaTo)
+        builder.Services.AddScoped<GalsaTo.Interfaces.PdvData.ICategories, GalsaTo.Services.PdvData.Categories>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.OnlineOrders.IBackendPdv, GalsaTo.Services.BackendPdvOnlineOrders>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.PdvData.IPlus, GalsaTo.Services.PlusOnlineOrders>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.PdvData.IEmployees, GalsaTo.Services.EmployeesOnlineOrders>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.OnlineOrders.IOrders, GalsaTo.Services.OnlineOrders.Orders>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.IDbOrdersOperations, GalsaTo.Services.DbOrdersOperations>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.Kds.IKitchenDisplayOrders, GalsaTo.Services.KitchenDisplayOrders>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.PdvData.IUploadDataService, GalsaTo.Services.PdvData.UploadDataService>();
+
+        builder.Services.AddHttpClient();
+        builder.Services.AddSingleton<SqlNotifier>();
+        builder.Services.ConfigureCors(builder.Configuration);
+
 
         builder.Services.AddSingleton<IAuditQueue>(a => new AuditQueue(10000, BoundedChannelFullMode.DropOldest));
 
@@ -470,6 +519,7 @@ public class Program
                     OnAttemptsExceeded = AttemptsExceededAction.Delete // Quando o número máximo de tentativas for atingido, excluir o job
                 });
             });
+            builder.Services.AddHangfireServer();
         }
 
         // HealthCheckUI
@@ -480,7 +530,7 @@ public class Program
             options.AddHealthCheckEndpoint("Healthcheck API", hUrl); // map health check api
                 options.SetEvaluationTimeInSeconds(healthChecksUiInterval);
         })
-        .AddSqliteStorage("Data Source=" + rootDataPath + "sqldb.db");
+        .AddSqliteStorage("Data Source=" + Path.Combine(rootDataPath, "sqldb.db"));
 
         builder.Services.AddSingleton<IPdvApiClient, PdvApiClient>();
 
@@ -489,13 +539,19 @@ public class Program
         // Prepare legacy DLL with API key from vault
         using (var scope = app.Services.CreateScope())
         {
-            var secrets = scope.ServiceProvider.GetRequiredService<SolviRo.Interfaces.IAuthService>();
+            // Sin IAuthService registrado solo vale Authentication:ApiKey.
+            var secrets = scope.ServiceProvider.GetService<SolviRo.Interfaces.IAuthService>();
+            if (secrets != null)
+            {
             // chave de autenticação da tabela sci WHERE CODIGO = '1042'
             var apiKeyFromDb = await secrets.GetApiKeyAsync();
-            var chaveFromDb = await secrets.ChaveparaAutenticarAsync(apiKeyFromDb.Message);
-            PublicVariables.SetApiKey(chaveFromDb.Message);
+            var chaveFromDb = await secrets.ChaveparaAutenticarAsync(apiKeyFromDb.Message!);
+            ApiKeyAuthenticationHandler.SetApiKey(chaveFromDb.Message);
+            }
         }
 
+        app.UseForwardedHeaders();
+        app.UseMiddleware<TraceIdMiddleware>();
         app.UseTimeActionFilter();
 
         app.Use(async (context, next) =>
@@ -530,7 +586,7 @@ public class Program
                 b => b.UseHttpsRedirection());
         }
 
-        bool showIpLogs = PublicVariables.showIpLogs;
+        bool showIpLogs = app.Services.GetRequiredService<PublicVariables>().ShowIpLogs;
         app.UseSerilogRequestLogging(options =>
         {
             if (showIpLogs)
@@ -583,6 +639,7 @@ public class Program
 
         app.UseStaticFiles();
         app.UseRouting();
+        app.UseCors("CorsPolicy");
         app.UseOutputCache();
         app.UseResponseCaching();
 
@@ -591,6 +648,8 @@ public class Program
 
         app.UseAuthentication();
         app.UseAuthorization();
+        app.UseMiddleware<ModuleAccessControlMiddleware>();
+        app.UseMiddleware<StoreHoursMiddleware>();
         app.UseRequestTimeouts();
 
         app.MapGet("/", context =>
@@ -608,6 +667,7 @@ public class Program
         });
 
         app.MapControllers();
+        app.MapHub<OrdersHub>("/orders/hub");
 
         // Scalar UI
         string openApiDocumentRoute = "/openapi/{documentName}.{format}";

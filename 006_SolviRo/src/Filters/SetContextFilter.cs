@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Mvc.Filters;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo.Interfaces;
 
 namespace SolviRo.Filters
 {

@@ -1,4 +1,5 @@
 using SolviRo.Models;
+using SolviRo.Responses;
 
 namespace SolviRo.Interfaces;
 
@@ -54,9 +55,17 @@ public interface IAuthService
     /// Returns the number of tokens revoked.
     /// </summary>
     Task<int> RevokeAllRefreshTokens(int userId, string? reason = null);
-    Task<User> CreateUser(string username, string password, string role, string firstName, string lastName, string email, string phoneNumber, string? notes, string? observations);
+    Task<User> CreateUser(string username, string password, string role, string firstName, string lastName, string email, string phoneNumber, string? notes, string? observations = null);
     Task<bool> AnyUserExistsAsync();
     Task<bool> UserExists(string username);
     Task<bool> UpdateUserProfile(int userId, UpdateUserProfileRequest request);
     Task<bool> VerifyPassword(int userId, string password);
+    /// <summary>
+    /// Lee la llave de la tabla sci (CODIGO 1042).
+    /// </summary>
+    Task<ServiceResponse> GetApiKeyAsync();
+    /// <summary>
+    /// Obtiene la chave para autenticar a partir de la llave leída por GetApiKeyAsync.
+    /// </summary>
+    Task<ServiceResponse> ChaveparaAutenticarAsync(string apiKey);
 }

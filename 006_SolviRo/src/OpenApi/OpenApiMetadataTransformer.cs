@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.OpenApi;
 using Microsoft.OpenApi;
 using SolviRo.Services;
+using Sierra_Cloud_Pdv_Updater;
 
 namespace SolviRo.OpenApi;
 

@@ -1,6 +1,6 @@
 using Hangfire;
 using Microsoft.Data.SqlClient;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo;
 using SolviRo.Interfaces;
 using System.Globalization;
 using System.Linq.Expressions;
@@ -10,7 +10,7 @@ namespace SolviRo.Services;
 /// <summary>
 /// Provides methods for cleaning up old log files.
 /// </summary>
-public class CleanupLogsHangfire(IConfiguration configuration, ILogger<CleanupLogsHangfire> logger, PublicVariables publicVariables, ServiceBrokerEnsurer serviceBrokerEnsurer) : ICleanupLogsHangfire
+public class CleanupLogsHangfire(IConfiguration configuration, ILogger<CleanupLogsHangfire> logger, PublicVariables publicVariables, SqlNotifier serviceBrokerEnsurer) : ICleanupLogsHangfire
 {
     private readonly ILogger<CleanupLogsHangfire> _logger = logger;
     private readonly IConfiguration _configuration = configuration;

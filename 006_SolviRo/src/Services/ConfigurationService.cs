@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Configuration;
-using SDraneRia_PublicVariables;
+using ElraTo;
 using SolviRo.Interfaces;
 using SolviRo.Models;
 using System.Runtime.InteropServices;

@@ -5,8 +5,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 using SolviRo.Hubs;
 using System.Threading.Tasks;
-using ObroVio_Pdv_PublicVariables.Interfaces;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo.Interfaces;
+using ElraTo;
 using GalsaTo.Interfaces.Kds;
 
 namespace SolviRo.Services
@@ -210,6 +210,10 @@ namespace SolviRo.Services
                 publicVariables.PdvDbName,
                 publicVariables.OrdersDbName,
                 publicVariables.PdvSalesDbName,
+                publicVariables.AssistDbName,
+                publicVariables.AuthDbName,
+                publicVariables.MsSqlOpeConnectionString,
+                publicVariables.SqlOpeLic,
                 "127.0.0.1",
                 "/orders/hub"
             );

@@ -1,11 +1,11 @@
 using System.Linq.Expressions;
 using Hangfire;
 using Microsoft.Data.SqlClient;
-using ObroVio_Pdv_Dll.Interfaces;
-using ObroVio_Pdv_Dll.Interfaces.ASSIST;
-using ObroVio_Pdv_Dll.Interfaces.OnlineOrders;
-using ObroVio_Pdv_Dll.Interfaces.PdvData;
-using ObroVio_Pdv_Dll.PublicVariables;
+using GalsaTo.Interfaces;
+using GalsaTo.Interfaces.ASSIST;
+using GalsaTo.Interfaces.OnlineOrders;
+using GalsaTo.Interfaces.PdvData;
+using ElraTo;
 using SolviRo.Classes;
 using SolviRo.Classes.VarsSubsFunc;
 using SolviRo.Interfaces;
@@ -53,7 +53,7 @@ public sealed class StartupInitializationService : BackgroundService
         {
             using var scope = _scopeFactory.CreateScope();
             var dataService = scope.ServiceProvider.GetRequiredService<IUploadDataService>();
-            var ordersOps = scope.ServiceProvider.GetRequiredService<IDbOrdersOperations>();
+            var ordersOps = scope.ServiceProvider.GetRequiredService<GalsaTo.Interfaces.IDbOrdersOperations>();
             var authOps = scope.ServiceProvider.GetRequiredService<IDbAuthOperations>();
             var authService = scope.ServiceProvider.GetRequiredService<IAuthService>();
             var assistOps = scope.ServiceProvider.GetRequiredService<IDbAssistOperations>();
@@ -220,10 +220,10 @@ public sealed class StartupInitializationService : BackgroundService
         _logger.LogWarning("User '{Username}' generated password: {Password}", username, password);
 
         await authService.AuditLog(
-            actorUserId: user.UserId,
+            userId: user.UserId,
             action: "SEED_ADMIN_OK",
-            entity: "StartupSeed",
-            ipClient: "server");
+            endpoint: "StartupSeed",
+            ip: "server");
     }
 
     /// <summary>

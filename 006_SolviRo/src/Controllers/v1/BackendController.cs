@@ -3,7 +3,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OutputCaching;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo;
 
 namespace SolviRo.Controllers.v1
 {

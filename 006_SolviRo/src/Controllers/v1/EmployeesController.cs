@@ -3,9 +3,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.OutputCaching;
 using GalsaTo.Interfaces.OnlineOrders;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
+using ElraTo;
 using GalsaTo.Interfaces.PdvData;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo.Interfaces;
 
 namespace SolviRo.Controllers.v1
 {

@@ -8,8 +8,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using GalsaTo.Interfaces.Kds;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 using SolviRo.Attributes;
 
 namespace SolviRo.Controllers.v1
@@ -76,7 +76,7 @@ namespace SolviRo.Controllers.v1
 		{
 			// A null result from the service is treated as a failure and mapped to 500, while an
 			// empty list still returns 200.
-			var items = await _kitchenDisplayOrders.ReadKdsDisplaysAsync();
+			var items = await _kitchenDisplayOrders.ReadKdsDisplaysAsync(null);
 			if (items == null)
 			{
 				return StatusCode(500);
@@ -130,7 +130,7 @@ namespace SolviRo.Controllers.v1
 			// Query values are passed through as strings without parsing, so a non-numeric status
 			// or voids value is not rejected here. When omitted, status is "0" and forceAll is
 			// null.
-			var items = await _kitchenDisplayOrders.ReadKdsOrdersAsync(displayId: displayId, status: status, voids: voids, forceAll: forceAll);
+			var items = await _kitchenDisplayOrders.ReadKdsOrdersAsync(id: null, displayId: displayId, status: status, voidValue: voids, forceAll: forceAll);
 			if (items == null)
 			{
 				return StatusCode(500);
@@ -152,7 +152,7 @@ namespace SolviRo.Controllers.v1
 		{
 			// Reuses the list query keyed only by order id, so the response is a list even for a
 			// single order.
-			var items = await _kitchenDisplayOrders.ReadKdsOrdersAsync(orderId: orderid);
+			var items = await _kitchenDisplayOrders.ReadKdsOrdersAsync(id: orderid, displayId: null, status: null, voidValue: null);
 			if (items == null)
 			{
 				return StatusCode(500);
@@ -197,8 +197,8 @@ namespace SolviRo.Controllers.v1
 
 			// The same action serves both PATCH and PUT, so both verbs behave identically.
 			var items = await _kitchenDisplayOrders.UpdateKdsOrdersAsync(
-				orderId: orderid,
-				data: kdsOrderStatus
+				id: orderid,
+				kdsOrderStatus: kdsOrderStatus
 			);
 
 			// Null from the update means failure and gives 500.
@@ -246,9 +246,9 @@ namespace SolviRo.Controllers.v1
 			// Changes the status of one PLU inside the order; the order id and PLU id both come
 			// from the route.
 			var items = await _kitchenDisplayOrders.UpdateKdsOrderPluAsync(
-				orderId: orderid,
+				id: orderid,
 				pluId: pluId,
-				data: kdsOrderStatus
+				kdsOrderStatus: kdsOrderStatus
 			);
 
 			if (items == null)

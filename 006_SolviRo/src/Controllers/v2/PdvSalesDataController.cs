@@ -7,8 +7,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using GalsaTo.Interfaces.PdvData;
 using GalsaTo.Models;
-using ObroVio_Pdv_PublicVariables;
-using ObroVio_Pdv_PublicVariables.Interfaces;
+using ElraTo;
+using ElraTo.Interfaces;
 using SolviRo.Attributes;
 
 namespace SolviRo.Controllers.v2
@@ -108,7 +108,7 @@ namespace SolviRo.Controllers.v2
 
             // The sales flag defaults to false when absent from the query; what it selects is
             // decided by the service.
-            var data = await _uploadDataService.ReadUploadedSales(sales);
+            var data = await _uploadDataService.ReadUploadedSalesAsync(sales);
 
             // No data is reported as 204 with an empty body rather than 200 with an empty list.
             if (data == null)
@@ -136,7 +136,7 @@ namespace SolviRo.Controllers.v2
             // Paging values are passed through unchecked; zero, negative or very large page
             // numbers and sizes reach the service as given, with 1 and 200 used only when the
             // query omits them.
-            var data = await _uploadDataService.ReadUploadedOrders(pageNumber, pageSize, sales);
+            var data = await _uploadDataService.ReadUploadedOrdersAsync(sales, pageNumber, pageSize);
 
             if (data == null)
             {
