@@ -113,6 +113,8 @@ public class Program
         hUrl = builder.Configuration["HealthUrl"] ?? hUrl;
         rootDataPath = Path.Combine(AppContext.BaseDirectory, builder.Configuration["RootDataPath"] ?? rootDataPath);
         daysHistory = builder.Configuration.GetValue("LogDaysHistory", daysHistory);
+        // <RootDataPath>data/settings.json: the settings SyneDor writes (the Audit section).
+        builder.Configuration.AddJsonFile(Path.Combine(rootDataPath, "data", "settings.json"), optional: true, reloadOnChange: true);
 
         // Verifica se a execução é como Serviço Windows ou Console
         if (!System.Diagnostics.Debugger.IsAttached && !Environment.UserInteractive)
@@ -258,6 +260,8 @@ public class Program
         {
             options.Filters.Add<SolviRo.Filters.SetContextFilter>();
             options.Filters.Add<SolviRo.Audit.RequestAuditCaptureFilter>();
+            // The 004 models mark what they require; other properties may arrive null (as 001 sends them).
+            options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
         });
 
         // OpenAPI / Scalar
@@ -418,6 +422,10 @@ public class Program
         builder.Services.AddScoped<GalsaTo.Interfaces.IDbOrdersOperations, GalsaTo.Services.DbOrdersOperations>();
         builder.Services.AddScoped<GalsaTo.Interfaces.Kds.IKitchenDisplayOrders, GalsaTo.Services.KitchenDisplayOrders>();
         builder.Services.AddScoped<GalsaTo.Interfaces.PdvData.IUploadDataService, GalsaTo.Services.PdvData.UploadDataService>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.PdvData.ITables, GalsaTo.Services.TablesOnlineOrders>();
+        builder.Services.AddScoped<ICleanupLogsHangfire, CleanupLogsHangfire>();
+        builder.Services.AddScoped<IUpdateApp, UpdateApp>();
+        builder.Services.AddScoped<IAssistScheduledExecutableService, AssistScheduledExecutableService>();
 
         builder.Services.AddHttpClient();
         builder.Services.AddSingleton<SqlNotifier>();
@@ -434,6 +442,14 @@ public class Program
             sp.GetRequiredService<PublicVariables>()));
 
         builder.Services.AddScoped<IAuditLogService, AuditLogService>();
+        builder.Services.AddScoped<IAuthService, AuthService>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.IDbAuthOperations, GalsaTo.Services.DbAuthOperations>();
+        builder.Services.AddScoped<GalsaTo.Interfaces.ASSIST.IDbAssistOperations, GalsaTo.Services.DbAssistOperations>();
+        builder.Services.AddSingleton<StartupInitializationState>();
+        builder.Services.AddHostedService<StartupInitializationService>();
+        builder.Services.AddHostedService<AuditWriterService>();
+        builder.Services.AddTransient<AuditEnqueueMiddleware>();
+        builder.Services.Configure<AuditOptions>(builder.Configuration.GetSection("Audit"));
 
         builder.Services.Configure<AuditOptions>(options =>
         {
@@ -460,7 +476,7 @@ public class Program
                 ForwardedHeaders.XForwardedHost |
                 ForwardedHeaders.XForwardedProto;
         });
-        builder.Services.AddHealthChecks();
+        builder.Services.AddHealthChecks().AddCheck<SolviRo.Health.AppHealthCheck>("startup");
         builder.Services.AddResponseCaching();
 
         // Configure Response Compression
@@ -480,7 +496,7 @@ public class Program
         string? hangfireConnectionString = builder.Configuration.GetConnectionString("FiscoCloudConnection");
         Hangfire.Logging.LogProvider.SetCurrentLogProvider(new Hangfire.Logging.LogProviders.SerilogLogProvider());
 
-        int auditCleanupTimeoutMinutes = 30;
+        int auditCleanupTimeoutMinutes = builder.Configuration.GetValue("Audit:CleanupTimeoutMinutes", 30);
         builder.Services.AddRequestTimeouts(options =>
         {
             // Long-running maintenance tasks (e.g., many ODBC statements) may exceed 30 minutes.
@@ -535,19 +551,24 @@ public class Program
         builder.Services.AddSingleton<IPdvApiClient, PdvApiClient>();
 
         var app = builder.Build();
+        // SqlNotifier pushes KDS order changes to OrdersHub once startup initialization has set up the databases.
+        app.Lifetime.ApplicationStarted.Register(() => _ = Task.Run(async () =>
+        {
+            var startupState = app.Services.GetRequiredService<StartupInitializationState>();
+            await startupState.WaitForInitializationCompletionAsync(app.Lifetime.ApplicationStopping);
+            if (!startupState.IsReady) return;
+            app.Services.GetRequiredService<SqlNotifier>().Start();
+            startupState.MarkSqlDependencyReady();
+        }));
 
         // Prepare legacy DLL with API key from vault
         using (var scope = app.Services.CreateScope())
         {
-            // Sin IAuthService registrado solo vale Authentication:ApiKey.
-            var secrets = scope.ServiceProvider.GetService<SolviRo.Interfaces.IAuthService>();
-            if (secrets != null)
-            {
+            var secrets = scope.ServiceProvider.GetRequiredService<SolviRo.Interfaces.IAuthService>();
             // chave de autenticação da tabela sci WHERE CODIGO = '1042'
             var apiKeyFromDb = await secrets.GetApiKeyAsync();
             var chaveFromDb = await secrets.ChaveparaAutenticarAsync(apiKeyFromDb.Message!);
             ApiKeyAuthenticationHandler.SetApiKey(chaveFromDb.Message);
-            }
         }
 
         app.UseForwardedHeaders();
@@ -647,6 +668,7 @@ public class Program
         app.UseResponseCompression();
 
         app.UseAuthentication();
+        app.UseMiddleware<AuditEnqueueMiddleware>();
         app.UseAuthorization();
         app.UseMiddleware<ModuleAccessControlMiddleware>();
         app.UseMiddleware<StoreHoursMiddleware>();
@@ -738,7 +760,6 @@ public class Program
         };
 
         app.Run();
-        await Task.Delay(-1);
 
     }
 

@@ -24,8 +24,10 @@ sealed class Store(string dir)
         c.CreateFunction("getdate", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", inv), false);
         c.CreateFunction("sysutcdatetime", () => DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", inv), false);
         c.CreateFunction("getutcdate", () => DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", inv), false);
+        c.CreateFunction("dateadd", (string unit, double n, object d) => d is null or DBNull ? null : DateAdd(unit, n, DateTime.Parse(Str(d), inv)).ToString("yyyy-MM-dd HH:mm:ss.fff", inv));
         c.CreateFunction("newid", () => Guid.NewGuid().ToString(), false);
         c.CreateFunction("reverse", (object s) => s is null or DBNull ? null : new string(Str(s).Reverse().ToArray()));
+        c.CreateFunction("datalength", (object s) => s switch { null or DBNull => null, byte[] b => (object)(long)b.Length, _ => (long)Encoding.Unicode.GetByteCount(Str(s)) }, true);
         c.CreateFunction("tsql_left", (object s, long n) => s is null or DBNull ? null : Str(s)[..(int)Math.Clamp(n, 0, Str(s).Length)]);
         c.CreateFunction("tsql_right", (object s, long n) => s is null or DBNull ? null : Str(s)[^(int)Math.Clamp(n, 0, Str(s).Length)..]);
         c.CreateFunction("charindex", (object f, object s) => CharIndex(f, s, 1));
@@ -43,18 +45,31 @@ sealed class Store(string dir)
         return c;
     }
 
+    static DateTime DateAdd(string unit, double n, DateTime d) => unit.ToLowerInvariant() switch
+    {
+        "ms" or "millisecond" => d.AddMilliseconds(n), "s" or "ss" or "second" => d.AddSeconds(n), "mi" or "n" or "minute" => d.AddMinutes(n),
+        "hh" or "hour" => d.AddHours(n), "d" or "dd" or "day" => d.AddDays(n), "m" or "mm" or "month" => d.AddMonths((int)n), _ => d.AddYears((int)n)
+    };
     static string Str(object o) => Convert.ToString(o, CultureInfo.InvariantCulture);
     static object CharIndex(object f, object s, long start) =>
         f is null or DBNull || s is null or DBNull ? null : (object)(long)(Str(s).IndexOf(Str(f), (int)Math.Clamp(start - 1, 0, Str(s).Length), StringComparison.OrdinalIgnoreCase) + 1);
 
-    /// <summary>Runs a SQLite script; lines "-- database: NAME" switch the target file.</summary>
+    readonly Dictionary<string, string> procedures = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The SQLite body of a stored procedure the seed defines in a database's section, or null.</summary>
+    public string Procedure(string db, string name) =>
+        procedures.GetValueOrDefault(db + "." + Regex.Replace(name.Replace("[", "").Replace("]", ""), @"^dbo\.", "", RegexOptions.IgnoreCase));
+
+    /// <summary>Runs a SQLite script; lines "-- database: NAME" switch the target file; the lines after
+    /// "-- procedure: NAME" (up to the next such line) are not run but kept as that procedure's body.</summary>
     public void Seed(string path)
     {
-        string db = "master";
+        string db = "master", proc = null;
         var sb = new StringBuilder();
         void Flush()
         {
             if (sb.ToString().Trim().Length == 0) return;
+            if (proc != null) { procedures[db + "." + proc] = sb.ToString(); Console.WriteLine($"seed: {db} procedure {proc}"); sb.Clear(); return; }
             using var c = Open(db);
             using var cmd = c.CreateCommand();
             cmd.CommandText = sb.ToString();
@@ -64,8 +79,8 @@ sealed class Store(string dir)
         }
         foreach (var line in File.ReadLines(path))
         {
-            var m = Regex.Match(line, @"^\s*--\s*database:\s*(\S+)", RegexOptions.IgnoreCase);
-            if (m.Success) { Flush(); db = m.Groups[1].Value; }
+            var m = Regex.Match(line, @"^\s*--\s*(database|procedure):\s*(\S+)", RegexOptions.IgnoreCase);
+            if (m.Success) { Flush(); if (m.Groups[1].Value.Equals("database", StringComparison.OrdinalIgnoreCase)) (db, proc) = (m.Groups[2].Value, null); else proc = m.Groups[2].Value; }
             else if (!line.TrimStart().StartsWith("--")) sb.AppendLine(line);
         }
         Flush();
@@ -83,11 +98,14 @@ sealed class Outcome
 sealed class SqlSession(Store store, Action<string> log) : IDisposable
 {
     const RegexOptions I = RegexOptions.IgnoreCase;
-    const string Hint = @"(?:NOLOCK|READPAST|UPDLOCK|ROWLOCK|HOLDLOCK|PAGLOCK|TABLOCKX?|XLOCK|NOWAIT|READUNCOMMITTED|READCOMMITTED|REPEATABLEREAD|SERIALIZABLE)";
+    const string Hint = @"(?:NOLOCK|READPAST|UPDLOCK|ROWLOCK|HOLDLOCK|PAGLOCK|TABLOCKX?|XLOCK|NOWAIT|FORCESEEK|READCOMMITTEDLOCK|INDEX\s*\(\s*\w+\s*\)|READUNCOMMITTED|READCOMMITTED|REPEATABLEREAD|SERIALIZABLE)";
     static long nextTran;
     SqliteConnection conn;
     readonly HashSet<string> attached = new(StringComparer.OrdinalIgnoreCase);
     public string Db, LoginDb, BulkTable;
+    long rowCount;
+    /// <summary>The query notification request of the current batch (Broker.cs).</summary>
+    public (string Id, string Deploy)? Notify;
     public long TranId;
     public readonly Dictionary<int, string> Prepared = new();
 
@@ -128,12 +146,18 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
 
     public List<Outcome> RunBatch(string text, IReadOnlyDictionary<string, object> pars)
     {
+        // Hangfire.SqlServer's install script (procedural T-SQL): its tables come from the seed's Hangfire section.
+        if (text.Contains("HangFire:SchemaLock")) { log($"{Db}> Hangfire install script -> not run: tables from the seed"); return [new Outcome { Counted = false }]; }
         // Bulk-copy metadata queries: the column list of the target table, without rows.
         text = Regex.Replace(text, @"EXEC\s*\(\s*N?'SELECT '\s*\+\s*@\w+\s*\+\s*N?'\s*FROM\s+([^']+)'\s*\)", "SELECT * FROM $1", I);
         text = Regex.Replace(text, @"SET\s+FMTONLY\s+ON\s*;?\s*([\s\S]*?)\s*;?\s*SET\s+FMTONLY\s+OFF", "$1 LIMIT 0;", I);
-        return Split(text).Select(s => RunOne(s, pars)).ToList();
+        var vars = new Dictionary<string, object>(pars);
+        var outs = Split(text).Select(s => RunOne(s, vars)).ToList();
+        Notify = null;
+        return outs;
     }
 
+    static readonly Regex NextSelect = new(@"\G[ \t\r]*SELECT\b", I);
     static readonly Regex LineStart = new(@"\G[ \t\r]*(IF|BEGIN|DECLARE|WHILE|PRINT|RETURN|EXEC|EXECUTE|CREATE|DROP|ALTER|TRUNCATE|USE)\b", I);
 
     /// <summary>Splits on GO lines, ';' and lines starting a new T-SQL statement, outside quotes, brackets and
@@ -144,9 +168,11 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         {
             if (Regex.IsMatch(text, @"^\s*(CREATE|ALTER)\s+(OR\s+ALTER\s+)?(PROC|PROCEDURE|FUNCTION|TRIGGER)\b", I)) { yield return text.Trim(); continue; }
             var sb = new StringBuilder();
+            int depth = 0;
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
+                depth += c == '(' ? 1 : c == ')' ? -1 : 0;
                 char close = c switch { '\'' => '\'', '"' => '"', '[' => ']', _ => '\0' };
                 if (close != '\0')
                 {
@@ -155,10 +181,12 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
                 }
                 if (c == '-' && i + 1 < text.Length && text[i + 1] == '-') { int j = text.IndexOf('\n', i); i = (j < 0 ? text.Length : j) - 1; continue; }
                 if (c == '/' && i + 1 < text.Length && text[i + 1] == '*') { int j = text.IndexOf("*/", i + 2); i = j < 0 ? text.Length : j + 1; sb.Append(' '); continue; }
-                if (c == ';' || c == '\n' && LineStart.IsMatch(text, i + 1))
+                // A SELECT line after a whole SELECT (not a UNION) starts the next query (Hangfire's job and parameters).
+                if (c == ';' || c == '\n' && (LineStart.IsMatch(text, i + 1) || depth == 0 && NextSelect.IsMatch(text, i + 1)
+                    && Regex.IsMatch(sb.ToString(), @"^\s*SELECT\b", I) && !Regex.IsMatch(sb.ToString(), @"\b(UNION(\s+ALL)?|EXCEPT|INTERSECT)\s*$", I)))
                 {
                     if (sb.ToString().Trim().Length > 0) yield return sb.ToString().Trim();
-                    sb.Clear(); continue;
+                    sb.Clear(); depth = 0; continue;
                 }
                 sb.Append(c);
             }
@@ -166,6 +194,7 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         }
     }
 
+    static readonly Regex Merge = new(@"^MERGE\s+(?:INTO\s+)?(?<t>\S+)(?:\s+WITH\s*\([^)]*\))?\s+AS\s+(?<ta>\[?\w+\]?)\s+USING\s*\((?<src>[\s\S]*?)\)\s*AS\s+(?<sa>\[?\w+\]?)\s*\((?<cols>[^)]*)\)\s+ON\s+(?<on>[\s\S]*?)\s+WHEN\s+MATCHED\s+THEN\s+UPDATE\s+SET\s+(?<set>[\s\S]*?)\s+WHEN\s+NOT\s+MATCHED\s+THEN\s+INSERT\s*\((?<icols>[^)]*)\)\s*VALUES\s*\((?<ivals>[\s\S]*)\)$", I);
     static readonly Regex Procedural = new(@"^(SET\s+@|IF|BEGIN|END|DECLARE|EXEC|EXECUTE|PRINT|WHILE|RETURN|RAISERROR|THROW|GOTO|WAITFOR|DBCC|MERGE|GRANT|DENY|REVOKE|BACKUP|RESTORE|KILL|CREATE\s+(OR\s+ALTER\s+)?(PROC|PROCEDURE|FUNCTION|TRIGGER|TYPE|SCHEMA|USER|LOGIN|SYNONYM)|ALTER\s+(PROC|PROCEDURE|FUNCTION|TRIGGER|DATABASE|AUTHORIZATION|USER|LOGIN|INDEX)|DROP\s+(PROC|PROCEDURE|FUNCTION|TYPE|USER|LOGIN|SYNONYM))\b", I);
 
     Outcome RunOne(string stmt, IReadOnlyDictionary<string, object> pars)
@@ -173,6 +202,26 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         log($"{Db}> {Regex.Replace(stmt, @"\s+", " ")}");
         var o = new Outcome { Counted = false };
         Match m;
+        // Scalar variables of the batch (DECLARE @v type [= e], SET @v = e, SELECT @v = e …) are kept beside the
+        // parameters; IF @@ROWCOUNT = 0 runs its statement after one that changed no row; BEGIN TRY is dropped.
+        if ((m = Regex.Match(stmt, @"^BEGIN\s+TRY\s+([\s\S]+)$", I)).Success) return RunOne(m.Groups[1].Value, pars);
+        if ((m = Regex.Match(stmt, @"^IF\s+@@ROWCOUNT\s*=\s*0\s+([\s\S]+)$", I)).Success)
+        {
+            if (rowCount == 0) return RunOne(m.Groups[1].Value, pars);
+            log($"   -> not run: @@ROWCOUNT is {rowCount}");
+            return o;
+        }
+        if (pars is Dictionary<string, object> vars && ((m = Regex.Match(stmt, @"^DECLARE\s+(@\w+)\s+(?!TABLE\b)\w+(?:\s*\([^)]*\))?(?:\s*=\s*(?<e>[\s\S]+))?$", I)).Success
+            || (m = Regex.Match(stmt, @"^(?:SET|SELECT)\s+(@\w+)\s*=\s*(?<e>(?:(?!,\s*@\w+\s*=)[\s\S])+)$", I)).Success))
+        {
+            object v = DBNull.Value;
+            if (m.Groups["e"].Success)
+                try { v = Run(Translate("SELECT " + m.Groups["e"].Value, pars, out _), stmt, pars).Rows is [var row, ..] ? row[0] : DBNull.Value; }
+                catch (SqliteException e) { log($"   -> not run: {e.Message}"); }
+            vars[m.Groups[1].Value] = v;
+            log($"   -> {m.Groups[1].Value} = {TdsWriter.Show(v)}");
+            return o;
+        }
         if ((m = Regex.Match(stmt, @"^USE\s+\[?([^\]\s;]+)\]?$", I)).Success)
         {
             var old = Db; Use(m.Groups[1].Value); var nv = Db;
@@ -203,11 +252,42 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
             var table = Regex.Match(m.Groups[1].Value, @"\[?([^\].\[]+)\]?$").Groups[1].Value;
             return Run($"SELECT cid + 1 AS colid, name, NULL AS tds_collation_100, NULL AS collation_name FROM pragma_table_info('{table.Replace("'", "''")}')", stmt, pars);
         }
+        else if ((m = Merge.Match(stmt)).Success)
+        {
+            // MERGE … USING (VALUES …) AS Source (cols) (Hangfire): the matched rows updated, then the others inserted.
+            var (t, ta, sa, on) = (m.Groups["t"].Value, m.Groups["ta"].Value, m.Groups["sa"].Value, m.Groups["on"].Value);
+            var with = $"WITH {sa}({m.Groups["cols"].Value}) AS ({m.Groups["src"].Value}) ";
+            var set = Regex.Replace(m.Groups["set"].Value, $@"(^|,)\s*{Regex.Escape(ta)}\s*\.\s*", "$1 ");
+            try
+            {
+                var up = Run(Translate($"{with}UPDATE {t} AS {ta} SET {set} FROM {sa} WHERE {on}", pars, out _), stmt, pars);
+                var ins = Run(Translate($"{with}INSERT INTO {t} ({m.Groups["icols"].Value}) SELECT {m.Groups["ivals"].Value} FROM {sa} WHERE NOT EXISTS (SELECT 1 FROM {t} AS {ta} WHERE {on})", pars, out _), stmt, pars);
+                ins.Count += up.Count; ins.CurCmd = 0xC3; ins.Counted = true;
+                return ins;
+            }
+            catch (SqliteException e) { log($"   -> not run: {e.Message}"); }
+        }
+        else if ((m = Regex.Match(stmt, @"^WAITFOR\s*\(\s*RECEIVE\b[\s\S]*?\bFROM\s+(\[[^\]]+\]|\S+?)\s*\)\s*,\s*TIMEOUT\s+(@\w+|\d+)", I)).Success)
+        {
+            // SqlDependency's listener: the next query notification on the service queue (Broker.cs), or none at the timeout.
+            var t = m.Groups[2].Value;
+            var msg = Broker.Receive(m.Groups[1].Value, Convert.ToInt32(t.StartsWith('@') ? pars.GetValueOrDefault(t) ?? 0 : t));
+            log(msg == null ? "   -> no message" : "   -> query notification delivered");
+            return new Outcome { Cols = [new("message_type_name", Kind.Str), new("conversation_handle", Kind.Guid), new("message_body", Kind.Xml)], CurCmd = 0xC1,
+                Rows = msg == null ? [] : [["http://schemas.microsoft.com/SQL/Notifications/QueryNotification", Guid.NewGuid(), msg]], Count = msg == null ? 0 : 1 };
+        }
         else if (Procedural.IsMatch(stmt))
             log($"   -> not run: procedural T-SQL ({stmt.Split(' ', '\n', '\r', '\t')[0].ToUpperInvariant()})");
         else if (stmt.StartsWith("SET ", StringComparison.OrdinalIgnoreCase)) log("   -> not run: session setting (ignored)");
         else if (Regex.IsMatch(stmt, @"\bsys\.\w|INFORMATION_SCHEMA\.|OBJECT_ID\s*\(|\bDB_ID\s*\(", I))
+        {
+            // Service Broker is on in every database (Broker.cs stands in for query notifications).
+            if (Regex.IsMatch(stmt, @"\bis_broker_enabled\b", I))
+                return new Outcome { Cols = [new("is_broker_enabled", Kind.Bit), new("service_broker_guid", Kind.Guid)], Rows = [[true, Guid.Empty]], CurCmd = 0xC1, Count = 1 };
+            // A catalog count or sum (the Hangfire dashboard's sys.sysprocesses, sys.database_files) has one row: 0 here.
+            if (Regex.IsMatch(stmt, @"^SELECT\s+(COUNT|SUM)\s*\(", I)) return Run("SELECT 0", stmt, pars);
             log("   -> not run: server catalog query");
+        }
         else
         {
             string sql;
@@ -230,7 +310,7 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
             if (attached.Add(db)) { using var c = conn.CreateCommand(); c.CommandText = $"ATTACH DATABASE @f AS [{db}]"; c.Parameters.AddWithValue("@f", store.PathFor(db)); c.ExecuteNonQuery(); }
             return $"[{db}].";
         }, I);
-        sql = Regex.Replace(sql, @"(?:\[dbo\]|\bdbo)\s*\.\s*(?=[\[\w#])", "", I);
+        sql = Regex.Replace(sql, @"(?:\[(?:dbo|HangFire)\]|\b(?:dbo|HangFire))\s*\.\s*(?=[\[\w#])", "", I);
         sql = Regex.Replace(sql, @"(?<![\w\]'\[])#(\w+)", "[#$1]");
         sql = Regex.Replace(sql, @"^CREATE\s+TABLE\s+\[#", "CREATE TEMP TABLE [#", I);
         sql = Regex.Replace(sql, $@"\s+WITH\s*\(\s*{Hint}(\s*,\s*{Hint})*\s*\)", "", I);
@@ -244,16 +324,28 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b", "last_insert_rowid()", I);
         sql = Regex.Replace(sql, @"\b(LEFT|RIGHT)\s*\(", "tsql_$1(", I);
         sql = Regex.Replace(sql, @"@@TRANCOUNT\b", TranId != 0 ? "1" : "0", I);
+        sql = Regex.Replace(sql, @"@@ROWCOUNT\b", rowCount.ToString(), I);
         sql = Regex.Replace(sql, @"(?<![\w'])N'", "'");
         sql = Regex.Replace(sql, @"^TRUNCATE\s+TABLE\s+", "DELETE FROM ", I);
         sql = Regex.Replace(sql, @"\(\s*MAX\s*\)", "(2147483647)", I);
         sql = Regex.Replace(sql, @"\bDEFAULT\s+(\w+\s*\(\s*\))", "DEFAULT ($1)", I);
+        sql = Regex.Replace(sql, @"\b(?:BIG)?INT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+(?:NOT\s+NULL\s+)?PRIMARY\s+KEY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", I);
         var output = Regex.Match(sql, @"\s+OUTPUT\s+((?:INSERTED|DELETED)\.[\s\S]*?)(?=\s+(?:VALUES|WHERE|FROM|SELECT|DEFAULT)\b|\s*$)", I);
         if (output.Success)
         {
             sql = sql.Remove(output.Index, output.Length).TrimEnd() + " RETURNING " + Regex.Replace(output.Groups[1].Value, @"\b(INSERTED|DELETED)\.", "", I);
-            retTable = Regex.Match(sql, @"^(?:INSERT\s+INTO|UPDATE)\s+\[?([^\]\s(]+)", I).Groups[1].Value;
         }
+        // UPDATE/DELETE [TOP (n)] alias … FROM table alias [WHERE …] (Hangfire): SQLite's alias form, TOP as a rowid subquery.
+        sql = Regex.Replace(sql, @"\s+OPTION\s*\((?:[^()]|\([^()]*\))*\)\s*$", "", I);
+        sql = Regex.Replace(sql, @"\bDATEADD\s*\(\s*(\w+)\s*,", "dateadd('$1',", I);
+        var ud = Regex.Match(sql, @"^(?<v>UPDATE|DELETE)\s+(?:TOP\s*\(\s*(?<n>[^)]+?)\s*\)\s*)?(?<a>\[?\w+\]?)\s+(?<set>SET\s+[\s\S]*?\s+)?FROM\s+(?<t>\[?\w+\]?)\s+(?:AS\s+)?\k<a>(?:\s+(?<w>WHERE\s+[\s\S]*?))?(?<r>\s+RETURNING\s+[\s\S]*)?$", I);
+        if (ud.Success)
+        {
+            var (v, a, t, w) = (ud.Groups["v"].Value.ToUpperInvariant(), ud.Groups["a"].Value, ud.Groups["t"].Value, ud.Groups["w"].Value);
+            if (ud.Groups["n"].Success) w = $"WHERE {a}.rowid IN (SELECT {a}.rowid FROM {t} AS {a} {w} LIMIT {ud.Groups["n"].Value})";
+            sql = $"{(v == "DELETE" ? "DELETE FROM" : "UPDATE")} {t} AS {a} {ud.Groups["set"].Value}{w}{ud.Groups["r"].Value}";
+        }
+        if (output.Success) retTable = Regex.Match(sql, @"^(?:INSERT\s+INTO|UPDATE)\s+\[?([^\]\s(]+)", I).Groups[1].Value;
         foreach (var p in pars.Keys) sql = Regex.Replace(sql, Regex.Escape(p) + @"\b", p, I);
         return sql;
     }
@@ -281,8 +373,18 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
             o.CurCmd = verb switch { "INSERT" => 0xC3, "UPDATE" => 0xC5, "DELETE" => 0xC4, "" => 0, _ => 0xC1 };
             o.Count = o.CurCmd is 0xC3 or 0xC5 or 0xC4 ? conn.Changes() : o.Rows?.Count ?? 0;
             o.Counted = o.CurCmd != 0;
+            if (o.Counted) rowCount = o.Count;
             log(o.Cols != null ? $"   -> {o.Rows.Count} row(s): {string.Join(", ", o.Cols.Select(c => c.Name + " " + c.Kind))}" + (o.CurCmd == 0xC1 ? "" : $"; {o.Count} affected")
                 : o.Counted ? $"   -> {o.Count} affected" : "   -> done");
+            // Query notifications (Broker.cs): a SELECT sent with a request subscribes to its tables; a change fires them.
+            if (Notify is { } qn && o.CurCmd == 0xC1)
+            {
+                Broker.Subscribe(Db, Regex.Matches(sql, @"\b(?:FROM|JOIN)\s+\[?(\w+)", I).Select(x => x.Groups[1].Value), qn.Id, qn.Deploy);
+                log($"   -> query notification subscribed ({qn.Deploy})");
+            }
+            else if (o.CurCmd is 0xC3 or 0xC5 or 0xC4 && o.Count > 0
+                && Broker.Changed(Db, Regex.Match(sql, @"^(?:INSERT\s+(?:OR\s+\w+\s+)?INTO|UPDATE|DELETE\s+FROM)\s+\[?(\w+)", I).Groups[1].Value, verb.ToLowerInvariant()) > 0)
+                log("   -> query notification fired");
         }
         catch (SqliteException e) when (e.SqliteErrorCode == 19)
         {
@@ -290,7 +392,8 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
             o.ErrorText = e.Message; o.Counted = false; o.Cols = null;
             log($"   -> error {o.ErrorNumber}: {e.Message}");
         }
-        catch (SqliteException e) { log($"   -> not run: {e.Message}"); o = new Outcome(); }
+        // InvalidOperationException: "Must add values for the following parameters" (T-SQL variables of a batch not run here).
+        catch (Exception e) when (e is SqliteException or InvalidOperationException) { log($"   -> not run: {e.Message}"); o = new Outcome(); }
         return o;
     }
 

@@ -140,7 +140,7 @@ sealed class Session(TcpClient client, Store store, int spid)
     void Batch(TdsWriter w, byte[] d)
     {
         var r = new TdsReader(d);
-        r.SkipAllHeaders();
+        sql.Notify = r.AllHeaders();
         var text = r.UStr((d.Length - r.P) / 2);
         Emit(w, sql.RunBatch(text, new Dictionary<string, object>()), false);
     }
@@ -165,7 +165,7 @@ sealed class Session(TcpClient client, Store store, int spid)
     void Rpc(TdsWriter w, byte[] d)
     {
         var r = new TdsReader(d);
-        r.SkipAllHeaders();
+        sql.Notify = r.AllHeaders();
         while (!r.End)
         {
             var nameLen = r.U16();
@@ -204,8 +204,11 @@ sealed class Session(TcpClient client, Store store, int spid)
         var user = ps.Skip(skip).ToList();
         Log($"{sql.Db}> RPC {proc}" + (stmt == null && skip == 0 ? "" : $" ({user.Count} parameter(s))"));
         foreach (var p in user) Log($"   {p.Name} = {TdsWriter.Show(p.Value)} ({p.Type.Name}{((p.Status & 1) != 0 ? " output" : "")})");
+        // A procedure of the seed (-- procedure: NAME) runs its SQLite body with the call's parameters.
+        var body = stmt == null && skip == 0 ? store.Procedure(sql.Db, proc) : null;
+        if (body != null) { Log("   -> runs its body from the seed"); stmt = body; }
         var outs = stmt != null ? sql.RunBatch(stmt, user.Where(p => p.Name.Length > 0).GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.First().Value)) : [];
-        if (stmt == null && skip == 0) Log($"   -> not run: stored procedure {proc} (no such procedure here), return status 0");
+        if (stmt == null && skip == 0 && body == null) Log($"   -> not run: stored procedure {proc} (no such procedure here), return status 0");
         Emit(w, outs, true);
         w.ReturnStatus(0);
         for (int i = 0; i < ps.Count; i++)
@@ -213,6 +216,12 @@ sealed class Session(TcpClient client, Store store, int spid)
             var p = ps[i];
             if ((p.Status & 1) == 0) continue;
             if (handle != 0 && i == 0) w.ReturnValue(i, p.Name, p.Type, x => { x.U8(4); x.I32(handle); });
+            // An int the batch sets (SET @p = …) is a counter of its procedural part, which is not run here: 0, as over no data.
+            else if (p.Type is { Type: 0x26, Len: 4 } && stmt != null && System.Text.RegularExpressions.Regex.IsMatch(stmt, @"\bSET\s+" + p.Name + @"\s*=", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                w.ReturnValue(i, p.Name, p.Type, x => { x.U8(4); x.I32(0); });
+            // BEGIN DIALOG (SqlDependency's set-up) hands back a new conversation handle.
+            else if (p.Type.Type == 0x24 && stmt?.Contains("BEGIN DIALOG", StringComparison.OrdinalIgnoreCase) == true)
+                w.ReturnValue(i, p.Name, p.Type, x => { x.U8(16); x.Bytes(Guid.NewGuid().ToByteArray()); });
             else w.ReturnValue(i, p.Name, p.Type, p.Type.WriteNull);
         }
         w.Done(0xFE, more ? 0x01 : 0, 0, 0);

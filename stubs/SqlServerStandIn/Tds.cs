@@ -24,19 +24,33 @@ sealed class TdsReader(byte[] b)
     public string USVarChar() => UStr(U16());
     public byte[] Slice(int from) => b.AsSpan(from, P - from).ToArray();
     public void SkipAllHeaders() { if (b.Length - P < 4) return; int n = I32(); P += n - 4; }
+    /// <summary>Reads ALL_HEADERS; returns the query notification header (NotifyId, SSB deployment) if there is one.</summary>
+    public (string Id, string Deploy)? AllHeaders()
+    {
+        if (b.Length - P < 4) return null;
+        int end = P + I32(); (string, string)? qn = null;
+        while (P < end)
+        {
+            int next = P + I32();
+            if (U16() == 1) qn = (Encoding.Unicode.GetString(Bytes(U16())), Encoding.Unicode.GetString(Bytes(U16())));
+            P = next;
+        }
+        return qn;
+    }
 }
 
 /// <summary>A TYPE_INFO as read from the client (RPC parameter or bulk-load column). Raw keeps its bytes.</summary>
 sealed class TypeInfo
 {
     public byte Type; public int Len; public byte Prec, Scale; public byte[] Raw;
+    public readonly List<TypeInfo> Columns = [];
     public bool Plp => Len == 0xFFFF && Type is 0xA5 or 0xA7 or 0xE7 or 0xAD or 0xAF or 0xEF || Type == 0xF1;
     public string Name => Type switch
     {
         0x26 or 0x38 or 0x7F or 0x34 or 0x30 => "int", 0x68 or 0x32 => "bit", 0x6A or 0x6C => "decimal",
         0x6D or 0x3E or 0x3B => "float", 0x6E or 0x3C or 0x7A => "money", 0x6F or 0x3D or 0x3A => "datetime",
         0x28 => "date", 0x29 => "time", 0x2A => "datetime2", 0x2B => "datetimeoffset", 0x24 => "uniqueidentifier",
-        0xE7 or 0xEF or 0x63 => "nvarchar", 0xA7 or 0xAF or 0x23 => "varchar", 0xF1 => "xml", _ => "varbinary"
+        0xE7 or 0xEF or 0x63 => "nvarchar", 0xA7 or 0xAF or 0x23 => "varchar", 0xF1 => "xml", 0xF3 => "table", _ => "varbinary"
     };
 
     public static TypeInfo Read(TdsReader r)
@@ -59,6 +73,11 @@ sealed class TypeInfo
             case 0x23 or 0x63: t.Len = r.I32(); r.Bytes(5); break;
             case 0x22: t.Len = r.I32(); break;
             case 0xF1: if (r.U8() == 1) { r.BVarChar(); r.BVarChar(); r.USVarChar(); } break;
+            case 0xF3: // table-valued parameter: type name, columns, then optional order tokens up to 0x00
+                r.BVarChar(); r.BVarChar(); r.BVarChar();
+                if (r.U16() is var n && n != 0xFFFF) for (int i = 0; i < n; i++) { r.U32(); r.U16(); t.Columns.Add(Read(r)); r.BVarChar(); }
+                for (byte tok; (tok = r.U8()) != 0;) r.Bytes(r.U16() * (tok == 0x10 ? 3 : 2));
+                break;
             default: throw new NotSupportedException($"TYPE_INFO 0x{t.Type:X2}");
         }
         t.Raw = r.Slice(start);
@@ -70,6 +89,13 @@ sealed class TypeInfo
     {
         if (Type == 0x1F) return DBNull.Value;
         if (Plp) return ReadPlp(r);
+        if (Type == 0xF3)
+        {
+            // A table-valued parameter arrives as a JSON array of its first column (json_each in SQL).
+            var first = new List<string>();
+            while (r.U8() == 0x01) first.Add(System.Text.Json.JsonSerializer.Serialize(Columns.Select(c => c.ReadValue(r)).First()));
+            return "[" + string.Join(",", first) + "]";
+        }
         int n = Type switch
         {
             0x30 or 0x32 or 0x34 or 0x38 or 0x3B or 0x3A or 0x7A or 0x7F or 0x3E or 0x3C or 0x3D => Len,
@@ -141,7 +167,7 @@ sealed class TypeInfo
 }
 
 /// <summary>Column kinds sent back in COLMETADATA, chosen from the SQLite declared type or the values.</summary>
-enum Kind { Int1, Int2, Int4, Int8, Bit, Dec, Real, Float, Str, StrMax, Bin, BinMax, DateTime, DateTime2, Date, Guid }
+enum Kind { Int1, Int2, Int4, Int8, Bit, Dec, Real, Float, Str, StrMax, Bin, BinMax, DateTime, DateTime2, Date, Guid, Xml }
 
 sealed class Col
 {
@@ -233,6 +259,7 @@ sealed class TdsWriter
                 case Kind.DateTime2: Bytes([0x2A, 7]); break;
                 case Kind.Date: U8(0x28); break;
                 case Kind.Guid: Bytes([0x24, 16]); break;
+                case Kind.Xml: Bytes([0xF1, 0]); break;
             }
             BVarChar(c.Name.Length > 128 ? c.Name[..128] : c.Name);
         }
@@ -254,7 +281,7 @@ sealed class TdsWriter
                 if (isNull) { U16(0xFFFF); return; }
                 var b = v as byte[] ?? Encoding.Unicode.GetBytes((string)v);
                 U16(b.Length); Bytes(b); return;
-            case Kind.StrMax or Kind.BinMax:
+            case Kind.StrMax or Kind.BinMax or Kind.Xml:
                 if (isNull) { I64(-1); return; }
                 var p = v as byte[] ?? Encoding.Unicode.GetBytes((string)v);
                 I64(p.Length); if (p.Length > 0) { I32(p.Length); Bytes(p); } I32(0); return;

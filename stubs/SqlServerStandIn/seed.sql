@@ -119,3 +119,98 @@ CREATE TABLE datahashes (
     client INT NOT NULL, site INT NOT NULL, salesdate DATE NOT NULL, tablename VARCHAR(64) NOT NULL, hash VARCHAR(64) NOT NULL,
     hashtime FLOAT, [rowcount] INT, databytesize BIGINT, updatetime DATETIME2 NOT NULL, syncstatus SMALLINT DEFAULT 0,
     PRIMARY KEY (client, site, salesdate, tablename));
+
+-- database: Hangfire
+-- Hangfire.SqlServer storage: the tables of its install script (schema 9), which is procedural T-SQL and not run here;
+-- Set and Hash ignore duplicate keys (IGNORE_DUP_KEY there).
+CREATE TABLE IF NOT EXISTS [Schema] (Version INT PRIMARY KEY);
+INSERT OR IGNORE INTO [Schema] VALUES (9);
+CREATE TABLE IF NOT EXISTS Job (Id INTEGER PRIMARY KEY AUTOINCREMENT, StateId BIGINT, StateName VARCHAR(20), InvocationData VARCHAR(2147483647),
+    Arguments VARCHAR(2147483647), CreatedAt DATETIME, ExpireAt DATETIME);
+CREATE TABLE IF NOT EXISTS State (Id INTEGER PRIMARY KEY AUTOINCREMENT, JobId BIGINT, Name VARCHAR(20), Reason VARCHAR(100), CreatedAt DATETIME,
+    Data VARCHAR(2147483647));
+CREATE TABLE IF NOT EXISTS JobParameter (JobId BIGINT, Name VARCHAR(40), Value VARCHAR(2147483647), PRIMARY KEY (JobId, Name));
+CREATE TABLE IF NOT EXISTS JobQueue (Id INTEGER PRIMARY KEY AUTOINCREMENT, JobId BIGINT, Queue VARCHAR(50), FetchedAt DATETIME);
+CREATE TABLE IF NOT EXISTS Server (Id VARCHAR(200) PRIMARY KEY, Data VARCHAR(2147483647), LastHeartbeat DATETIME);
+CREATE TABLE IF NOT EXISTS List (Id INTEGER PRIMARY KEY AUTOINCREMENT, [Key] VARCHAR(100), Value VARCHAR(2147483647), ExpireAt DATETIME);
+CREATE TABLE IF NOT EXISTS [Set] ([Key] VARCHAR(100), Score FLOAT, Value VARCHAR(256), ExpireAt DATETIME, PRIMARY KEY ([Key], Value) ON CONFLICT IGNORE);
+CREATE TABLE IF NOT EXISTS Counter (Id INTEGER PRIMARY KEY AUTOINCREMENT, [Key] VARCHAR(100), Value INT, ExpireAt DATETIME);
+CREATE TABLE IF NOT EXISTS AggregatedCounter ([Key] VARCHAR(100) PRIMARY KEY, Value BIGINT, ExpireAt DATETIME);
+CREATE TABLE IF NOT EXISTS Hash ([Key] VARCHAR(100), Field VARCHAR(100), Value VARCHAR(2147483647), ExpireAt DATETIME2, PRIMARY KEY ([Key], Field) ON CONFLICT IGNORE);
+
+-- database: BDPdv
+-- KDS: orders sent to the kitchen displays (PdvCmc), their items (PdvCmx) and the item statuses (PdvCmxX); PdvCmc_Sta 0 pending.
+DROP TABLE IF EXISTS PdvCmc;
+DROP TABLE IF EXISTS PdvCmx;
+DROP TABLE IF EXISTS PdvCmxX;
+
+CREATE TABLE PdvCmc (
+    PdvCmc_Cve INT PRIMARY KEY, PdvCmc_Cta VARCHAR(20), PdvCmc_Pos VARCHAR(2), PdvCmc_Imp VARCHAR(4), PdvCmc_Fec DATETIME,
+    PdvCmc_FecBor DATETIME, PdvCmc_Sta INT, PdvCmc_Hor VARCHAR(8), PdvCmc_Tip INT, PdvCmc_Son1 INT, PdvCmc_Arc1 VARCHAR(120),
+    PdvCmc_Emp VARCHAR(10), PdvCmc_NomC VARCHAR(20));
+INSERT INTO PdvCmc VALUES
+    (1, '15', '01', '1', '2026-01-10 13:00:00', NULL, 0, '13:00', 1, 1, 'C:\Sonidos\campana.wav', '0001', 'JUAN'),
+    (2, '16', '01', '1', '2026-01-10 13:05:00', NULL, 0, '13:05', 2, 0, 'C:\Sonidos\campana.wav', '0002', 'MARIA');
+
+CREATE TABLE PdvCmx (PdvCmx_Cve INT, PdvCmx_Con INT PRIMARY KEY, PdvCmx_Plu VARCHAR(10), PdvCmx_NomL VARCHAR(60), PdvCmx_Can DECIMAL(18,4));
+INSERT INTO PdvCmx VALUES
+    (1, 11, '11101', 'TACO DE BISTEC', 2), (1, 12, '11103', 'EXTRA QUESO', 1), (2, 21, '21101', 'REFRESCO COLA 355ML', 1);
+
+CREATE TABLE PdvCmxX (
+    PdvCmxX_Con INT NOT NULL, PdvCmxX_Sta INT NULL, PdvCmxX_NumKds VARCHAR(10) NULL, PdvCmxX_BumpCreatedOn DATETIME NULL,
+    PdvCmxX_BumpLastUpdateOn DATETIME NULL, PdvCmxX_PluSalesDate DATETIME NULL);
+
+-- database: BDPdv
+-- Sales the order insert (004 Orders.InsertOrder) writes: the account (PdvCta, identity PdvCta_Con), its lines (PdvCdx) and payments (PdvPag).
+DROP TABLE IF EXISTS PdvCta;
+DROP TABLE IF EXISTS PdvCdx;
+DROP TABLE IF EXISTS PdvPag;
+
+CREATE TABLE PdvCta (PdvCta_Con INTEGER PRIMARY KEY AUTOINCREMENT, PdvCta_Hor, PdvCta_Fec DATETIME, PdvCta_Pos, PdvCta_Cta, PdvCta_Per, PdvCta_Not,
+    PdvCta_Abr, PdvCta_Cla, PdvCta_Cli, PdvCta_Sub DECIMAL(18,4), PdvCta_Iva DECIMAL(18,4), PdvCta_Cre, PdvCta_Cam, PdvCta_Fol, PdvCta_Loc, PdvCta_Sta,
+    PdvCta_Env, PdvCta_NomCta, PdvCta_NumImp, PdvCta_TipVxt, PdvCta_StaAbi, PdvCta_Pro, PdvCta_91, PdvCta_92, PdvCta_93, PdvCta_94, PdvCta_95,
+    PdvCta_96, PdvCta_97, PdvCta_98, PdvCta_99, PdvCta_Dia, PdvCta_Tip, PdvCta_Hom, PdvCta_Fwd, PdvCta_Nota, PdvCta_StaEsEfe, PdvCta_SubCalc,
+    PdvCta_IvaCalc, PdvCta_StaWeb, PdvCta_IepsCalc, PdvCta_DscCalc, PdvCta_Caj, PdvCta_Hrc, PdvCta_FolTxt);
+CREATE TABLE PdvCdx (PdvCdx_Ptr INT, PdvCdx_Hor, PdvCdx_Fec DATETIME, PdvCdx_Pos, PdvCdx_Cta, PdvCdx_Not, PdvCdx_StaEnv, PdvCdx_Can DECIMAL(18,4),
+    PdvCdx_Uni DECIMAL(18,4), PdvCdx_Sub DECIMAL(18,4), PdvCdx_Vod, PdvCdx_GteCanc, PdvCdx_HorCanc, PdvCdx_Plu VARCHAR(10), PdvCdx_Iva DECIMAL(18,4),
+    PdvCdx_Abr, PdvCdx_Ord, PdvCdx_Loc, PdvCdx_Mca, Pdvcdx_Reo, PdvCdx_NomL, PdvCdx_NomC, PdvCdx_VodImp, PdvCdx_StaAbi, PdvCdx_Fwd, PdvCdx_Bono,
+    PdvCdx_StaCort, PdvCdx_TabIva, PdvCdx_SubCalc, PdvCdx_IvaCalc, PdvCdx_DscCalc, PdvCdx_DscPlu, PdvCdx_AutDsc, PdvCdx_IepsCalc);
+CREATE TABLE PdvPag (PdvPag_Ptr INT, PdvPag_Hor, PdvPag_Fec DATETIME, PdvPag_Pos, PdvPag_Cta, PdvPag_Not, PdvPag_StaEnv, PdvPag_Abr, PdvPag_Ord,
+    PdvPag_Loc, PdvPag_Plu VARCHAR(10), PdvPag_NomL, PdvPag_NomC, PdvPag_Imp DECIMAL(18,4), PdvPag_Pro, PdvPag_Tca, PdvPag_Nota, PdvPag_Ext);
+
+-- database: BDPdv_Ventas
+-- Uploaded sales: one day of totals and the accounts (pdvcta) of that day, as the upload stores them.
+DROP TABLE IF EXISTS pdvcta;
+CREATE TABLE pdvcta (
+    pdvcta_fol INT, pdvcta_cta VARCHAR(20), pdvcta_fec DATETIME, pdvcta_foltxt VARCHAR(20), pdvcta_staabi INT, pdvcta_tpo VARCHAR(4),
+    pdvcta_sub DECIMAL(18,4), pdvcta_iva DECIMAL(18,4), pdvcta_dsccalc DECIMAL(18,4), pdvcta_iepscalc DECIMAL(18,4),
+    pdvcta_fechaventa DATETIME, pdvcta_status INT, pdvcta_now INT, pdvcta_dayofweek INT, pdvcta_uploaddate DATETIME DEFAULT CURRENT_TIMESTAMP);
+INSERT INTO pdvcta (pdvcta_fol, pdvcta_cta, pdvcta_fec, pdvcta_foltxt, pdvcta_staabi, pdvcta_tpo, pdvcta_sub, pdvcta_iva, pdvcta_dsccalc, pdvcta_iepscalc,
+    pdvcta_fechaventa, pdvcta_status, pdvcta_now, pdvcta_dayofweek) VALUES
+    (1001, '11', '2026-01-10 13:00:00', 'A1001', 0, '1', 500, 80, 0, 0, '2026-01-10', 1, 0, 6),
+    (1002, '12', '2026-01-10 14:00:00', 'A1002', 0, '2', 1000, 160, 0, 0, '2026-01-10', 1, 0, 6);
+INSERT INTO salestotals (salestotals_fechaventa, salestotals_status, salestotals_now, salestotals_dayofweek, salestotals_subtotal, salestotals_tax,
+    salestotals_totalsales, salestotals_ieps, salestotals_pluscount, salestotals_personscount, salestotals_firstorder, salestotals_lastorder) VALUES
+    ('2026-01-10', 1, 0, 6, 1500, 240, 1740, 0, 12, 5, '2026-01-10 13:00:00', '2026-01-10 14:00:00');
+
+-- database: BDPdv
+-- sci: the PDV's parameter rows; CODIGO 1042 holds the key the web API reads at startup (IAuthService.GetApiKeyAsync).
+DROP TABLE IF EXISTS sci;
+CREATE TABLE sci (CODIGO VARCHAR(10) PRIMARY KEY, VALOR VARCHAR(200));
+INSERT INTO sci VALUES ('1042', 'sci-1042-key');
+
+-- database: BDOrders_Pdv
+-- The void-outbox procedures of 004 (GalsaTo.Classes.SqlBodies) that PdvCdxVoidOutboxWorker calls, in SQLite terms; a
+-- table-valued @ids (dbo.bigintidlist) arrives as a JSON array. pdvcdxvoidoutbox_enqueue_from_pdvcdx is not here.
+-- procedure: pdvcdxvoidoutbox_pick
+UPDATE pdvcdxvoidoutbox SET outboxstatus = 3
+WHERE outboxid IN (SELECT outboxid FROM pdvcdxvoidoutbox WHERE outboxstatus = 0 AND (retryafterutc IS NULL OR retryafterutc <= sysutcdatetime())
+                   ORDER BY outboxid LIMIT @batchsize)
+RETURNING outboxid, keyhash, pdvcdxcve, pdvcdxptr, pdvcdxcta, pdvcdxcan, pdvcdxuni, pdvcdxsub, pdvcdxvod, pdvcdxgtecanc, pdvcdxord, pdvcdxhorcanc,
+    pdvcdxplu, pdvcdxiva, pdvcdxmca, pdvcdxmcades, pdvcdxnoml, pdvcdxordname, pdvcdxgtecancname;
+-- procedure: pdvcdxvoidoutbox_marksent
+UPDATE pdvcdxvoidoutbox SET outboxstatus = 1, sentutc = sysutcdatetime() WHERE outboxid IN (SELECT value FROM json_each(@ids));
+-- procedure: pdvcdxvoidoutbox_markfailed
+UPDATE pdvcdxvoidoutbox SET outboxstatus = 2, attemptcount = attemptcount + 1, lasterror = @err,
+    retryafterutc = dateadd('minute', CASE WHEN attemptcount < 5 THEN 1 << attemptcount ELSE 30 END, sysutcdatetime())
+WHERE outboxid IN (SELECT value FROM json_each(@ids));

@@ -3,7 +3,8 @@ using System;
 namespace SolviRo.Audit;
 
 /// <summary>
-/// Defaults skip the root path and HEAD requests and ignore no other paths or agents.
+/// The "Audit" settings section. Defaults skip the root path and HEAD requests and ignore no other
+/// paths or agents.
 /// </summary>
 public sealed class AuditOptions
 {
@@ -11,4 +12,6 @@ public sealed class AuditOptions
     public string[] IgnoreUserAgents { get; set; } = Array.Empty<string>();
     public bool IgnoreRootPath { get; set; } = true;
     public bool IgnoreHead { get; set; } = true;
+    public int DaysToKeep { get; set; } = 1;
+    public int CleanupTimeoutMinutes { get; set; } = 30;
 }

@@ -5,4 +5,8 @@ namespace SolviRo.Interfaces;
 /// </summary>
 public interface IAuditLogService
 {
+    /// <summary>
+    /// The request body kept for one audit row, or null when it has none.
+    /// </summary>
+    Task<string?> ReadRequestBodyAsync(long logId);
 }

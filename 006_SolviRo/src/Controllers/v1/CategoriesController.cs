@@ -45,6 +45,27 @@ namespace SolviRo.Controllers.v1
         private readonly IBackendPdv _backendPdv = backendPdv;
 
         /// <summary>
+        /// Lista de PLUs (todos los niveles)
+        /// </summary>
+        [HttpGet("")]
+        [ProducesResponseType(typeof(List<PLUVista>), 200)]
+        public async Task<IActionResult> GetPlus()
+        {
+            // Level 0 with an empty code matches every PLU code.
+            var res = await _backendPdv.ReadPlusAsync("", 0, "", "", "0");
+            if (res == null)
+            {
+                return StatusCode(500);
+            }
+
+            if (res.Count > 0)
+            {
+                return Ok(res);
+            }
+            return NotFound();
+        }
+
+        /// <summary>
         /// Lista de Categorias Maestras (niveles superiores)
         /// </summary>
         [HttpGet("categories")]

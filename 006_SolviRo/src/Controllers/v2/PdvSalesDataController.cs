@@ -145,5 +145,32 @@ namespace SolviRo.Controllers.v2
 
             return Ok(data);
         }
+
+        /// <summary>
+        /// Crea o actualiza el usuario de solo lectura de la base de ventas.
+        /// 
+        /// Ejemplo de Uso:
+        /// POST: /api/v2/data/users
+        /// </summary>
+        [HttpPost("users", Name = "Usuario de Lectura Bd Ventas"), ProducesResponseType(typeof(BdPdvUserCreationResponse), 200), Consumes("application/json"), Produces("application/json")]
+        public async Task<IActionResult> PostUserAsync([FromBody] BdPdvUserInfo bdPdvUserInfo)
+        {
+            // The service reports its outcome in Status (200, 400 or 500), which becomes the HTTP
+            // status of the reply.
+            var response = await _uploadDataService.CreateBdPdvSalesUserAsync(bdPdvUserInfo);
+            return StatusCode(response.Status, response);
+        }
+
+        /// <summary>
+        /// Borra los datos de venta anteriores a los meses indicados.
+        /// 
+        /// Ejemplo de Uso:
+        /// DELETE: /api/v2/data/cleanup?monthsToKeep=6
+        /// </summary>
+        [HttpDelete("cleanup", Name = "Limpieza de Datos de Venta"), ProducesResponseType(typeof(string), 200), Produces("application/json")]
+        public async Task<IActionResult> DeleteSalesDataAsync([FromQuery] int monthsToKeep = 6, CancellationToken cancellationToken = default)
+        {
+            return Ok(await _uploadDataService.CleanupDBPdvAsync(monthsToKeep, cancellationToken));
+        }
     }
 }
