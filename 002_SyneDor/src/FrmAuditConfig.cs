@@ -39,6 +39,11 @@ namespace SyneDor
 
         private void SetupGrids()
         {
+            // Rows are added with the "Agregar" buttons; without the grids' own new-row line, which makes Mono's
+            // DataGridView fail as soon as the first bound row is added.
+            dgvPaths.AllowUserToAddRows = false;
+            dgvUserAgents.AllowUserToAddRows = false;
+
             // Paths Grid
             dgvPaths.AutoGenerateColumns = false;
             dgvPaths.Columns.Add(new DataGridViewTextBoxColumn
@@ -197,7 +202,7 @@ namespace SyneDor
 
         private void btnRemovePath_Click(object sender, EventArgs e)
         {
-            // CurrentRow can be null or the new-row placeholder, and the pattern match skips both.
+            // CurrentRow is null when the grid has no rows, and the pattern match skips it.
             if (dgvPaths.CurrentRow?.DataBoundItem is AuditValueRow row)
             {
                 _ignorePaths.Remove(row);

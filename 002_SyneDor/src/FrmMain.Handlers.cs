@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 
 namespace SyneDor;
@@ -98,7 +97,7 @@ public partial class FrmMain : Form
     {
         try
         {
-            Process.Start(new ProcessStartInfo { FileName = "http://localhost:" + txbHttp.Text.Trim(), UseShellExecute = true });
+            OpenInShell("http://localhost:" + txbHttp.Text.Trim());
         }
         catch (Exception ex)
         {

@@ -227,7 +227,7 @@ public partial class FrmMain : Form
             using var command = new SqlCommand(FrmMainSql.DatabaseExists, connection);
             command.Parameters.AddWithValue("@database", database);
             await connection.OpenAsync();
-            return await command.ExecuteScalarAsync() is not (null or DBNull);
+            return await command.ExecuteScalarAsync() is { } count and not DBNull && Convert.ToInt32(count) > 0;
         }
         catch (Exception)
         {

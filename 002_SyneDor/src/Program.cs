@@ -1,3 +1,4 @@
+using System.Net.Http;
 using Microsoft.Extensions.Configuration;
 
 namespace SyneDor;
@@ -29,6 +30,18 @@ internal static class Program
             .AddInMemoryCollection([new KeyValuePair<string, string?>("RootDataPath", rootDataPath)])
             .Build();
     }
+
+    // A route of an HTTP service at baseUrl, carrying its API key in X-Api-Key.
+    public static HttpRequestMessage ApiRequest(HttpMethod method, string baseUrl, string route, string? key)
+    {
+        var request = new HttpRequestMessage(method, baseUrl.TrimEnd('/') + "/" + route);
+        request.Headers.Add("X-Api-Key", key ?? "");
+        return request;
+    }
+
+    // A route of the WebApi on this machine, at its HttpPort and with its API key.
+    public static HttpRequestMessage WebApiRequest(HttpMethod method, string route) =>
+        ApiRequest(method, "http://localhost:" + (Configuration["HttpPort"] ?? "80"), route, Configuration["Authentication:ApiKey"]);
 
     [STAThread]
     static void Main()
