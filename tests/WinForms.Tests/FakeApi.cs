@@ -10,28 +10,31 @@ using System.Threading;
 namespace WinForms.Tests;
 
 /// <summary>
-/// A web API on 127.0.0.1 with a free port: answers "METHOD /path" from canned JSON the test sets
+/// A web API on a free port (any host name; Url names 127.0.0.1): answers "METHOD /path" from canned JSON the test sets
 /// (404 otherwise) and records every request.
 /// </summary>
 public sealed class FakeApi : IDisposable
 {
-    public sealed class Request { public string Method, Path, ApiKey, Body; }
+    public sealed class Request { public string Method, Path, Query, ApiKey, Body; }
 
     private readonly HttpListener listener = new HttpListener();
     public readonly ConcurrentDictionary<string, string> Replies = new ConcurrentDictionary<string, string>();
     public readonly ConcurrentQueue<Request> Requests = new ConcurrentQueue<Request>();
-    public string Url { get; }
+    public int Port { get; }
+    public string Url => $"http://127.0.0.1:{Port}/";
 
     public FakeApi()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        listener.Prefixes.Add(Url);
+        listener.Prefixes.Add($"http://*:{Port}/");
         listener.Start();
         new Thread(Serve) { IsBackground = true }.Start();
     }
+
+    public Request Single(string method, string path) => Take(method, path).Single();
 
     public Request[] Take(string method, string path) => Requests.Where(r => r.Method == method && r.Path == path).ToArray();
 
@@ -45,7 +48,7 @@ public sealed class FakeApi : IDisposable
             {
                 var request = new Request
                 {
-                    Method = ctx.Request.HttpMethod, Path = ctx.Request.Url.AbsolutePath,
+                    Method = ctx.Request.HttpMethod, Path = ctx.Request.Url.AbsolutePath, Query = ctx.Request.Url.Query,
                     ApiKey = ctx.Request.Headers["x-api-key"], Body = reader.ReadToEnd()
                 };
                 Requests.Enqueue(request);

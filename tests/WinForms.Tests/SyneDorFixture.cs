@@ -50,7 +50,7 @@ INSERT INTO vwCdxFecVta VALUES (1, ' ', '2026-01-10', 50, 8, 0, 0), (1, ' ', '20
     public static readonly string Root = FindRoot();
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "synedor-" + Guid.NewGuid().ToString("N"));
     public readonly int SqlPort = FreePort();
-    public readonly Http Web = new Http();
+    public readonly FakeApi Web = new FakeApi();
     public readonly List<string> Messages = new List<string>();
     public readonly Queue<string> Inputs = new Queue<string>();
     private readonly List<string> sqlLog = new List<string>();
@@ -176,57 +176,4 @@ INSERT INTO vwCdxFecVta VALUES (1, ' ', '2026-01-10', 50, 8, 0, 0), (1, ' ', '20
         try { sql.Kill(); sql.WaitForExit(5000); } catch (InvalidOperationException) { }
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
-}
-
-/// <summary>
-/// A local HTTP listener on a free port (any host name) standing for the WebApi and the statistics backend: answers
-/// "METHOD /path" from Replies (404 otherwise) and records each request.
-/// </summary>
-public sealed class Http : IDisposable
-{
-    public sealed class Request
-    {
-        public string Method, Path, Query, Key, Body;
-    }
-
-    private readonly HttpListener listener = new HttpListener();
-    public readonly int Port = SyneDorFixture.FreePort();
-    public readonly ConcurrentDictionary<string, string> Replies = new ConcurrentDictionary<string, string>();
-    public readonly ConcurrentQueue<Request> Requests = new ConcurrentQueue<Request>();
-    public string Url => "http://127.0.0.1:" + Port;
-
-    public Http()
-    {
-        listener.Prefixes.Add("http://*:" + Port + "/");
-        listener.Start();
-        new Thread(Serve) { IsBackground = true }.Start();
-    }
-
-    public Request Single(string method, string path) => Requests.Single(r => r.Method == method && r.Path == path);
-
-    private void Serve()
-    {
-        while (true)
-        {
-            HttpListenerContext ctx;
-            try { ctx = listener.GetContext(); } catch { return; }
-            using (var reader = new StreamReader(ctx.Request.InputStream))
-            {
-                var request = new Request
-                {
-                    Method = ctx.Request.HttpMethod, Path = ctx.Request.Url.AbsolutePath, Query = ctx.Request.Url.Query,
-                    Key = ctx.Request.Headers["X-Api-Key"], Body = reader.ReadToEnd()
-                };
-                Requests.Enqueue(request);
-                bool found = Replies.TryGetValue(request.Method + " " + request.Path, out string json);
-                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(found ? json : "{}");
-                ctx.Response.StatusCode = found ? 200 : 404;
-                ctx.Response.ContentType = "application/json";
-                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                ctx.Response.Close();
-            }
-        }
-    }
-
-    public void Dispose() => listener.Close();
 }

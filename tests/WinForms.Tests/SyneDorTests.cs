@@ -347,8 +347,8 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         Press("button6");
 
         Assert.Equal("Información: Usuario lector creado.", Next());
-        Http.Request post = fx.Web.Single("POST", "/api/v2/data/users");
-        Assert.Equal(("api-key", "lector", "Secreta1"), (post.Key, (string)JObject.Parse(post.Body)["UserName"], (string)JObject.Parse(post.Body)["Password"]));
+        FakeApi.Request post = fx.Web.Single("POST", "/api/v2/data/users");
+        Assert.Equal(("api-key", "lector", "Secreta1"), (post.ApiKey, (string)JObject.Parse(post.Body)["UserName"], (string)JObject.Parse(post.Body)["Password"]));
     }
 
     [Fact]
@@ -359,7 +359,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         Press("btnCleanSales");
 
         Assert.Equal("Información: Se eliminaron 10 registros.", Next());
-        Assert.Equal(("?monthsToKeep=4", "api-key"), (fx.Web.Single("DELETE", "/api/v2/data/cleanup").Query, fx.Web.Single("DELETE", "/api/v2/data/cleanup").Key));
+        Assert.Equal(("?monthsToKeep=4", "api-key"), (fx.Web.Single("DELETE", "/api/v2/data/cleanup").Query, fx.Web.Single("DELETE", "/api/v2/data/cleanup").ApiKey));
     }
 
     [Fact]
@@ -374,7 +374,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         Press("btnKdsCleanup");
         Assert.EndsWith("Registros eliminados: 2", Next());
 
-        Assert.Equal("api-key", fx.Web.Single("DELETE", "/api/v1/kds/cleanup/last").Key);
+        Assert.Equal("api-key", fx.Web.Single("DELETE", "/api/v1/kds/cleanup/last").ApiKey);
     }
 
     [Fact]
@@ -388,7 +388,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
 
         Assert.StartsWith("Limpiar AuditLogs: Se van a eliminar los AuditLogs con más de 5 día(s)", Next());
         Assert.Equal("Limpieza de AuditLogs: AuditLogs eliminados: 4, payloads eliminados: 2, total de registros: 6.", Next());
-        Assert.Equal(("?daysToKeep=5", "api-key"), (fx.Web.Single("POST", "/api/v1/maintenance/audit/cleanup").Query, fx.Web.Single("POST", "/api/v1/maintenance/audit/cleanup").Key));
+        Assert.Equal(("?daysToKeep=5", "api-key"), (fx.Web.Single("POST", "/api/v1/maintenance/audit/cleanup").Query, fx.Web.Single("POST", "/api/v1/maintenance/audit/cleanup").ApiKey));
     }
 
     [Fact]
@@ -482,8 +482,8 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
             typeof(FrmMain).GetMethod("BtnPingUrl_ClickAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, new object[] { null, EventArgs.Empty }))));
         Assert.Equal("Información: Datos recibidos", Next());
 
-        Http.Request ping = fx.Web.Single("POST", "/api/stats/ping");
-        Assert.Equal(("stats-key", "stats-key", 42, 3, "Tacos Prueba"), (fx.Web.Single("GET", "/api/stats/status").Key, ping.Key,
+        FakeApi.Request ping = fx.Web.Single("POST", "/api/stats/ping");
+        Assert.Equal(("stats-key", "stats-key", 42, 3, "Tacos Prueba"), (fx.Web.Single("GET", "/api/stats/status").ApiKey, ping.ApiKey,
             (int)JObject.Parse(ping.Body)["Client"], (int)JObject.Parse(ping.Body)["Site"], (string)JObject.Parse(ping.Body)["SiteName"]));
     }
 
@@ -493,7 +493,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         fx.Web.Replies["GET /api/clientsiteurl"] = "{id:1,client:42,site:3,url:'https://tacos.example'}";
         Press("button1");
         UiThread.WaitUntil(() => Text("txbExtUrl") == "https://tacos.example");
-        Assert.Equal(("?client=000042&site=003", "stats-key"), (fx.Web.Single("GET", "/api/clientsiteurl").Query, fx.Web.Single("GET", "/api/clientsiteurl").Key));
+        Assert.Equal(("?client=000042&site=003", "stats-key"), (fx.Web.Single("GET", "/api/clientsiteurl").Query, fx.Web.Single("GET", "/api/clientsiteurl").ApiKey));
 
         fx.Web.Replies["POST /api/clientsiteurl"] = "{id:1,client:42,site:3,url:'https://nuevo.example'}";
         Set(() => Ctl<TextBox>("txbExtUrl").Text = "https://nuevo.example");
