@@ -106,8 +106,9 @@ public sealed class TestClientTests : IClassFixture<FrmMainFixture>, IDisposable
         api.Replies["GET /api/v1/orders/localorders"] = "[{Folio:'F-001',Server:'1070',OrderStatus:0},{Folio:'F-002',Server:'1071',OrderStatus:1}]";
         api.Replies["GET /api/v1/orders/localorders/F-002"] = LocalOrder;
         Iniciar();
+        UiThread.WaitUntil(() => Ctl<Button>("BtnGetLocOrd").Enabled);
         object before = UiThread.Run(() => { Ctl<Button>("BtnGetLocOrd").PerformClick(); return Ctl<DataGridView>("DgvLocalOrd").DataSource; });
-        UiThread.WaitUntil(() => Ctl<DataGridView>("DgvLocalOrd").DataSource != before);
+        UiThread.WaitUntil(() => Ctl<DataGridView>("DgvLocalOrd").DataSource != before, 40);
         UiThread.Run(() => ClickRow(Main, "DgvLocalOrd", "DgvLocalOrd_CellClick", 1));
     }
 
