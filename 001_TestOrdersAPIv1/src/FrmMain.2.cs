@@ -53,6 +53,8 @@ namespace TestOrdersAPIv1
 			// setting it throws ArgumentOutOfRangeException.
 			this.CboLocalSta.SelectedIndex = 1;
 			this.BtnGetLocOrd.Enabled = false;
+			// Mono raises no click for a row header, so there a cell click selects the whole row.
+			if (Type.GetType("Mono.Runtime") != null) this.DgvLocalOrd.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
 			// The client fields start read-only or disabled.
 			this.TxbSta(this.PnlClients.Controls, false);
 		}

@@ -373,7 +373,8 @@ namespace TestOrdersAPIv1
                 // This overrides nothing while dgv1.ReadOnly is true, since grid-level read-only
                 // wins.
                 dgv1.RowTemplate.ReadOnly = false;
-                dgv1.RowTemplate.Height = 16;
+                // Mono draws the substitute font taller, and 16 pixels then hide the text.
+                dgv1.RowTemplate.Height = Type.GetType("Mono.Runtime") == null ? 16 : 22;
                 dgv1.RowTemplate.Resizable = DataGridViewTriState.False;
                 dgv1.ColumnHeadersDefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
                 dgv1.ColumnHeadersHeight = 20;

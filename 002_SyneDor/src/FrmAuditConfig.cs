@@ -179,6 +179,7 @@ namespace SyneDor
                 auditObj["CleanupTimeoutMinutes"] = ((int)nudCleanupTimeoutMinutes.Value).ToString();
 
                 // 4. Guardar
+                Directory.CreateDirectory(Path.GetDirectoryName(_settingsFile)!);
                 File.WriteAllText(_settingsFile, JsonConvert.SerializeObject(configObj, Formatting.Indented));
 
                 MessageBox.Show("Configuración de auditoría guardada con éxito.", "Éxito", MessageBoxButtons.OK, MessageBoxIcon.Information);

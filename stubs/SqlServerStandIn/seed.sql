@@ -45,9 +45,9 @@ CREATE TABLE PdvEmp (
     PdvEmp_Vec VARCHAR(100), PdvEmp_VecEmpPos VARCHAR(100), PdvEmp_MaxCta INT, pdvemp_deviceid VARCHAR(255));
 
 INSERT INTO PdvEmp VALUES
-    ('0001', 'JUAN PEREZ',   'JUAN',  '1', '8', '1234', 'juan@example.com',  '1', '1', hex(zeroblob(50)), hex(zeroblob(50)), 10, NULL),
-    ('0002', 'MARIA LOPEZ',  'MARIA', '2', '3', '5678', 'maria@example.com', '1', '1', hex(zeroblob(50)), hex(zeroblob(50)), 10, NULL),
-    ('0003', 'PEDRO GOMEZ',  'PEDRO', '1', '8', '0000', '',                  '0', '0', hex(zeroblob(50)), hex(zeroblob(50)), 5,  NULL);
+    ('1070', 'JUAN PEREZ',   'JUAN',  '1', '8', '1234', 'juan@example.com',  '1', '1', hex(zeroblob(50)), hex(zeroblob(50)), 10, NULL),
+    ('1071', 'MARIA LOPEZ',  'MARIA', '2', '3', '5678', 'maria@example.com', '1', '1', hex(zeroblob(50)), hex(zeroblob(50)), 10, NULL),
+    ('1072', 'PEDRO GOMEZ',  'PEDRO', '1', '8', '0000', '',                  '0', '0', hex(zeroblob(50)), hex(zeroblob(50)), 5,  NULL);
 
 CREATE VIEW vwEmp AS
 SELECT PdvEmp_Cve AS aCve, PdvEmp_NomL AS aNomL, PdvEmp_NomC AS aNomC, PdvEmp_Aut AS aAut, PdvEmp_Psw AS aPsw,
@@ -85,7 +85,7 @@ INSERT INTO PdvImp VALUES
 CREATE TABLE PdvPos (
     PdvPos_Cve VARCHAR(2) PRIMARY KEY, PdvPos_Des VARCHAR(40), PdvPos_Tip INT, PdvPos_Imp INT, PdvPos_Caj VARCHAR(10),
     PdvPos_Loc VARCHAR(2));
-INSERT INTO PdvPos VALUES ('01', 'TERMINAL 01', 1, 3, '0002', '1'), ('02', 'TERMINAL 02', 1, 3, '0002', '2');
+INSERT INTO PdvPos VALUES ('01', 'TERMINAL 01', 1, 3, '1071', '1'), ('02', 'TERMINAL 02', 1, 3, '1071', '2');
 
 -- database: BDOrders_Pdv
 -- Orders database: order types and the queue of local (web) orders; orderstatus 0 queued, 1 accepted, 2 rejected.
@@ -100,9 +100,9 @@ CREATE TABLE localorders (
     clientid VARCHAR(20), [server] VARCHAR(10), requestdate DATETIME DEFAULT CURRENT_TIMESTAMP, orderstatus INT DEFAULT 0,
     accepteddate DATETIME, requestbody VARCHAR(2147483647), newrequestbody VARCHAR(2147483647));
 INSERT INTO localorders ([production], [order], total, [server], requestdate, orderstatus, accepteddate, requestbody) VALUES
-    (1, 'W-100', 51.00, '0001', '2026-01-10 13:00:00', 1, '2026-01-10 13:05:00', '{"Order":"W-100"}'),
-    (1, 'W-101', 18.00, '0001', '2026-01-10 13:10:00', 0, NULL, '{"Order":"W-101"}'),
-    (1, 'W-102', 22.00, '0002', '2026-01-10 13:20:00', 2, '2026-01-10 13:21:00', '{"Order":"W-102"}');
+    (1, 'W-100', 51.00, '1070', '2026-01-10 13:00:00', 1, '2026-01-10 13:05:00', '{"Order":"W-100"}'),
+    (1, 'W-101', 18.00, '1070', '2026-01-10 13:10:00', 0, NULL, '{"Order":"W-101"}'),
+    (1, 'W-102', 22.00, '1071', '2026-01-10 13:20:00', 2, '2026-01-10 13:21:00', '{"Order":"W-102"}');
 
 -- database: BDPdv_Ventas
 -- Sales database the PDV uploads into: daily totals (columns named <table>_<field>) and the hash of each uploaded table.
@@ -149,8 +149,8 @@ CREATE TABLE PdvCmc (
     PdvCmc_FecBor DATETIME, PdvCmc_Sta INT, PdvCmc_Hor VARCHAR(8), PdvCmc_Tip INT, PdvCmc_Son1 INT, PdvCmc_Arc1 VARCHAR(120),
     PdvCmc_Emp VARCHAR(10), PdvCmc_NomC VARCHAR(20));
 INSERT INTO PdvCmc VALUES
-    (1, '15', '01', '1', '2026-01-10 13:00:00', NULL, 0, '13:00', 1, 1, 'C:\Sonidos\campana.wav', '0001', 'JUAN'),
-    (2, '16', '01', '1', '2026-01-10 13:05:00', NULL, 0, '13:05', 2, 0, 'C:\Sonidos\campana.wav', '0002', 'MARIA');
+    (1, '15', '01', '1', '2026-01-10 13:00:00', NULL, 0, '13:00', 1, 1, 'C:\Sonidos\campana.wav', '1070', 'JUAN'),
+    (2, '16', '01', '1', '2026-01-10 13:05:00', NULL, 0, '13:05', 2, 0, 'C:\Sonidos\campana.wav', '1071', 'MARIA');
 
 CREATE TABLE PdvCmx (PdvCmx_Cve INT, PdvCmx_Con INT PRIMARY KEY, PdvCmx_Plu VARCHAR(10), PdvCmx_NomL VARCHAR(60), PdvCmx_Can DECIMAL(18,4));
 INSERT INTO PdvCmx VALUES
@@ -182,7 +182,7 @@ CREATE TABLE PdvPag (PdvPag_Ptr INT, PdvPag_Hor, PdvPag_Fec DATETIME, PdvPag_Pos
 -- Uploaded sales: one day of totals and the accounts (pdvcta) of that day, as the upload stores them.
 DROP TABLE IF EXISTS pdvcta;
 CREATE TABLE pdvcta (
-    pdvcta_fol INT, pdvcta_cta VARCHAR(20), pdvcta_fec DATETIME, pdvcta_foltxt VARCHAR(20), pdvcta_staabi INT, pdvcta_tpo VARCHAR(4),
+    pdvcta_fol BIGINT, pdvcta_cta VARCHAR(20), pdvcta_fec DATETIME, pdvcta_foltxt VARCHAR(20), pdvcta_staabi INT, pdvcta_tpo VARCHAR(4),
     pdvcta_sub DECIMAL(18,4), pdvcta_iva DECIMAL(18,4), pdvcta_dsccalc DECIMAL(18,4), pdvcta_iepscalc DECIMAL(18,4),
     pdvcta_fechaventa DATETIME, pdvcta_status INT, pdvcta_now INT, pdvcta_dayofweek INT, pdvcta_uploaddate DATETIME DEFAULT CURRENT_TIMESTAMP);
 INSERT INTO pdvcta (pdvcta_fol, pdvcta_cta, pdvcta_fec, pdvcta_foltxt, pdvcta_staabi, pdvcta_tpo, pdvcta_sub, pdvcta_iva, pdvcta_dsccalc, pdvcta_iepscalc,
@@ -214,3 +214,7 @@ UPDATE pdvcdxvoidoutbox SET outboxstatus = 1, sentutc = sysutcdatetime() WHERE o
 UPDATE pdvcdxvoidoutbox SET outboxstatus = 2, attemptcount = attemptcount + 1, lasterror = @err,
     retryafterutc = dateadd('minute', CASE WHEN attemptcount < 5 THEN 1 << attemptcount ELSE 30 END, sysutcdatetime())
 WHERE outboxid IN (SELECT value FROM json_each(@ids));
+
+-- database: master
+CREATE TABLE IF NOT EXISTS sysdatabases (name VARCHAR(128));
+INSERT INTO sysdatabases (name) VALUES ('BDPdv'), ('BDOrders_Pdv'), ('BDPdv_Ventas'), ('BDAuth_Pdv'), ('Hangfire');

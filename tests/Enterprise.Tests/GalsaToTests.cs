@@ -97,10 +97,10 @@ public class GalsaToTests : IDisposable
         var employees = New<EmployeesOnlineOrders>();
 
         Assert.Equal(3, (await employees.ReadEmployeesAsync("%")).Count);
-        var maria = Assert.Single(await employees.ReadEmployeesAsync("0002"));
-        Assert.Equal((2, "MARIA LOPEZ", "2", 1, 10), (maria.Id, maria.Long_Name, maria.Authorization, maria.Status, maria.Max_Orders));
+        var maria = Assert.Single(await employees.ReadEmployeesAsync("1071"));
+        Assert.Equal((1071, "MARIA LOPEZ", "2", 1, 10), (maria.Id, maria.Long_Name, maria.Authorization, maria.Status, maria.Max_Orders));
         Assert.NotNull(maria.Vec_Pmp_Pos);
-        Reached("FROM [BDPdv].[dbo].[vwEmp] WHERE [aCve] LIKE @emp", "@emp = '%'", "@emp = '0002'");
+        Reached("FROM [BDPdv].[dbo].[vwEmp] WHERE [aCve] LIKE @emp", "@emp = '%'", "@emp = '1071'");
     }
 
     [Fact]
@@ -132,11 +132,11 @@ public class GalsaToTests : IDisposable
     public async Task Employee_local_orders_are_the_accepted_ones_of_that_server()
     {
         // As the /employees/{id}/orders route asks.
-        var order = Assert.Single((await New<Orders>().ReadLocalOrderAsync("", "1", "0001"))!);
+        var order = Assert.Single((await New<Orders>().ReadLocalOrderAsync("", "1", "1070"))!);
 
         Assert.Equal(("W-100", 1, "Asignada", 51.00m), (order.Order, order.OrderStatus, order.OrderStatusDescription, order.Total));
         Reached("BDOrders_Pdv> SELECT id AS folio", "FROM localorders WHERE orderstatus = @orderstatus AND server = @server",
-            "@orderstatus = 1", "@server = '0001'");
+            "@orderstatus = 1", "@server = '1070'");
     }
 
     [Fact]

@@ -128,7 +128,7 @@ public class JobsTests(WebApi web)
         {
             await pdv.OpenAsync();
             await new SqlCommand("INSERT INTO PdvCmc (PdvCmc_Cve, PdvCmc_Cta, PdvCmc_Pos, PdvCmc_Imp, PdvCmc_Fec, PdvCmc_Sta, PdvCmc_Hor, PdvCmc_Tip, PdvCmc_Son1, " +
-                "PdvCmc_Arc1, PdvCmc_Emp, PdvCmc_NomC) VALUES (77, '40', '01', '1', GETDATE(), 0, '14:00', 1, 0, 'C:\\Sonidos\\campana.wav', '0001', 'JUAN')", pdv).ExecuteNonQueryAsync();
+                "PdvCmc_Arc1, PdvCmc_Emp, PdvCmc_NomC) VALUES (77, '40', '01', '1', GETDATE(), 0, '14:00', 1, 0, 'C:\\Sonidos\\campana.wav', '1070', 'JUAN')", pdv).ExecuteNonQueryAsync();
         }
 
         var orders = await received.Task.WaitAsync(TimeSpan.FromSeconds(30));

@@ -15,7 +15,7 @@ public class OnlineOrdersRoutesTests(WebApi web)
     /// <summary>An order as 001 serializes its OrdenarNota (Newtonsoft, nulls included).</summary>
     private static string Order001(string order, string orderType, string paymentPlu) => $$"""
         {
-          "Order": "{{order}}", "Terminal": null, "Server": "0001", "Cashier": "0002", "SubTotal": 44.0, "Tax": 7.04, "Credits": 51.04,
+          "Order": "{{order}}", "Terminal": null, "Server": "1070", "Cashier": "1071", "SubTotal": 44.0, "Tax": 7.04, "Credits": 51.04,
           "Change": 0.0, "SalesType": "1", "OrderType": "{{orderType}}", "OpenStatus": "1", "Production": true, "RouteProducts": false,
           "PaymentTransactionId": "ABCDEFGHIJKLMNOPQ", "OrderComments": null,
           "Client": [{ "ClientId": "5551234", "Name": "Ana", "Address": null, "Address2": null, "City": null, "ZipCode": null, "Email": null,
@@ -75,7 +75,7 @@ public class OnlineOrdersRoutesTests(WebApi web)
         // 001's SendData reads "order" from the reply.
         Assert.Equal(("W-9001", "Cuenta registrada correctamente", 200), ((string?)body["order"], (string?)body["msg"], (int)body["status"]!));
         Assert.True((int)body["con"]! > 0); // the PdvCta identity
-        Reached("BDPdv> MERGE PdvCli", "@Cve = '5551234     '", "INSERT INTO PdvCta", "@PdvCta_Abr = '0001'", "@PdvCta_Caj = '0002'",
+        Reached("BDPdv> MERGE PdvCli", "@Cve = '5551234     '", "INSERT INTO PdvCta", "@PdvCta_Abr = '1070'", "@PdvCta_Caj = '1071'",
             "INSERT INTO PdvCdx", "@PdvCdx_Plu = '21101'", "@PdvCdx_NomL = '   EXTRA QUESO'", "INSERT INTO PdvPag", "@PdvPag_Plu = '90001'");
     }
 
@@ -96,13 +96,13 @@ public class OnlineOrdersRoutesTests(WebApi web)
         var (status, body) = await Send(HttpMethod.Post, "/api/v1/orders", Order001("W-9003", "ORDEN WEB LOCAL", "90001"));
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("Cuenta local registrada correctamente", (string?)body["msg"]);
-        Reached("BDOrders_Pdv> INSERT INTO [localorders]", "@order = 'W-9003'", "@server = '0001'");
+        Reached("BDOrders_Pdv> INSERT INTO [localorders]", "@order = 'W-9003'", "@server = '1070'");
         long id = long.Parse((string)body["folio"]!);
 
         (status, body) = await Send(HttpMethod.Get, "/api/v1/orders/localorders");
         Assert.Equal(HttpStatusCode.OK, status);
         var row = Assert.Single(body, o => (string?)o["order"] == "W-9003");
-        Assert.Equal((id.ToString(), "0001", 0), ((string?)row["folio"], (string?)row["server"], (int)row["orderStatus"]!));
+        Assert.Equal((id.ToString(), "1070", 0), ((string?)row["folio"], (string?)row["server"], (int)row["orderStatus"]!));
         Reached("FROM localorders ORDER BY requestdate ASC");
 
         (status, body) = await Send(HttpMethod.Get, $"/api/v1/orders/localorders/{id}");
@@ -111,17 +111,17 @@ public class OnlineOrdersRoutesTests(WebApi web)
         Reached("COALESCE(requestbody, '') AS requestbody FROM localorders WHERE id = @uniqueid", $"@uniqueid = {id}");
 
         // 001's ChangeLocalOrderStatus: server, status and the order it read back.
-        var patch = $$"""{ "Server": "0002", "OrderStatus": 2, "OrderData": {{body[0]!["orderData"]}} }""";
+        var patch = $$"""{ "Server": "1071", "OrderStatus": 2, "OrderData": {{body[0]!["orderData"]}} }""";
         (status, body) = await Send(HttpMethod.Patch, $"/api/v1/orders/localorders/{id}/status", patch);
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Equal(("Cuenta asignada a 0002, con estado Rechazada", "W-9003"), ((string?)body["msg"], (string?)body["order"]));
-        Reached("UPDATE localorders SET orderstatus = @orderstatus, [server] = @server", "@orderstatus = 2", "@server = '0002'", $"@uniqueid = {id}");
+        Assert.Equal(("Cuenta asignada a 1071, con estado Rechazada", "W-9003"), ((string?)body["msg"], (string?)body["order"]));
+        Reached("UPDATE localorders SET orderstatus = @orderstatus, [server] = @server", "@orderstatus = 2", "@server = '1071'", $"@uniqueid = {id}");
     }
 
     [Fact]
     public async Task Status_change_of_an_unknown_local_order_is_refused()
     {
-        var (status, body) = await Send(HttpMethod.Patch, "/api/v1/orders/localorders/999999/status", """{ "Server": "0001", "OrderStatus": 1, "OrderData": null }""");
+        var (status, body) = await Send(HttpMethod.Patch, "/api/v1/orders/localorders/999999/status", """{ "Server": "1070", "OrderStatus": 1, "OrderData": null }""");
 
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Equal("Orden con folio 999999 no se encuentra", (string?)body["msg"]);

@@ -57,14 +57,14 @@ public class StartupAuditTests(WebApi web)
         await ReadyAsync(web.Services);
         web.Sql.ClearLog();
 
-        var response = await web.Api().GetAsync("/api/v1/employees/0002?page=7");
+        var response = await web.Api().GetAsync("/api/v1/employees/1071?page=7");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         // The writer drains the queue in the background (earlier requests' rows may come first).
-        const string payload = @"(?s)@p5 = '\?page=7'.*""id"":""0002"".*INSERT INTO AuditLogPayload";
+        const string payload = @"(?s)@p5 = '\?page=7'.*""id"":""1071"".*INSERT INTO AuditLogPayload";
         var log = "";
         for (var until = DateTime.UtcNow.AddSeconds(10); !Regex.IsMatch(log = web.Sql.Log(), payload) && DateTime.UtcNow < until;) await Task.Delay(50);
-        Assert.Matches(@"(?s)@p1 = 'GET_OK'.*@p2 = 'api/v1/employees/\{id\}'.*@p3 = '/api/v1/employees/0002'.*@p5 = True.*@p7 = 200 .*@p8 = 'apikeyuser'.*INSERT INTO AuditLog \(", log);
+        Assert.Matches(@"(?s)@p1 = 'GET_OK'.*@p2 = 'api/v1/employees/\{id\}'.*@p3 = '/api/v1/employees/1071'.*@p5 = True.*@p7 = 200 .*@p8 = 'apikeyuser'.*INSERT INTO AuditLog \(", log);
         Assert.Matches(payload, log);
     }
 

@@ -135,21 +135,21 @@ public class WebApiTests(WebApi web)
     [Fact]
     public async Task Employee_reads_one_by_number()
     {
-        var (status, body, sql) = await Get("/api/v1/employees/0002", "vwEmp");
+        var (status, body, sql) = await Get("/api/v1/employees/1071", "vwEmp");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Contains("MARIA LOPEZ", body);
         Assert.DoesNotContain("JUAN PEREZ", body);
-        Assert.Contains("@emp = '0002'", sql);
+        Assert.Contains("@emp = '1071'", sql);
     }
 
     [Fact]
     public async Task Employee_orders_lists_the_accepted_local_orders_of_the_server()
     {
-        var (status, body, sql) = await Get("/api/v1/employees/0001/orders", "localorders");
+        var (status, body, sql) = await Get("/api/v1/employees/1070/orders", "localorders");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Contains("W-100", body);
         Assert.DoesNotContain("W-101", body);
-        Assert.Contains("@server = '0001'", sql);
+        Assert.Contains("@server = '1070'", sql);
         Assert.Contains("FROM localorders WHERE orderstatus = @orderstatus AND server = @server", sql);
     }
 
@@ -277,7 +277,7 @@ public class WebApiTests(WebApi web)
 
     // ---------- authentication ----------
 
-    private async Task<HttpStatusCode> StatusSigned(Action<HttpRequestMessage> sign, string path = "/api/v1/employees/0003")
+    private async Task<HttpStatusCode> StatusSigned(Action<HttpRequestMessage> sign, string path = "/api/v1/employees/1072")
     {
         var request = new HttpRequestMessage(HttpMethod.Get, path);
         sign(request);
@@ -301,7 +301,7 @@ public class WebApiTests(WebApi web)
     [Fact]
     public async Task Api_key_is_accepted_as_access_token_query()
     {
-        Assert.Equal(HttpStatusCode.OK, await StatusSigned(_ => { }, "/api/v1/employees/0003?access_token=" + WebApi.Key));
+        Assert.Equal(HttpStatusCode.OK, await StatusSigned(_ => { }, "/api/v1/employees/1072?access_token=" + WebApi.Key));
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public sealed class SyneDorFixture : IDisposable
     private const string Seed = @"
 -- database: master
 CREATE TABLE IF NOT EXISTS sysdatabases (name VARCHAR(128));
-INSERT INTO sysdatabases (name) VALUES ('BDPdv'), ('BDOrders_Pdv'), ('BDPdv_Ventas'), ('BdSeg');
+INSERT INTO sysdatabases (name) VALUES ('BdSeg');
 -- database: BdSeg
 DROP TABLE IF EXISTS SegAnos;
 CREATE TABLE SegAnos (SegAnos_Clave VARCHAR(4), SegAnos_VectorAnos VARCHAR(100));
