@@ -192,6 +192,10 @@ INSERT INTO pdvcta (pdvcta_fol, pdvcta_cta, pdvcta_fec, pdvcta_foltxt, pdvcta_st
 INSERT INTO salestotals (salestotals_fechaventa, salestotals_status, salestotals_now, salestotals_dayofweek, salestotals_subtotal, salestotals_tax,
     salestotals_totalsales, salestotals_ieps, salestotals_pluscount, salestotals_personscount, salestotals_firstorder, salestotals_lastorder) VALUES
     ('2026-01-10', 1, 0, 6, 1500, 240, 1740, 0, 12, 5, '2026-01-10 13:00:00', '2026-01-10 14:00:00');
+-- The uploaded days, as the sales database keeps them (002's FrmPdv lists them).
+DROP TABLE IF EXISTS data;
+CREATE TABLE data (data_id INT, data_salesdate DATETIME, data_createdon DATETIME, data_lastupdatedon DATETIME);
+INSERT INTO data VALUES (1, '2026-01-10', '2026-01-11 02:00:00', '2026-01-11 02:00:00');
 
 -- database: BDPdv
 -- sci: the PDV's parameter rows; CODIGO 1042 holds the key the web API reads at startup (IAuthService.GetApiKeyAsync).
