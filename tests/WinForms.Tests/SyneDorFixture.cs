@@ -70,7 +70,7 @@ INSERT INTO vwCdxFecVta VALUES (1, ' ', '2026-01-10', 50, 8, 0, 0), (1, ' ', '20
 
         string seed = Path.Combine(Dir, "seed.sql");
         File.WriteAllText(seed, File.ReadAllText(Path.Combine(Root, "stubs", "SqlServerStandIn", "seed.sql")) + Seed);
-        string standIn = Path.Combine(Build(Path.Combine(Root, "stubs", "SqlServerStandIn")), "SqlServerStandIn.dll");
+        string standIn = Path.Combine(Output(Path.Combine(Root, "stubs", "SqlServerStandIn")), "SqlServerStandIn.dll");
         sql = Process.Start(new ProcessStartInfo("dotnet", $"\"{standIn}\" 127.0.0.1 {SqlPort} \"{Path.Combine(Dir, "sqldata")}\" \"{seed}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         sql.OutputDataReceived += (s, e) => { if (e.Data != null) lock (sqlLog) sqlLog.Add(e.Data); };
@@ -89,12 +89,8 @@ INSERT INTO vwCdxFecVta VALUES (1, ' ', '2026-01-10', 50, 8, 0, 0), (1, ' ', '20
         });
     }
 
-    // Brings a net10.0 project of the repository's build up to date; gives its output folder.
-    public static string Build(string project)
-    {
-        Process.Start(new ProcessStartInfo("dotnet", $"build \"{project}\" -clp:ErrorsOnly -v:q") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
-        return Path.Combine(project, "bin", "Debug", "net10.0");
-    }
+    // The output folder of a net10.0 project, as the solution's build leaves it.
+    public static string Output(string project) => Path.Combine(project, "bin", "Debug", "net10.0");
 
     private void Answer()
     {

@@ -443,7 +443,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
     {
         string updater = Path.Combine(fx.Dir, "webapi", "Updater"), updates = Path.Combine(fx.DataPath, "Updates");
         Directory.CreateDirectory(updater);
-        foreach (string file in Directory.GetFiles(SyneDorFixture.Build(Path.Combine(SyneDorFixture.Root, "003_SierraCloudPdvUpdater"))))
+        foreach (string file in Directory.GetFiles(SyneDorFixture.Output(Path.Combine(SyneDorFixture.Root, "003_SierraCloudPdvUpdater"))))
             File.Copy(file, Path.Combine(updater, Path.GetFileName(file)), true);
         Directory.CreateDirectory(updates);
         File.WriteAllText(Path.Combine(updates, "setup.exe"), "#!/bin/sh\necho \"$PWD\" > installed.txt\n");
