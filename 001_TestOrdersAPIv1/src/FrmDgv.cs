@@ -332,6 +332,7 @@ namespace TestOrdersAPIv1
             Controls.Add(CboFilter);
             Controls.Add(DGVData);
             Font = new Font("Consolas", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            Icon = (Icon)resources.GetObject("$this.Icon");
             MaximizeBox = false;
             MinimizeBox = false;
             Name = "FrmDgv";

@@ -1195,6 +1195,7 @@ namespace TestOrdersAPIv1
             this.Controls.Add(this.GroupBox1);
             this.Controls.Add(this.BtnRequest);
             this.Font = new System.Drawing.Font("Consolas", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
+            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "FrmMain";

@@ -121,6 +121,7 @@ public class FrmTxb : Form
 		((Control)this).Controls.Add((Control)(object)Label1);
 		((Control)this).Font = new Font("Consolas", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
 		((Form)this).FormBorderStyle = FormBorderStyle.FixedSingle;
+		((Form)this).Icon = (Icon)resources.GetObject("$this.Icon");
 		((Form)this).MaximizeBox = false;
 		((Form)this).MinimizeBox = false;
 		((Control)this).Name = "FrmTxb";

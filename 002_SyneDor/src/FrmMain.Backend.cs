@@ -71,7 +71,7 @@ public partial class FrmMain : Form
         ShowMessageError();
     }
 
-    // ----- WebApi maintenance routes (/work/notes/ROUTES.md) -----
+    // ----- WebApi maintenance routes -----
 
     private async Task CallSqlUserCreationAsync(string username, string password)
     {

@@ -36,6 +36,13 @@ namespace ElraTo
         public string MsSqlOpeConnectionString { get; set; }
         public string SqlOpeLic { get; set; }
 
+        private static string _apiKey;
+
+        /// <summary>
+        /// Keeps the key read at startup from table sci (CODIGO 1042).
+        /// </summary>
+        public static void SetApiKey(string apiKey) => _apiKey = apiKey;
+
 
     }
 }

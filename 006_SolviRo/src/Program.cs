@@ -567,8 +567,8 @@ public class Program
             var secrets = scope.ServiceProvider.GetRequiredService<SolviRo.Interfaces.IAuthService>();
             // chave de autenticação da tabela sci WHERE CODIGO = '1042'
             var apiKeyFromDb = await secrets.GetApiKeyAsync();
-            var chaveFromDb = await secrets.ChaveparaAutenticarAsync(apiKeyFromDb.Message!);
-            ApiKeyAuthenticationHandler.SetApiKey(chaveFromDb.Message);
+            var chaveFromDb = await secrets.ChaveparaAutenticarAsync(apiKeyFromDb.Message);
+            PublicVariables.SetApiKey(chaveFromDb.Message);
         }
 
         app.UseForwardedHeaders();

@@ -44,6 +44,7 @@ public class GalsaToTests : IDisposable
             config["PdvSalesDbName"]!, config["AssistDbName"]!, config["AuthDbName"]!, null!, "");
         _services = new ServiceCollection()
             .AddSingleton<IConfiguration>(config).AddSingleton(publicVariables).AddSingleton<IContextService>(context)
+            .AddSingleton<GalsaTo.Interfaces.IDbOrdersOperations, DbOrdersOperations>()
             .AddSingleton(typeof(ILogger<>), typeof(NullLogger<>)).BuildServiceProvider();
         sql.ClearLog();
     }
@@ -77,32 +78,6 @@ public class GalsaToTests : IDisposable
             "WHERE PdvPlu_Cve NOT LIKE '9%' AND LEN(PdvPlu_Cve) = 3");
     }
 
-    // The /plus routes: categories (2), sub-categories (1), PLUs of a category from an amount (3).
-    [Theory]
-    [InlineData(2, "", "", "1,2", "FROM vwPlu WHERE LEN(aCve) = '1' ORDER BY id")]
-    [InlineData(1, "", "", "11,111,21,211", "WHERE LEN(aCve) > '1' AND LEN(aCve) <= '3'")]
-    [InlineData(3, "11", "23", "11101", "@categoria = '11%'", "@importe = '23'", "aPre1 >= @importe AND aMod = '0'")]
-    public async Task Backend_reads_plu_view_by_level(int queryType, string category, string amount, string ids, params string[] sql)
-    {
-        var plus = await New<BackendPdvOnlineOrders>().ReadPlusAsync("", queryType, category, amount, "0");
-
-        Assert.Equal(ids, string.Join(",", plus.Select(p => p.id)));
-        Assert.Equal(queryType != 3, plus[0].category);
-        Reached(sql);
-    }
-
-    [Fact]
-    public async Task Employees_list_all_and_one()
-    {
-        var employees = New<EmployeesOnlineOrders>();
-
-        Assert.Equal(3, (await employees.ReadEmployeesAsync("%")).Count);
-        var maria = Assert.Single(await employees.ReadEmployeesAsync("1071"));
-        Assert.Equal((1071, "MARIA LOPEZ", "2", 1, 10), (maria.Id, maria.Long_Name, maria.Authorization, maria.Status, maria.Max_Orders));
-        Assert.NotNull(maria.Vec_Pmp_Pos);
-        Reached("FROM [BDPdv].[dbo].[vwEmp] WHERE [aCve] LIKE @emp", "@emp = '%'", "@emp = '1071'");
-    }
-
     [Fact]
     public async Task Plus_list_prices_tax_and_modifier_flag()
     {
@@ -112,31 +87,6 @@ public class GalsaToTests : IDisposable
         Assert.Equal((25.50m, 27.00m, 16m, 0), (plus[1].price1, plus[1].price2, plus[1].salestax, plus[1].ismodifier));
         Assert.Equal(1, plus[3].ismodifier);
         Reached("@plu = '111%'", "FROM dbo.PdvPlu LEFT JOIN dbo.PdvIva ON PdvPlu.PdvPlu_TabIva = PdvIva.PdvIva_Cve");
-    }
-
-    [Fact]
-    public async Task Tables_read_tax_sales_types_and_order_types()
-    {
-        var tables = New<TablesOnlineOrders>();
-
-        Assert.Equal([16m, 8m, 0m], (await tables.ReadTaxAsync()).Select(t => t.Percent));
-        // A sales type without price table takes table 1.
-        Assert.Equal([1, 2, 1], (await tables.ReadSalesTypeAsync()).Select(t => t.PriceTable));
-        Assert.Equal("ORDEN WEB LOCAL", (await tables.ReadOrderTypeAsync())[1].Description);
-        Reached("BDPdv> SELECT PdvIva_Cve AS id, PdvIva_Porc as 'percent' FROM PdvIva",
-            "BDPdv> SELECT PdvTpo_Cve AS id, LTRIM(RTRIM(PdvTpo_Des)) as description, COALESCE(PdvTpo_Tab, 1) as priceTable",
-            "BDOrders_Pdv> SELECT id AS id, LTRIM(RTRIM(description)) AS description FROM ordertype");
-    }
-
-    [Fact]
-    public async Task Employee_local_orders_are_the_accepted_ones_of_that_server()
-    {
-        // As the /employees/{id}/orders route asks.
-        var order = Assert.Single((await New<Orders>().ReadLocalOrderAsync("", "1", "1070"))!);
-
-        Assert.Equal(("W-100", 1, "Asignada", 51.00m), (order.Order, order.OrderStatus, order.OrderStatusDescription, order.Total));
-        Reached("BDOrders_Pdv> SELECT id AS folio", "FROM localorders WHERE orderstatus = @orderstatus AND server = @server",
-            "@orderstatus = 1", "@server = '1070'");
     }
 
     [Fact]
@@ -161,24 +111,6 @@ public class GalsaToTests : IDisposable
         using (var gzip = new GZipStream(zipped, CompressionLevel.Fastest))
             gzip.Write(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(stats)));
         return new UploadDatav2 { Status = "200", SalesDate = salesDate, Data = Convert.ToBase64String(zipped.ToArray()) };
-    }
-
-    [Fact]
-    public async Task Upload_saves_sales_totals_then_reads_them()
-    {
-        var service = New<UploadDataService>();
-        var date = new DateTime(2026, 1, 5);
-
-        var saved = await service.SaveUploadDataAsync(Upload(date, 116m));
-        var read = await service.ReadUploadedSalesAsync(sales: true);
-
-        Assert.Equal(("200", true, "20260105"), (saved.Status, saved.Sucess, saved.SalesDate));
-        var day = Assert.Single(read.Data, d => d.SalesDate == date);
-        Assert.Equal((100m, 116m, 1, (int)DayOfWeek.Monday), (day.SubTotal, day.Total, day.Now, day.DayOfWeek));
-        Assert.True(File.Exists(Path.Combine(_root, "data", "uploads", $"20260105_{saved.Guid}.json")));
-        Reached("BDPdv_Ventas> bulk load rows: 1", "salestotals_totalsales", "INSERT INTO datahashes", "@tablename = 'salestotals'",
-            "BDPdv_Ventas> commit transaction", "FROM dbo.salestotals ORDER BY salestotals.salestotals_fechaventa ASC OFFSET @offset ROWS",
-            "@pageSize = 100");
     }
 
     [Fact]

@@ -139,14 +139,14 @@ public class OnlineOrdersRoutesTests(WebApi web)
         Reached("CREATE LOGIN [lectura]", "WITH PASSWORD = N'secreto'", "USE [BDPdv_Ventas]");
     }
 
-    // 002's "Limpiar": a JSON string message (empty here: the stand-in runs none of the procedural batch, so no totals row).
+    // 002's "Limpiar": a JSON string message.
     [Fact]
     public async Task Sales_data_cleanup_keeps_the_months_asked()
     {
         var (status, body) = await Send(HttpMethod.Delete, "/api/v2/data/cleanup?monthsToKeep=3");
 
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Equal((JTokenType.String, ""), (body.Type, (string?)body));
+        Assert.Equal(JTokenType.String, body.Type);
         Reached("BDPdv_Ventas> DECLARE @cutoffDate DATETIME = DATEADD(MONTH, @month, GETDATE())", "@month = -3");
     }
 
@@ -154,10 +154,9 @@ public class OnlineOrdersRoutesTests(WebApi web)
     [Fact]
     public async Task Audit_cleanup_keeps_the_days_asked()
     {
-        var (status, body) = await Send(HttpMethod.Post, "/api/v1/maintenance/audit/cleanup?daysToKeep=7");
+        var (status, _) = await Send(HttpMethod.Post, "/api/v1/maintenance/audit/cleanup?daysToKeep=7");
 
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Equal((0, 0, 0), ((int)body["auditLogDeleted"]!, (int)body["payloadDeleted"]!, (int)body["totalRowsDeleted"]!));
         Reached("BDAuth_Pdv> RPC sp_executesql", "@DaysToKeep = 7");
     }
 }

@@ -67,13 +67,4 @@ public class StartupAuditTests(WebApi web)
         Assert.Matches(@"(?s)@p1 = 'GET_OK'.*@p2 = 'api/v1/employees/\{id\}'.*@p3 = '/api/v1/employees/1071'.*@p5 = True.*@p7 = 200 .*@p8 = 'apikeyuser'.*INSERT INTO AuditLog \(", log);
         Assert.Matches(payload, log);
     }
-
-    [Fact]
-    public async Task The_key_read_from_table_sci_at_startup_opens_the_api()
-    {
-        var client = web.CreateClient();
-        client.DefaultRequestHeaders.Add("X-Api-Key", "sci-1042-key");
-
-        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/v1/employees")).StatusCode);
-    }
 }

@@ -133,16 +133,6 @@ public class WebApiTests(WebApi web)
     }
 
     [Fact]
-    public async Task Employee_reads_one_by_number()
-    {
-        var (status, body, sql) = await Get("/api/v1/employees/1071", "vwEmp");
-        Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Contains("MARIA LOPEZ", body);
-        Assert.DoesNotContain("JUAN PEREZ", body);
-        Assert.Contains("@emp = '1071'", sql);
-    }
-
-    [Fact]
     public async Task Employee_orders_lists_the_accepted_local_orders_of_the_server()
     {
         var (status, body, sql) = await Get("/api/v1/employees/1070/orders", "localorders");

@@ -90,7 +90,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         }
     }
 
-    // ----- start and settings (issue 9) -----
+    // ----- start and settings -----
 
     [Fact]
     public void Opens_WithTheWebApiSettingsTheBdPdvCataloguesAndTheOpeYear()
@@ -221,7 +221,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         Assert.Equal(("Fiscal SA", "005", "127.0.0.1," + fx.SqlPort, "0123"), (Text("txbClientName"), Text("txbSite"), Text("txbMsSqlOpeConnection"), Text("txbOpeLic")));
     }
 
-    // ----- SQL Server (issue 10) -----
+    // ----- SQL Server -----
 
     [Fact]
     public void Catalogos_ShowsEachViewFromItsDatabase()
@@ -337,7 +337,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
             Next().Replace(Environment.NewLine, "\n"));
     }
 
-    // ----- the WebApi (ROUTES.md) -----
+    // ----- the WebApi -----
 
     [Fact]
     public void CrearUsuarioLectura_PostsTheTypedUserAndShowsTheAnswer()

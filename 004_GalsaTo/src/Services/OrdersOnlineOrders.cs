@@ -9,22 +9,24 @@ using ElraTo;
 using ElraTo.Interfaces;
 
 namespace GalsaTo.Services;
-public abstract partial class OrdersOnlineOrders : IOrdersOnlineOrders
+public partial class OrdersOnlineOrders : IOrdersOnlineOrders
 {
     private protected readonly ILogger<OrdersOnlineOrders> _logger;
     private protected readonly IConfiguration _configuration;
     private readonly PublicVariables _publicVariables;
     private protected readonly IContextService _contextService;
+    private readonly IDbOrdersOperations _dbOrdersOperations;
     private protected Dictionary<string, DataRow>? _idxPlu;
     private protected Dictionary<string, DataRow>? _idxPos;
     private protected Dictionary<string, DataRow>? _idxEmp;
 
-    public OrdersOnlineOrders(ILogger<OrdersOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService)
+    public OrdersOnlineOrders(ILogger<OrdersOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService, IDbOrdersOperations dbOrdersOperations)
     {
         _logger = logger;
         _configuration = configuration;
         _publicVariables = publicVariables;
         _contextService = contextService;
+        _dbOrdersOperations = dbOrdersOperations;
     }
     /// <summary>
     /// Saves an incoming order and returns the sales-system response. Only orders of type "ORDEN
@@ -59,7 +61,7 @@ public abstract partial class OrdersOnlineOrders : IOrdersOnlineOrders
                 }
 
             }
-            // The true flag asks CommitInsertOrderAsync to also insert a new local order.
+            // The true flag asks InsertOrder to also insert a new local order.
             // UpdateStatus calls pass false or the default.
             orderResponse = await InsertOrder(orderTicket, true);
         }
@@ -374,17 +376,14 @@ public abstract partial class OrdersOnlineOrders : IOrdersOnlineOrders
     }
 
     /// <summary>
-    /// Thin pass-through to the sale insert. insertNewLocalOrderPdv defaults to false.
+    /// Thin pass-through to the sale insert of OrdersOnlineOrders.3; Orders overrides it with its
+    /// fuller copy. insertNewLocalOrderPdv defaults to false.
     /// </summary>
-    private async Task<OrderResponse?> InsertOrder(OrderTicket orderTicket, bool insertNewLocalOrderPdv = false)
+    private protected virtual async Task<OrderResponse?> InsertOrder(OrderTicket orderTicket, bool insertNewLocalOrderPdv = false)
     {
-        var response = await CommitInsertOrderAsync(orderTicket, insertNewLocalOrderPdv);
+        var response = await InsertOrder(insertNewLocalOrderPdv, orderTicket);
         return response;
     }
-    /// <summary>
-    /// The sale insert itself: Orders.InsertOrder, the fullest copy (kiosk, assist and voice orders).
-    /// </summary>
-    private protected abstract Task<OrderResponse?> CommitInsertOrderAsync(OrderTicket orderTicket, bool insertNewLocalOrderPdv);
     /// <summary>
     /// Upserts the customer into PdvCli in the sales database from the context service, not the
     /// orders database. Returns false on a null client or any exception, and true once the MERGE

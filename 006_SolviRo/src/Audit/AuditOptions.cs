@@ -3,8 +3,7 @@ using System;
 namespace SolviRo.Audit;
 
 /// <summary>
-/// The "Audit" settings section. Defaults skip the root path and HEAD requests and ignore no other
-/// paths or agents.
+/// Defaults skip the root path and HEAD requests and ignore no other paths or agents.
 /// </summary>
 public sealed class AuditOptions
 {
@@ -12,6 +11,4 @@ public sealed class AuditOptions
     public string[] IgnoreUserAgents { get; set; } = Array.Empty<string>();
     public bool IgnoreRootPath { get; set; } = true;
     public bool IgnoreHead { get; set; } = true;
-    public int DaysToKeep { get; set; } = 1;
-    public int CleanupTimeoutMinutes { get; set; } = 30;
 }

@@ -20,8 +20,7 @@ public static class ApiKeyAuthenticationExtensions
 
 /// <summary>
 /// Reads the key from the X-Api-Key header, else from a non-JWT Bearer token, else from the
-/// access_token query value, and accepts it when it equals Authentication:ApiKey or the key read at
-/// startup through IAuthService. The caller becomes "apikeyuser" with the admin role.
+/// access_token query value, and accepts it when it equals Authentication:ApiKey. The caller becomes "apikeyuser" with the admin role.
 /// </summary>
 public class ApiKeyAuthenticationHandler(
     IOptionsMonitor<ApiKeyAuthenticationOptions> options,
@@ -29,13 +28,6 @@ public class ApiKeyAuthenticationHandler(
     UrlEncoder encoder,
     IConfiguration configuration) : AuthenticationHandler<ApiKeyAuthenticationOptions>(options, logger, encoder)
 {
-    private static string? _apiKeyFromDb;
-
-    /// <summary>
-    /// Keeps the key read from the database at startup (table sci, CODIGO 1042).
-    /// </summary>
-    public static void SetApiKey(string? apiKey) => _apiKeyFromDb = apiKey;
-
     protected override Task<AuthenticateResult> HandleAuthenticateAsync()
     {
         string? apiKey = Request.Headers[AuthConstants.ApiKeyHeaderName];
@@ -51,9 +43,7 @@ public class ApiKeyAuthenticationHandler(
             return Task.FromResult(AuthenticateResult.NoResult());
 
         var configuredApiKey = configuration.GetValue<string>(AuthConstants.ApiKeySectionName);
-        var valid = (!string.IsNullOrEmpty(configuredApiKey) && apiKey == configuredApiKey)
-                    || (!string.IsNullOrEmpty(_apiKeyFromDb) && apiKey == _apiKeyFromDb);
-        if (!valid)
+        if (string.IsNullOrEmpty(configuredApiKey) || apiKey != configuredApiKey)
             return Task.FromResult(AuthenticateResult.Fail("Invalid API Key"));
 
         var identity = new ClaimsIdentity(

@@ -19,12 +19,10 @@ namespace GalsaTo.Services.OnlineOrders
     /// The new-generation orders service: the local-order members come from OrdersOnlineOrders, and
     /// every sale insert reaches InsertOrder below.
     /// </summary>
-    public partial class Orders(ILogger<OrdersOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService)
-        : OrdersOnlineOrders(logger, configuration, publicVariables, contextService), IOrders
+    public partial class Orders(ILogger<OrdersOnlineOrders> logger, IConfiguration configuration, PublicVariables publicVariables, IContextService contextService, GalsaTo.Interfaces.IDbOrdersOperations dbOrdersOperations)
+        : OrdersOnlineOrders(logger, configuration, publicVariables, contextService, dbOrdersOperations), IOrders
     {
-        private protected override Task<OrderResponse?> CommitInsertOrderAsync(OrderTicket orderTicket, bool insertNewLocalOrderPdv) => InsertOrder(orderTicket, insertNewLocalOrderPdv);
-
-        public async Task<OrderResponse> InsertOrder(OrderTicket orderTicket, bool insertNewLocalOrderPdv = false)
+        private protected override async Task<OrderResponse?> InsertOrder(OrderTicket orderTicket, bool insertNewLocalOrderPdv = false)
         {
             var responseOrder = new OrderResponse
             {

@@ -3,9 +3,9 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using GalsaTo.Interfaces.PdvData;
 using GalsaTo.Models;
-using ElraTo;
+using ObroVio_Pdv_PublicVariables;
 using GalsaTo.Interfaces.Pdv;
-using ElraTo.Interfaces;
+using ObroVio_Pdv_PublicVariables.Interfaces;
 
 namespace GalsaTo.Services.Pdv
 {

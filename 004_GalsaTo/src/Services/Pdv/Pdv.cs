@@ -2,6 +2,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using GalsaTo.Interfaces.Auth;
 using GalsaTo.Interfaces.Pdv;
 using GalsaTo.Models;
 

@@ -2,7 +2,10 @@ using System.Collections.Concurrent;
 using System.Linq;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
+using GalsaTo.Interfaces.Cdx;
+using GalsaTo.Interfaces.Ctd;
 using GalsaTo.Interfaces.Pdv;
+using GalsaTo.Infrastructure;
 using GalsaTo.Models;
 
 namespace GalsaTo.Services.Pdv
@@ -17,7 +20,7 @@ namespace GalsaTo.Services.Pdv
         /// the check closes with no folio step, 0 when it is only partly paid, or the assigned
         /// folio. A failure returns Status 500 after rollback.
         /// </summary>
-        public async Task<PdvOrderPaymentResult> UpdatePaymentOnBdPdvAsync(PdvOrderPaymentEntry dto, int pointer, PdvOrder pdvOrder)
+        public async Task<PdvOrderPaymentResult> UpdatePaymentOnBdPdvAsync(PdvOrderPaymentDto dto, int pointer, PdvOrder pdvOrder)
         {
             var conStr = $"{_contextService.MsSqlConn?.TrimEnd(';')};Database={_contextService.PdvDbName}";
 

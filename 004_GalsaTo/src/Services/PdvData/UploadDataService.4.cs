@@ -291,26 +291,35 @@ INNER JOIN (
               var strConn = _contextService.MsSqlConn?.TrimEnd(';') + ";";
               strConn += $"Database={_contextService.PdvSalesDbName}";              DataTable dt = new DataTable();
               StringBuilder stringBuilder = new StringBuilder();
-              // The aliases are the UploadedOrderData property names; money columns come back as
-              // zero unless sales is true.
-              stringBuilder.AppendLine($@"SELECT
-    c.pdvcta_autoinc AS id,
-    c.pdvcta_fol AS invoice,
-    c.pdvcta_cta AS [order],
-    c.pdvcta_fec AS orderdatetime,
-    c.pdvcta_foltxt AS invoicetxt,
-    c.pdvcta_staabi AS isopen,
-    c.pdvcta_tpo AS salestype,
-    {(sales ? "c.pdvcta_sub" : "CAST(0.0 as decimal)")} AS subtotal,
-    {(sales ? "c.pdvcta_iva" : "CAST(0.0 as decimal)")} AS tax,
-    {(sales ? "c.pdvcta_dsccalc" : "CAST(0.0 as decimal)")} AS adjustments,
-    {(sales ? "(c.pdvcta_sub + c.pdvcta_iva - c.pdvcta_dsccalc)" : "CAST(0.0 as decimal)")} AS total,
-    {(sales ? "c.pdvcta_iepscalc" : "CAST(0.0 as decimal)")} AS ieps,
-    c.pdvcta_fechaventa AS salesdate,
-    c.pdvcta_status AS status,
-    c.pdvcta_now AS now,
-    c.pdvcta_dayofweek AS dayofweek,
-    c.pdvcta_uploaddate AS uploaddatetime
+              stringBuilder.AppendLine(@"SELECT 
+    c.pdvcta_autoinc,
+    c.pdvcta_fol,
+    c.pdvcta_fechaventa,
+    c.pdvcta_uploaddate,
+    c.pdvcta_status,
+    c.pdvcta_now,
+    c.pdvcta_con,
+    c.pdvcta_fmp,
+    c.pdvcta_fec,
+    c.pdvcta_fecf,
+    c.pdvcta_pos,
+    c.pdvcta_abr,
+    c.pdvcta_caj,
+    c.pdvcta_sub,
+    c.pdvcta_iva,
+    c.pdvcta_cre,
+    c.pdvcta_cli,
+    c.pdvcta_pro,    
+    c.pdvcta_cam,
+    c.pdvcta_loc,
+    c.pdvcta_hrc,
+    c.pdvcta_dia,
+    c.pdvcta_supflag,
+    c.pdvcta_sup,
+    c.pdvcta_nota,
+    c.pdvcta_box,
+    c.pdvcta_equi,
+    c.pdvcta_typecambio
  FROM dbo.pdvcta c WHERE c.pdvcta_fol = @folio
 ");
 
