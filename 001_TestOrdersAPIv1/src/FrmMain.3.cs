@@ -241,7 +241,7 @@ public partial class FrmMain : System.Windows.Forms.Form
                             dtSubPlus.Columns.Add("subtotal", Type.GetType("System.Decimal"));
                             dtSubPlus.Columns.Add("tax", Type.GetType("System.Decimal"));
                             dtSubPlus.Columns.Add("taxtable", Type.GetType("System.String"));
-                            int num4 = RandomNumberSimple(checked(dtPlusCat.Rows.Count - 1));
+                            int num4 = RandomNumberSimple(dtPlusCat.Rows.Count);
                             if (Operators.ConditionalCompareObjectEqual(dtPlusCat.Rows[num4]["Mod"], "1", TextCompare: false))
                             {
                                 // Decrementing i before continue retries this slot, so a skipped

@@ -15,8 +15,10 @@ namespace SyneDor;
 /// </summary>
 public partial class FrmMain : Form
 {
-    // Opens a URL or a folder with the desktop's program for it ("Abrir Api...", "Bitacoras").
-    internal static Action<string> OpenInShell = target => Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true });
+    // Opens a URL or a folder with the desktop's program for it ("Abrir Api...", "Bitacoras"); outside Windows through xdg-open.
+    internal static Action<string> OpenInShell = target => Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+        ? new ProcessStartInfo { FileName = target, UseShellExecute = true }
+        : new ProcessStartInfo { FileName = "xdg-open", Arguments = "\"" + target + "\"", UseShellExecute = false });
 
     // The WebApi's Windows service: the name the 003 updater also reads, and the WebApi's exe beside its appsettings.json.
     private static string ServiceName => Program.Configuration["ServiceName"] ?? "WebApiCloudPdv";

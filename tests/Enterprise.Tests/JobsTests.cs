@@ -61,6 +61,12 @@ public class JobsTests(WebApi web)
         using var connection = web.Services.GetRequiredService<JobStorage>().GetConnection();
         Assert.Subset(connection.GetRecurringJobs().Select(j => j.Id).ToHashSet(), new HashSet<string> { "CleanupLogsHangfire", "EnsureBrokerDb" });
         var manager = (IRecurringJobManagerV2)web.Services.GetRequiredService<IRecurringJobManager>();
+        // Log files in the folder the web API writes them to: older than LogDaysHistory (7) and recent.
+        string oldLog = Path.Combine(web.Root, "Logs", "webapi_20200101.log"), newLog = Path.Combine(web.Root, "Logs", "webapi_today.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(oldLog)!);
+        File.WriteAllText(oldLog, "old");
+        File.SetLastWriteTime(oldLog, DateTime.Today.AddDays(-8));
+        File.WriteAllText(newLog, "new");
         web.Sql.ClearLog();
 
         await SucceededAsync(manager.TriggerJob("CleanupLogsHangfire"));
@@ -69,6 +75,7 @@ public class JobsTests(WebApi web)
         var log = web.Sql.Log("FROM PdvPrm");
         Assert.Contains("BDAuth_Pdv> ", log);
         Assert.Contains("is_broker_enabled", log);
+        Assert.Equal((false, true), (File.Exists(oldLog), File.Exists(newLog)));
     }
 
     [Fact]

@@ -168,13 +168,22 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
     [Fact]
     public void AbrirApi_OpensTheWebApiOnItsPort()
     {
-        string opened = null;
-        FrmMain.OpenInShell = target => opened = target;
-        Set(() => Ctl<TextBox>("txbHttp").Text = "6010");
-        Press("button2");
-        UiThread.WaitUntil(() => opened != null);
+        // The desktop's opener, as xdg-open on PATH: it keeps what it is given.
+        string bin = Path.Combine(fx.Dir, "bin"), opened = Path.Combine(fx.Dir, "opened.txt");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        Process.Start("chmod", $"+x \"{Path.Combine(bin, "xdg-open")}\"").WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            Set(() => Ctl<TextBox>("txbHttp").Text = "6010");
+            Press("button2");
+            UiThread.WaitUntil(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
 
-        Assert.Equal("http://localhost:6010", opened);
+        Assert.Equal("http://localhost:6010", File.ReadAllText(opened).Trim());
     }
 
     [Fact]
@@ -443,13 +452,13 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
     {
         string updater = Path.Combine(fx.Dir, "webapi", "Updater"), updates = Path.Combine(fx.DataPath, "Updates");
         Directory.CreateDirectory(updater);
-        foreach (string file in Directory.GetFiles(SyneDorFixture.Output(Path.Combine(SyneDorFixture.Root, "003_SierraCloudPdvUpdater"))))
+        // The updater as the build placed it beside the web API.
+        foreach (string file in Directory.GetFiles(Path.Combine(SyneDorFixture.Output(Path.Combine(SyneDorFixture.Root, "006_SolviRo")), "Updater")))
             File.Copy(file, Path.Combine(updater, Path.GetFileName(file)), true);
         Directory.CreateDirectory(updates);
         File.WriteAllText(Path.Combine(updates, "setup.exe"), "#!/bin/sh\necho \"$PWD\" > installed.txt\n");
         Process.Start("chmod", $"+x \"{Path.Combine(updates, "setup.exe")}\"").WaitForExit();
-        File.WriteAllText(Path.Combine(fx.Dir, "webapi", "SolviRo.exe"), "");
-        UpdateApp.UpdaterFile = Path.Combine(updater, "SierraCloudPdvUpdater");
+        File.WriteAllText(Path.Combine(fx.Dir, "webapi", "SolviRo"), "");
         try
         {
             Press("btnUpdate");
@@ -464,8 +473,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         }
         finally
         {
-            UpdateApp.UpdaterFile = null;
-            File.Delete(Path.Combine(fx.Dir, "webapi", "SolviRo.exe"));
+            File.Delete(Path.Combine(fx.Dir, "webapi", "SolviRo"));
         }
     }
 

@@ -131,7 +131,7 @@ public sealed class TestClientTests : IClassFixture<FrmMainFixture>, IDisposable
         OrdenarNota ord = GeneraCuenta(ivaInc: true, pagos: false);
 
         Assert.InRange(ord.Plus.Count, 1, 10);
-        Assert.All(ord.Plus, p => Assert.Contains(p.plu, new[] { "10001", "10002" }));
+        Assert.All(ord.Plus, p => Assert.Contains(p.plu, new[] { "10001", "10002", "10005" }));
         Assert.All(ord.Plus, p => Assert.Equal(p.Quantity * p.UnitPrice, p.SubTotal));
         Assert.Equal("Cliente Prueba", ord.Client.Single().Name);
         Assert.Equal(("ORDEN WEB ONLINE", "1", 17), (ord.OrderType, ord.SalesType, ord.PaymentTransactionId.Length));
@@ -139,6 +139,11 @@ public sealed class TestClientTests : IClassFixture<FrmMainFixture>, IDisposable
         Assert.Equal(ord.SubTotal + ord.Tax, ord.Credits);
         var ui = UiThread.Run(() => (Ctl<TextBox>("TxbCuenta").Text, Ctl<TextBox>("TxbSubTotal").Text, Ctl<Button>("BtnSend").Enabled));
         Assert.Equal((ord.Order, ord.SubTotal.ToString("N2"), true), ui);
+        // Every product can be drawn, the last of the catalogue too.
+        var drawn = new HashSet<string>();
+        for (int i = 0; i < 40 && drawn.Count < 3; i++)
+            drawn.UnionWith(GeneraCuenta(ivaInc: true, pagos: false).Plus.Select(p => p.plu));
+        Assert.Equal(3, drawn.Count);
     }
 
     [Theory]

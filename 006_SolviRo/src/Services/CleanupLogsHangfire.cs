@@ -139,9 +139,8 @@ public class CleanupLogsHangfire(IConfiguration configuration, ILogger<CleanupLo
         try
         {
             var days = Convert.ToInt32(_configuration["LogDaysHistory"]);
-            // The root path is concatenated without a separator, so the configured value must end
-            // with one for "logs" to land in the right folder.
-            var logsDir = _configuration["RootDataPath"] + "logs";
+            // The folder the web API writes its logs to (Program.cs).
+            var logsDir = Path.Combine(publicVariables.RootDataPath ?? _configuration["RootDataPath"] ?? "", "Logs");
             var files = Directory.GetFiles(logsDir);
             _logger.LogDebug("SessionID: {Guid} {ClientIP} {StatusCode} {RequestMethod} / User: {UserName} - CleanupLogFiles - deleting files older than {Days} days in {Dir}", guid, ipa, 100, "UPDATE", "anonymous@pos.example", days, logsDir);
             foreach (var file in files)
