@@ -21,10 +21,16 @@ sealed class Store(string dir)
         c.Open();
         var inv = CultureInfo.InvariantCulture;
         c.CreateFunction("len", (object s) => s is null or DBNull ? null : (object)(long)Str(s).TrimEnd(' ').Length);
-        c.CreateFunction("getdate", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", inv), false);
-        c.CreateFunction("sysutcdatetime", () => DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", inv), false);
-        c.CreateFunction("getutcdate", () => DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", inv), false);
-        c.CreateFunction("dateadd", (string unit, double n, object d) => d is null or DBNull ? null : DateAdd(unit, n, DateTime.Parse(Str(d), inv)).ToString("yyyy-MM-dd HH:mm:ss.fff", inv));
+        c.CreateFunction("getdate", () => Stamp(DateTime.Now), false);
+        c.CreateFunction("sysutcdatetime", () => Stamp(DateTime.UtcNow), false);
+        c.CreateFunction("getutcdate", () => Stamp(DateTime.UtcNow), false);
+        c.CreateFunction("dateadd", (string unit, double n, object d) => d is null or DBNull ? null : Stamp(DateAdd(unit, n, DateTime.Parse(Str(d), inv))));
+        c.CreateFunction("hashbytes", (string alg, object s) => s is null or DBNull ? null : System.Security.Cryptography.SHA256.HashData(Encoding.Unicode.GetBytes(Str(s))));
+        // The databases are the files of the data folder; objects of the current one are SQLite's own catalog.
+        c.CreateFunction("db_id", (string name) => Databases().Select((n, i) => (n, i)).FirstOrDefault(x => x.n.Equals(name, StringComparison.OrdinalIgnoreCase)) is { n: not null } x ? (object)(long)(x.i + 1) : null);
+        c.CreateFunction("schema_id", (object _) => 1L);
+        c.CreateFunction("object_id", (string name) => ObjectId(c, name));
+        c.CreateFunction("object_id", (string name, string type) => ObjectId(c, name));
         c.CreateFunction("newid", () => Guid.NewGuid().ToString(), false);
         c.CreateFunction("reverse", (object s) => s is null or DBNull ? null : new string(Str(s).Reverse().ToArray()));
         c.CreateFunction("datalength", (object s) => s switch { null or DBNull => null, byte[] b => (object)(long)b.Length, _ => (long)Encoding.Unicode.GetByteCount(Str(s)) }, true);
@@ -43,6 +49,26 @@ sealed class Store(string dir)
         cmd.CommandText = "PRAGMA journal_mode=WAL";
         cmd.ExecuteNonQuery();
         return c;
+    }
+
+    /// <summary>The names of the databases: the files of the data folder.</summary>
+    public string[] Databases() => Directory.GetFiles(dir, "*.db").Select(Path.GetFileNameWithoutExtension).Order(StringComparer.OrdinalIgnoreCase).ToArray();
+
+    static object ObjectId(SqliteConnection c, string name)
+    {
+        if (name is null) return null;
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "SELECT rowid FROM main.sqlite_schema WHERE name = @n COLLATE NOCASE AND type IN ('table', 'view')";
+        cmd.Parameters.AddWithValue("@n", Regex.Replace(name, @"^(\[?dbo\]?\.)|[\[\]]", "", RegexOptions.IgnoreCase));
+        return cmd.ExecuteScalar();
+    }
+
+    /// <summary>A DATETIME as stored here: on SQL Server's 1/300 s steps, written to the millisecond, so that a value read
+    /// back and sent again as a parameter compares equal.</summary>
+    public static string Stamp(DateTime d)
+    {
+        var ms = Math.Round(Math.Round(d.Ticks % TimeSpan.TicksPerSecond / 10000.0 * 0.3) / 0.3);
+        return new DateTime(d.Ticks - d.Ticks % TimeSpan.TicksPerSecond).AddMilliseconds(ms).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
     }
 
     static DateTime DateAdd(string unit, double n, DateTime d) => unit.ToLowerInvariant() switch
@@ -152,7 +178,15 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         text = Regex.Replace(text, @"EXEC\s*\(\s*N?'SELECT '\s*\+\s*@\w+\s*\+\s*N?'\s*FROM\s+([^']+)'\s*\)", "SELECT * FROM $1", I);
         text = Regex.Replace(text, @"SET\s+FMTONLY\s+ON\s*;?\s*([\s\S]*?)\s*;?\s*SET\s+FMTONLY\s+OFF", "$1 LIMIT 0;", I);
         var vars = new Dictionary<string, object>(pars);
-        var outs = Split(text).Select(s => RunOne(s, vars)).ToList();
+        // EXEC of a procedure of the seed (-- procedure: NAME) runs its SQLite body in its place.
+        IEnumerable<Outcome> Exec(string s)
+        {
+            var e = Regex.Match(s, @"^EXEC(?:UTE)?\s+([\w.\[\]]+)\s*$", I);
+            if (!e.Success || store.Procedure(Db, e.Groups[1].Value) is not { } body) return [RunOne(s, vars)];
+            log($"{Db}> {s}\n   -> runs its body from the seed");
+            return Split(body).Select(b => RunOne(b, vars)).ToList();
+        }
+        var outs = Split(text).SelectMany(Exec).ToList();
         Notify = null;
         return outs;
     }
@@ -279,12 +313,15 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         else if (Procedural.IsMatch(stmt))
             log($"   -> not run: procedural T-SQL ({stmt.Split(' ', '\n', '\r', '\t')[0].ToUpperInvariant()})");
         else if (stmt.StartsWith("SET ", StringComparison.OrdinalIgnoreCase)) log("   -> not run: session setting (ignored)");
-        else if (Regex.IsMatch(stmt, @"\bsys\.\w|INFORMATION_SCHEMA\.|OBJECT_ID\s*\(|\bDB_ID\s*\(", I))
+        else if (Regex.IsMatch(stmt, @"\bsys\.\w|\bsysdatabases\b|INFORMATION_SCHEMA\.|OBJECT_ID\s*\(|\bDB_ID\s*\(", I))
         {
             // Service Broker is on in every database (Broker.cs stands in for query notifications).
             if (Regex.IsMatch(stmt, @"\bis_broker_enabled\b", I))
                 return new Outcome { Cols = [new("is_broker_enabled", Kind.Bit), new("service_broker_guid", Kind.Guid)], Rows = [[true, Guid.Empty]], CurCmd = 0xC1, Count = 1 };
-            // A catalog count or sum (the Hangfire dashboard's sys.sysprocesses, sys.database_files) has one row: 0 here.
+            if (Catalog(stmt) is { } catalog)
+                try { return Run(Translate(catalog, pars, out _), stmt, pars); }
+                catch (SqliteException e) { log($"   -> not run: {e.Message}"); return o; }
+            // A count or sum over another catalog (the Hangfire dashboard's sys.sysprocesses, sys.database_files): 0 here.
             if (Regex.IsMatch(stmt, @"^SELECT\s+(COUNT|SUM)\s*\(", I)) return Run("SELECT 0", stmt, pars);
             log("   -> not run: server catalog query");
         }
@@ -296,6 +333,37 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         }
         o.Counted = o.Env == null;
         return o;
+    }
+
+    // The catalog views answered here, as temporary views over SQLite's own catalog (sys_databases: the data folder's files).
+    static readonly (string Pattern, string Name, string View)[] CatalogViews =
+    [
+        (@"(?:\[?master\]?\s*\.\s*(?:\[?dbo\]?)?\s*\.\s*)?\[?sysdatabases\]?|\bsys\.databases\b", "sys_databases", null),
+        (@"\bsys\.tables\b", "sys_tables", "SELECT name, rowid AS object_id, 1 AS schema_id FROM main.sqlite_schema WHERE type = 'table'"),
+        (@"\bsys\.columns\b", "sys_columns", "SELECT m.rowid AS object_id, p.name, p.cid + 1 AS column_id FROM main.sqlite_schema m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view')"),
+        (@"\bsys\.all_objects\b", "sys_all_objects", "SELECT name, rowid AS object_id FROM main.sqlite_schema UNION ALL SELECT name, NULL FROM pragma_function_list"),
+        (@"\bINFORMATION_SCHEMA\.TABLES\b", "information_schema_tables", "SELECT 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM main.sqlite_schema WHERE type IN ('table', 'view')"),
+        (@"\bINFORMATION_SCHEMA\.VIEWS\b", "information_schema_views", "SELECT 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME FROM main.sqlite_schema WHERE type = 'view'"),
+        (@"\bINFORMATION_SCHEMA\.COLUMNS\b", "information_schema_columns", "SELECT 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.type AS DATA_TYPE FROM main.sqlite_schema m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view')"),
+    ];
+
+    /// <summary>The statement over the catalog views answered here, or null when it names another catalog.</summary>
+    string Catalog(string stmt)
+    {
+        foreach (var (pattern, name, view) in CatalogViews)
+        {
+            if (!Regex.IsMatch(stmt, pattern, I)) continue;
+            stmt = Regex.Replace(stmt, pattern, "temp." + name, I);
+            if (view != null) { Exec($"CREATE TEMP VIEW IF NOT EXISTS {name} AS {view}"); continue; }
+            Exec("DROP TABLE IF EXISTS temp.sys_databases; CREATE TEMP TABLE sys_databases (name VARCHAR(128), database_id INT)");
+            using var c = conn.CreateCommand();
+            c.CommandText = "INSERT INTO temp.sys_databases VALUES (@n, @i)";
+            foreach (var (db, i) in store.Databases().Select((db, i) => (db, i + 1)))
+            {
+                c.Parameters.Clear(); c.Parameters.AddWithValue("@n", db); c.Parameters.AddWithValue("@i", i); c.ExecuteNonQuery();
+            }
+        }
+        return Regex.IsMatch(stmt, @"\bsys\.\w|INFORMATION_SCHEMA\.", I) ? null : stmt;
     }
 
     /// <summary>The fixed list of T-SQL spellings mapped to SQLite.</summary>
@@ -313,8 +381,17 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         sql = Regex.Replace(sql, @"(?:\[(?:dbo|HangFire)\]|\b(?:dbo|HangFire))\s*\.\s*(?=[\[\w#])", "", I);
         sql = Regex.Replace(sql, @"(?<![\w\]'\[])#(\w+)", "[#$1]");
         sql = Regex.Replace(sql, @"^CREATE\s+TABLE\s+\[#", "CREATE TEMP TABLE [#", I);
+        // [WITH …] SELECT … INTO #t FROM …: a temporary table made from the query.
+        sql = Regex.Replace(sql, @"^((?:WITH\b[\s\S]*?\)\s*)?SELECT\s[\s\S]*?)\s+INTO\s+(\[#\w+\])\s+(FROM\b[\s\S]*)$", "CREATE TEMP TABLE $2 AS $1 $3", I);
+        // DELETE alias FROM table alias JOIN …: the rows of that table the join finds.
+        sql = Regex.Replace(sql, @"^DELETE\s+(?<a>\w+)\s+FROM\s+(?<t>[\w\[\].]+)\s+(?:AS\s+)?\k<a>(?<r>\s+(?:INNER\s+|LEFT\s+)?JOIN\b[\s\S]*)$",
+            m => $"DELETE FROM {m.Groups["t"].Value} WHERE rowid IN (SELECT {m.Groups["a"].Value}.rowid FROM {m.Groups["t"].Value} AS {m.Groups["a"].Value}{m.Groups["r"].Value})", I);
         sql = Regex.Replace(sql, $@"\s+WITH\s*\(\s*{Hint}(\s*,\s*{Hint})*\s*\)", "", I);
         sql = Regex.Replace(sql, @"\bTOP\s*\(\s*100\s*\)\s*PERCENT\b", "", I);
+        // OUTER APPLY of the first row of one table: a LEFT JOIN on that row's rowid.
+        sql = Regex.Replace(sql, @"\bOUTER\s+APPLY\s*\(\s*SELECT\s+TOP\s*\(?\s*1\s*\)?\s+[^()]*?\s+FROM\s+(?<t>[\w.\[\]]+)\s+(?<w>WHERE\s+[^()]*?\s+ORDER\s+BY\s+[^()]*?)\s*\)\s*(?:AS\s+)?(?<a>\w+)",
+            m => $"LEFT JOIN {m.Groups["t"].Value} AS {m.Groups["a"].Value} ON {m.Groups["a"].Value}.rowid = (SELECT rowid FROM {m.Groups["t"].Value} {m.Groups["w"].Value} LIMIT 1)", I);
+        sql = Regex.Replace(sql, @"\bCAST\s*\(\s*([^()]+?)\s+AS\s+DATE\s*\)", "date($1)", I);
         var top = Regex.Match(sql, @"^(SELECT\s+(?:DISTINCT\s+)?)TOP\s*(?:\(\s*([^)]+?)\s*\)|(\d+))\s", I);
         if (top.Success) sql = top.Groups[1].Value + sql[top.Length..].TrimEnd() + " LIMIT " + top.Groups[2].Value + top.Groups[3].Value;
         sql = Regex.Replace(sql, @"\bOFFSET\s+(\S+)\s+ROWS?\s+FETCH\s+(?:NEXT|FIRST)\s+(\S+)\s+ROWS?\s+ONLY\b", "LIMIT $2 OFFSET $1", I);
@@ -369,7 +446,8 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
                     o.Cols = Enumerable.Range(0, rd.FieldCount).Select(i => BuildCol(rd.GetName(i), i < decl.Length ? decl[i] : null, retTable, o.Rows, i)).ToList();
                 }
             }
-            var verb = Regex.Match(sql, @"^\s*(INSERT|UPDATE|DELETE|SELECT|WITH)", I).Groups[1].Value.ToUpperInvariant();
+            // After a WITH, the statement is the verb that follows the common table expressions.
+            var verb = Regex.Match(sql, @"^\s*(?:WITH\b[\s\S]*?\)\s*(?=(?:INSERT|UPDATE|DELETE|SELECT)\b))?(INSERT|UPDATE|DELETE|SELECT|WITH)", I).Groups[1].Value.ToUpperInvariant();
             o.CurCmd = verb switch { "INSERT" => 0xC3, "UPDATE" => 0xC5, "DELETE" => 0xC4, "" => 0, _ => 0xC1 };
             o.Count = o.CurCmd is 0xC3 or 0xC5 or 0xC4 ? conn.Changes() : o.Rows?.Count ?? 0;
             o.Counted = o.CurCmd != 0;
@@ -409,7 +487,7 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         decimal d => (double)d,
         float f => (double)f,
         Guid g => g.ToString(),
-        DateTime d => d.TimeOfDay == TimeSpan.Zero ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture),
+        DateTime d => d.TimeOfDay == TimeSpan.Zero ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : Store.Stamp(d),
         null => DBNull.Value,
         _ => v
     };

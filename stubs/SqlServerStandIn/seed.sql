@@ -37,7 +37,11 @@ INSERT INTO PdvPlu (PdvPlu_Cve, PdvPlu_NomL, PdvPlu_NomC, PdvPlu_Pre1, PdvPlu_Pr
     ('211',   'REFRESCOS DE LATA',   'REF LATA',    0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
     ('21101', 'REFRESCO COLA 355ML', 'COLA',        18.00, 18.00, '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
     ('90001', 'EFECTIVO',            'EFECTIVO',    0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
-    ('90002', 'TARJETA',             'TARJETA',     0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', '');
+    ('90002', 'TARJETA',             'TARJETA',     0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
+    -- Payment PLUs: '9' + the payment number (1 cash, 2 card), as the sale insert adds them up into PdvCta_91..99.
+    ('91001', 'PAGO EFECTIVO',       'EFECTIVO',    0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
+    ('92001', 'PAGO TARJETA DEBITO', 'DEBITO',      0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', ''),
+    ('92201', 'PAGO TARJETA CREDITO','CREDITO',     0,     0,     '',    '0', hex(zeroblob(100)), 0,  '2', '1', '');
 
 CREATE TABLE PdvEmp (
     PdvEmp_Cve VARCHAR(10) PRIMARY KEY, PdvEmp_NomL VARCHAR(60), PdvEmp_NomC VARCHAR(20), PdvEmp_Aut VARCHAR(10),
@@ -171,24 +175,78 @@ CREATE TABLE PdvCta (PdvCta_Con INTEGER PRIMARY KEY AUTOINCREMENT, PdvCta_Hor, P
     PdvCta_Env, PdvCta_NomCta, PdvCta_NumImp, PdvCta_TipVxt, PdvCta_StaAbi, PdvCta_Pro, PdvCta_91, PdvCta_92, PdvCta_93, PdvCta_94, PdvCta_95,
     PdvCta_96, PdvCta_97, PdvCta_98, PdvCta_99, PdvCta_Dia, PdvCta_Tip, PdvCta_Hom, PdvCta_Fwd, PdvCta_Nota, PdvCta_StaEsEfe, PdvCta_SubCalc,
     PdvCta_IvaCalc, PdvCta_StaWeb, PdvCta_IepsCalc, PdvCta_DscCalc, PdvCta_Caj, PdvCta_Hrc, PdvCta_FolTxt);
-CREATE TABLE PdvCdx (PdvCdx_Ptr INT, PdvCdx_Hor, PdvCdx_Fec DATETIME, PdvCdx_Pos, PdvCdx_Cta, PdvCdx_Not, PdvCdx_StaEnv, PdvCdx_Can DECIMAL(18,4),
+CREATE TABLE PdvCdx (PdvCdx_Cve INTEGER PRIMARY KEY AUTOINCREMENT, PdvCdx_Ptr INT, PdvCdx_Hor, PdvCdx_Fec DATETIME, PdvCdx_Pos, PdvCdx_Cta, PdvCdx_Not, PdvCdx_StaEnv, PdvCdx_Can DECIMAL(18,4),
     PdvCdx_Uni DECIMAL(18,4), PdvCdx_Sub DECIMAL(18,4), PdvCdx_Vod, PdvCdx_GteCanc, PdvCdx_HorCanc, PdvCdx_Plu VARCHAR(10), PdvCdx_Iva DECIMAL(18,4),
     PdvCdx_Abr, PdvCdx_Ord, PdvCdx_Loc, PdvCdx_Mca, Pdvcdx_Reo, PdvCdx_NomL, PdvCdx_NomC, PdvCdx_VodImp, PdvCdx_StaAbi, PdvCdx_Fwd, PdvCdx_Bono,
     PdvCdx_StaCort, PdvCdx_TabIva, PdvCdx_SubCalc, PdvCdx_IvaCalc, PdvCdx_DscCalc, PdvCdx_DscPlu, PdvCdx_AutDsc, PdvCdx_IepsCalc);
 CREATE TABLE PdvPag (PdvPag_Ptr INT, PdvPag_Hor, PdvPag_Fec DATETIME, PdvPag_Pos, PdvPag_Cta, PdvPag_Not, PdvPag_StaEnv, PdvPag_Abr, PdvPag_Ord,
     PdvPag_Loc, PdvPag_Plu VARCHAR(10), PdvPag_NomL, PdvPag_NomC, PdvPag_Imp DECIMAL(18,4), PdvPag_Pro, PdvPag_Tca, PdvPag_Nota, PdvPag_Ext);
 
+-- The sale's client (MERGE of an online order), kitchen tickets (PdvCtaTab header, PdvCdxTab lines), the PDV's schema
+-- version (46 '1' flags: the IEPS columns are written) and the modifiers (PdvMca) a voided line names.
+DROP TABLE IF EXISTS PdvCli;
+DROP TABLE IF EXISTS PdvCtaTab;
+DROP TABLE IF EXISTS PdvCdxTab;
+DROP TABLE IF EXISTS PdvVersion;
+DROP TABLE IF EXISTS PdvMca;
+CREATE TABLE PdvCli (PdvCli_Cve CHAR(12) PRIMARY KEY, PdvCli_Nom VARCHAR(60), PdvCli_Dom VARCHAR(60), PdvCli_Col VARCHAR(60), PdvCli_Ciu VARCHAR(60),
+    PdvCli_Cp VARCHAR(10), PdvCli_Email VARCHAR(80), PdvCli_Tel VARCHAR(20), PdvCli_Cel VARCHAR(20), PdvCli_Vec VARCHAR(100), PdvCli_FecAlt DATETIME,
+    PdvCli_Lin1 VARCHAR(60), PdvCli_Lin2 VARCHAR(60), PdvCli_Lin3 VARCHAR(60), PdvCli_Lin4 VARCHAR(60), PdvCli_StaCre VARCHAR(1),
+    PdvCli_MaxCreDia DECIMAL(18,4), PdvCli_MaxCreMes DECIMAL(18,4), PdvCli_MaxCreAno DECIMAL(18,4));
+CREATE TABLE PdvCtaTab (PdvCtaTab_Con INTEGER PRIMARY KEY AUTOINCREMENT, PdvCtaTab_Cve INT, PdvCtaTab_Cta VARCHAR(20), PdvCtaTab_Emp VARCHAR(10),
+    PdvCtaTab_Per VARCHAR(4), PdvCtaTab_Not VARCHAR(4), PdvCtaTab_Pos VARCHAR(2), PdvCtaTab_Tip VARCHAR(4), PdvCtaTab_Sta VARCHAR(1),
+    PdvCtaTab_Cli VARCHAR(20), PdvCtaTab_Vta VARCHAR(4));
+CREATE TABLE PdvCdxTab (PdvCdxTab_Cve INT, PdvCdxTab_Plu VARCHAR(10), PdvCdxTab_Can VARCHAR(10), PdvCdxTab_NomL VARCHAR(60), PdvCdxTab_Vod VARCHAR(1),
+    PdvCdxTab_Not VARCHAR(4));
+CREATE TABLE PdvVersion (PdvVersion_Vector VARCHAR(100));
+INSERT INTO PdvVersion VALUES ('1111111111111111111111111111111111111111111111' || substr(hex(zeroblob(27)), 1, 54));
+CREATE TABLE PdvMca (PdvMca_Cve VARCHAR(10) PRIMARY KEY, PdvMca_Des VARCHAR(60));
+INSERT INTO PdvMca VALUES ('1', 'ERROR DE CAPTURA'), ('2', 'CLIENTE CANCELO');
+
+-- The PDV's folio procedures, on a counter table of this stand-in: sale folio (sp_FolioSat), account (sp_FolioCta),
+-- kitchen ticket (sp_FolioCmd).
+DROP TABLE IF EXISTS standin_folios;
+CREATE TABLE standin_folios (folio VARCHAR(10) PRIMARY KEY, value INT);
+INSERT INTO standin_folios VALUES ('sat', 0), ('cta', 0), ('cmd', 0);
+-- procedure: sp_FolioSat
+UPDATE standin_folios SET value = value + 1 WHERE folio = 'sat' RETURNING value;
+-- procedure: sp_FolioCta
+UPDATE standin_folios SET value = value + 1 WHERE folio = 'cta' RETURNING value;
+-- procedure: sp_FolioCmd
+UPDATE standin_folios SET value = value + 1 WHERE folio = 'cmd' RETURNING value;
+
 -- database: BDPdv_Ventas
--- Uploaded sales: one day of totals and the accounts (pdvcta) of that day, as the upload stores them.
+-- Uploaded sales: one day of totals and the accounts (pdvcta) of that day with their lines (pdvcdx) and payments (pdvpag),
+-- as the upload stores them; folio 1003 is missing and 1002 came twice.
 DROP TABLE IF EXISTS pdvcta;
+DROP TABLE IF EXISTS pdvcdx;
+DROP TABLE IF EXISTS pdvpag;
+DROP VIEW IF EXISTS vwCdxFecVta;
 CREATE TABLE pdvcta (
-    pdvcta_fol BIGINT, pdvcta_cta VARCHAR(20), pdvcta_fec DATETIME, pdvcta_foltxt VARCHAR(20), pdvcta_staabi INT, pdvcta_tpo VARCHAR(4),
-    pdvcta_sub DECIMAL(18,4), pdvcta_iva DECIMAL(18,4), pdvcta_dsccalc DECIMAL(18,4), pdvcta_iepscalc DECIMAL(18,4),
+    pdvcta_fol BIGINT, pdvcta_con INT, pdvcta_cta VARCHAR(20), pdvcta_fec DATETIME, pdvcta_foltxt VARCHAR(20), pdvcta_staabi INT, pdvcta_tpo VARCHAR(4),
+    pdvcta_loc VARCHAR(2), pdvcta_pos VARCHAR(2), pdvcta_abr VARCHAR(10), pdvcta_caj VARCHAR(10), pdvcta_tip VARCHAR(4), pdvcta_cli VARCHAR(20),
+    pdvcta_sub DECIMAL(18,4), pdvcta_iva DECIMAL(18,4), pdvcta_cam DECIMAL(18,4) DEFAULT 0, pdvcta_pro DECIMAL(18,4) DEFAULT 0,
+    pdvcta_p91 DECIMAL(18,4) DEFAULT 0, pdvcta_p92 DECIMAL(18,4) DEFAULT 0, pdvcta_p93 DECIMAL(18,4) DEFAULT 0, pdvcta_p94 DECIMAL(18,4) DEFAULT 0,
+    pdvcta_p95 DECIMAL(18,4) DEFAULT 0, pdvcta_p96 DECIMAL(18,4) DEFAULT 0, pdvcta_p97 DECIMAL(18,4) DEFAULT 0, pdvcta_p98 DECIMAL(18,4) DEFAULT 0,
+    pdvcta_p99 DECIMAL(18,4) DEFAULT 0, pdvcta_subcalc DECIMAL(18,4), pdvcta_ivacalc DECIMAL(18,4), pdvcta_dsccalc DECIMAL(18,4), pdvcta_iepscalc DECIMAL(18,4),
     pdvcta_fechaventa DATETIME, pdvcta_status INT, pdvcta_now INT, pdvcta_dayofweek INT, pdvcta_uploaddate DATETIME DEFAULT CURRENT_TIMESTAMP);
-INSERT INTO pdvcta (pdvcta_fol, pdvcta_cta, pdvcta_fec, pdvcta_foltxt, pdvcta_staabi, pdvcta_tpo, pdvcta_sub, pdvcta_iva, pdvcta_dsccalc, pdvcta_iepscalc,
-    pdvcta_fechaventa, pdvcta_status, pdvcta_now, pdvcta_dayofweek) VALUES
-    (1001, '11', '2026-01-10 13:00:00', 'A1001', 0, '1', 500, 80, 0, 0, '2026-01-10', 1, 0, 6),
-    (1002, '12', '2026-01-10 14:00:00', 'A1002', 0, '2', 1000, 160, 0, 0, '2026-01-10', 1, 0, 6);
+INSERT INTO pdvcta (pdvcta_fol, pdvcta_con, pdvcta_cta, pdvcta_fec, pdvcta_foltxt, pdvcta_staabi, pdvcta_tpo, pdvcta_loc, pdvcta_pos, pdvcta_abr, pdvcta_caj,
+    pdvcta_tip, pdvcta_cli, pdvcta_sub, pdvcta_iva, pdvcta_p91, pdvcta_p92, pdvcta_dsccalc, pdvcta_iepscalc, pdvcta_fechaventa, pdvcta_status, pdvcta_now, pdvcta_dayofweek) VALUES
+    (1001, 1, '11', '2026-01-10 13:00:00', 'A1001', 0, '1', '1', '01', '1070', '1071', '1', '', 500, 80, 580, 0, 0, 0, '2026-01-10', 1, 0, 6),
+    (1002, 2, '12', '2026-01-10 14:00:00', 'A1002', 0, '2', '1', '01', '1070', '1071', '2', '', 1000, 160, 0, 1160, 0, 0, '2026-01-10', 1, 0, 6),
+    (1004, 4, '14', '2026-01-10 15:00:00', 'A1004', 0, '1', '1', '01', '1071', '1071', '1', '', 100, 16, 116, 0, 0, 0, '2026-01-10', 1, 0, 6),
+    (1002, 5, '12', '2026-01-10 14:00:00', 'A1002', 0, '2', '1', '01', '1070', '1071', '2', '', 1000, 160, 0, 1160, 0, 0, '2026-01-11', 1, 0, 0);
+CREATE TABLE pdvcdx (pdvcdx_ptr INT, pdvcdx_plu VARCHAR(10), pdvcdx_vod VARCHAR(2) DEFAULT '', pdvcdx_subcalc DECIMAL(18,4), pdvcdx_ivacalc DECIMAL(18,4),
+    pdvcdx_iepscalc DECIMAL(18,4), pdvcdx_dsccalc DECIMAL(18,4), pdvcdx_fechaventa DATETIME);
+INSERT INTO pdvcdx (pdvcdx_ptr, pdvcdx_plu, pdvcdx_vod, pdvcdx_subcalc, pdvcdx_ivacalc, pdvcdx_iepscalc, pdvcdx_dsccalc, pdvcdx_fechaventa) VALUES
+    (1, '11101', '', 500, 80, 0, 0, '2026-01-10'), (2, '11102', '', 1000, 160, 0, 0, '2026-01-10'), (2, '21101', 'V', 18, 2.88, 0, 0, '2026-01-10'),
+    (4, '21101', '', 100, 16, 0, 0, '2026-01-10'), (5, '11102', '', 1000, 160, 0, 0, '2026-01-11');
+CREATE TABLE pdvpag (pdvpag_ptr INT, pdvpag_plu VARCHAR(10), pdvpag_imp DECIMAL(18,4), pdvpag_fechaventa DATETIME);
+INSERT INTO pdvpag VALUES (1, '91001', 580, '2026-01-10'), (2, '92001', 1160, '2026-01-10'), (4, '91001', 116, '2026-01-10'), (5, '92001', 1160, '2026-01-11');
+CREATE VIEW vwCdxFecVta AS
+SELECT pdvcdx_ptr AS aPtr, pdvcdx_plu AS aPlu, pdvcdx_vod AS aVod, pdvcdx_fechaventa AS aFecVta, pdvcdx_subcalc AS aSubCalc, pdvcdx_ivacalc AS aIvaCalc,
+       pdvcdx_iepscalc AS aIepsCalc, pdvcdx_dsccalc AS adscCalc
+FROM pdvcdx;
 INSERT INTO salestotals (salestotals_fechaventa, salestotals_status, salestotals_now, salestotals_dayofweek, salestotals_subtotal, salestotals_tax,
     salestotals_totalsales, salestotals_ieps, salestotals_pluscount, salestotals_personscount, salestotals_firstorder, salestotals_lastorder) VALUES
     ('2026-01-10', 1, 0, 6, 1500, 240, 1740, 0, 12, 5, '2026-01-10 13:00:00', '2026-01-10 14:00:00');
@@ -205,7 +263,31 @@ INSERT INTO sci VALUES ('1042', 'sci-1042-key');
 
 -- database: BDOrders_Pdv
 -- The void-outbox procedures of 004 (GalsaTo.Classes.SqlBodies) that PdvCdxVoidOutboxWorker calls, in SQLite terms; a
--- table-valued @ids (dbo.bigintidlist) arrives as a JSON array. pdvcdxvoidoutbox_enqueue_from_pdvcdx is not here.
+-- table-valued @ids (dbo.bigintidlist) arrives as a JSON array. The synonyms pdvcdx, pdvmca and pdvemp are BDPdv's tables.
+-- procedure: pdvcdxvoidoutbox_enqueue_from_pdvcdx
+DROP TABLE IF EXISTS temp.src;
+CREATE TEMP TABLE src AS
+SELECT c.PdvCdx_Cve AS pdvcdx_cve, c.PdvCdx_Ptr AS pdvcdx_ptr, c.PdvCdx_Cta AS pdvcdx_cta, c.PdvCdx_Can AS pdvcdx_can, c.PdvCdx_Uni AS pdvcdx_uni,
+    c.PdvCdx_Sub AS pdvcdx_sub, c.PdvCdx_Vod AS pdvcdx_vod, c.PdvCdx_GteCanc AS pdvcdx_gtecanc, c.PdvCdx_Ord AS pdvcdx_ord, c.PdvCdx_HorCanc AS pdvcdx_horcanc,
+    c.PdvCdx_Plu AS pdvcdx_plu, c.PdvCdx_Iva AS pdvcdx_iva, c.PdvCdx_Mca AS pdvcdx_mca, rtrim(mca.PdvMca_Des) AS pdvcdx_mca_des, c.PdvCdx_NomL AS pdvcdx_noml,
+    rtrim(ord.PdvEmp_NomL) AS pdvcdx_ordname, rtrim(gtecanc.PdvEmp_NomL) AS pdvcdx_gtecancname,
+    lower(hex(hashbytes('SHA2_256', ifnull(c.PdvCdx_Cve, '') || '|' || ifnull(c.PdvCdx_Ptr, '') || '|' || ifnull(c.PdvCdx_Cta, '') || '|' ||
+        ifnull(c.PdvCdx_Plu, '') || '|' || ifnull(c.PdvCdx_HorCanc, '')))) AS keyhash
+FROM BDPdv.dbo.PdvCdx c
+LEFT JOIN BDPdv.dbo.PdvMca mca ON mca.PdvMca_Cve = c.PdvCdx_Mca
+LEFT JOIN BDPdv.dbo.PdvEmp ord ON ord.PdvEmp_Cve = c.PdvCdx_Ord
+LEFT JOIN BDPdv.dbo.PdvEmp gtecanc ON gtecanc.PdvEmp_Cve = c.PdvCdx_GteCanc
+WHERE c.PdvCdx_Vod = 'V' ORDER BY c.PdvCdx_HorCanc LIMIT @maxrows;
+UPDATE pdvcdxvoidoutbox SET pdvcdxcve = s.pdvcdx_cve, pdvcdxptr = s.pdvcdx_ptr, pdvcdxcta = s.pdvcdx_cta, pdvcdxcan = s.pdvcdx_can, pdvcdxuni = s.pdvcdx_uni,
+    pdvcdxsub = s.pdvcdx_sub, pdvcdxvod = s.pdvcdx_vod, pdvcdxgtecanc = s.pdvcdx_gtecanc, pdvcdxord = s.pdvcdx_ord, pdvcdxhorcanc = s.pdvcdx_horcanc,
+    pdvcdxplu = s.pdvcdx_plu, pdvcdxiva = s.pdvcdx_iva, pdvcdxmca = s.pdvcdx_mca, pdvcdxmcades = s.pdvcdx_mca_des, pdvcdxnoml = s.pdvcdx_noml,
+    pdvcdxordname = s.pdvcdx_ordname, pdvcdxgtecancname = s.pdvcdx_gtecancname
+FROM temp.src s WHERE s.keyhash = pdvcdxvoidoutbox.keyhash AND pdvcdxvoidoutbox.outboxstatus <> 1;
+INSERT INTO pdvcdxvoidoutbox (keyhash, pdvcdxcve, pdvcdxptr, pdvcdxcta, pdvcdxcan, pdvcdxuni, pdvcdxsub, pdvcdxvod, pdvcdxgtecanc, pdvcdxord, pdvcdxhorcanc,
+    pdvcdxplu, pdvcdxiva, pdvcdxmca, pdvcdxmcades, pdvcdxnoml, pdvcdxordname, pdvcdxgtecancname)
+SELECT s.keyhash, s.pdvcdx_cve, s.pdvcdx_ptr, s.pdvcdx_cta, s.pdvcdx_can, s.pdvcdx_uni, s.pdvcdx_sub, s.pdvcdx_vod, s.pdvcdx_gtecanc, s.pdvcdx_ord,
+    s.pdvcdx_horcanc, s.pdvcdx_plu, s.pdvcdx_iva, s.pdvcdx_mca, s.pdvcdx_mca_des, s.pdvcdx_noml, s.pdvcdx_ordname, s.pdvcdx_gtecancname
+FROM temp.src s WHERE NOT EXISTS (SELECT 1 FROM pdvcdxvoidoutbox o WHERE o.keyhash = s.keyhash);
 -- procedure: pdvcdxvoidoutbox_pick
 UPDATE pdvcdxvoidoutbox SET outboxstatus = 3
 WHERE outboxid IN (SELECT outboxid FROM pdvcdxvoidoutbox WHERE outboxstatus = 0 AND (retryafterutc IS NULL OR retryafterutc <= sysutcdatetime())
@@ -219,6 +301,3 @@ UPDATE pdvcdxvoidoutbox SET outboxstatus = 2, attemptcount = attemptcount + 1, l
     retryafterutc = dateadd('minute', CASE WHEN attemptcount < 5 THEN 1 << attemptcount ELSE 30 END, sysutcdatetime())
 WHERE outboxid IN (SELECT value FROM json_each(@ids));
 
--- database: master
-CREATE TABLE IF NOT EXISTS sysdatabases (name VARCHAR(128));
-INSERT INTO sysdatabases (name) VALUES ('BDPdv'), ('BDOrders_Pdv'), ('BDPdv_Ventas'), ('BDAuth_Pdv'), ('Hangfire');

@@ -154,11 +154,12 @@ public class JobsTests(WebApi web)
         using var backend = new HttpListener();
         backend.Prefixes.Add(url);
         backend.Start();
-        await using (var orders = new SqlConnection(web.Sql.ConnectionString("BDOrders_Pdv")))
+        // A line voided at the PDV; the worker's enqueue procedure queues it.
+        await using (var pdv = new SqlConnection(web.Sql.ConnectionString("BDPdv")))
         {
-            await orders.OpenAsync();
-            await new SqlCommand("INSERT INTO dbo.pdvcdxvoidoutbox (keyhash, pdvcdxcve, pdvcdxptr, pdvcdxcta, pdvcdxplu, pdvcdxvod, pdvcdxhorcanc, pdvcdxnoml) " +
-                "VALUES ('k-void-1', 5, 12, '15', '11101', 'V', '13:40', 'TACO DE BISTEC')", orders).ExecuteNonQueryAsync();
+            await pdv.OpenAsync();
+            await new SqlCommand("INSERT INTO dbo.PdvCdx (PdvCdx_Ptr, PdvCdx_Cta, PdvCdx_Plu, PdvCdx_Vod, PdvCdx_HorCanc, PdvCdx_NomL, PdvCdx_GteCanc, PdvCdx_Mca) " +
+                "VALUES (12, '15', '11101', 'V', '13:40', 'TACO DE BISTEC', '1071', '1')", pdv).ExecuteNonQueryAsync();
         }
         var config = web.Services.GetRequiredService<IConfiguration>();
         var backendUrl = config["PdvBackendUrl"];
@@ -172,7 +173,9 @@ public class JobsTests(WebApi web)
 
             Assert.Equal("/api/notification/send", context.Request.Url!.AbsolutePath);
             var line = Assert.Single(body.EnumerateArray());
-            Assert.Equal(("k-void-1", "11101", "V"), (line.GetProperty("keyhash").GetString(), line.GetProperty("pdvcdxplu").GetString(), line.GetProperty("pdvcdxvod").GetString()));
+            Assert.Equal(("11101", "V", "MARIA LOPEZ", "ERROR DE CAPTURA"), (line.GetProperty("pdvcdxplu").GetString(), line.GetProperty("pdvcdxvod").GetString(),
+                line.GetProperty("pdvcdxgtecancname").GetString(), line.GetProperty("pdvcdxmcades").GetString()));
+            Assert.Matches("^[0-9a-f]{64}$", line.GetProperty("keyhash").GetString());
             Assert.Contains("@ids = '[" + line.GetProperty("outboxid").GetInt64() + "]' (table)", web.Sql.Log("RPC dbo.pdvcdxvoidoutbox_marksent"));
         }
         finally

@@ -69,23 +69,26 @@ public class OnlineOrdersRoutesTests(WebApi web)
     [Fact]
     public async Task Order_from_001_is_registered_as_a_sale()
     {
-        var (status, body) = await Send(HttpMethod.Post, "/api/v1/orders", Order001("W-9001", "ORDEN WEB ONLINE", "90001"));
+        var (status, body) = await Send(HttpMethod.Post, "/api/v1/orders", Order001("W-9001", "ORDEN WEB ONLINE", "91001"));
 
         Assert.Equal(HttpStatusCode.OK, status);
         // 001's SendData reads "order" from the reply.
         Assert.Equal(("W-9001", "Cuenta registrada correctamente", 200), ((string?)body["order"], (string?)body["msg"], (int)body["status"]!));
         Assert.True((int)body["con"]! > 0); // the PdvCta identity
-        Reached("BDPdv> MERGE PdvCli", "@Cve = '5551234     '", "INSERT INTO PdvCta", "@PdvCta_Abr = '1070'", "@PdvCta_Caj = '1071'",
-            "INSERT INTO PdvCdx", "@PdvCdx_Plu = '21101'", "@PdvCdx_NomL = '   EXTRA QUESO'", "INSERT INTO PdvPag", "@PdvPag_Plu = '90001'");
+        Assert.Matches("^0*[1-9][0-9]*$", (string?)body["folio"]); // from sp_FolioSat
+        // The payment adds up in PdvCta_91; PdvVersion (46) asks for the IEPS column.
+        Reached("BDPdv> MERGE PdvCli", "@Cve = '5551234     '", "EXEC dbo.sp_FolioSat", "SELECT PdvVersion_Vector FROM PdvVersion", "INSERT INTO PdvCta",
+            "@PdvCta_Abr = '1070'", "@PdvCta_Caj = '1071'", "@PdvCta_91 = 51.04", "@PdvCdx_IepsCalc", "INSERT INTO PdvCdx", "@PdvCdx_Plu = '21101'",
+            "@PdvCdx_NomL = '   EXTRA QUESO'", "INSERT INTO PdvPag", "@PdvPag_Plu = '91001'");
     }
 
     [Fact]
     public async Task Order_with_an_unknown_payment_plu_is_refused()
     {
-        var (status, body) = await Send(HttpMethod.Post, "/api/v1/orders", Order001("W-9002", "ORDEN WEB ONLINE", "91001"));
+        var (status, body) = await Send(HttpMethod.Post, "/api/v1/orders", Order001("W-9002", "ORDEN WEB ONLINE", "93001"));
 
         Assert.Equal(HttpStatusCode.BadRequest, status);
-        Assert.Equal("Plu Pago 91001 no se encuentra", (string?)body["msg"]);
+        Assert.Equal("Plu Pago 93001 no se encuentra", (string?)body["msg"]);
         Assert.DoesNotContain("INSERT INTO PdvCta", web.Sql.Log("SELECT * FROM PdvPrm"));
     }
 

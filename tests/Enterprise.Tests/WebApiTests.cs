@@ -259,7 +259,7 @@ public class WebApiTests(WebApi web)
     {
         var (status, body, sql) = await Get("/api/v2/data/orders?pageNumber=2&pageSize=1", "FROM dbo.pdvcta");
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Contains("\"totalCount\":2,", body);
+        Assert.Contains("\"totalCount\":4,", body);
         Assert.Contains("\"order\":\"12\"", body);
         Assert.DoesNotContain("\"order\":\"11\"", body);
         Assert.Contains("@offset = 1 (int)", sql);

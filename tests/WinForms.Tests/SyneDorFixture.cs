@@ -24,9 +24,6 @@ public sealed class SyneDorFixture : IDisposable
 {
     // Appended to the sample seed; the tables the tests count are made here.
     private const string Seed = @"
--- database: master
-CREATE TABLE IF NOT EXISTS sysdatabases (name VARCHAR(128));
-INSERT INTO sysdatabases (name) VALUES ('BdSeg');
 -- database: BdSeg
 DROP TABLE IF EXISTS SegAnos;
 CREATE TABLE SegAnos (SegAnos_Clave VARCHAR(4), SegAnos_VectorAnos VARCHAR(100));
@@ -34,7 +31,7 @@ INSERT INTO SegAnos VALUES ('0001', '2018201920202021202220232024202520262027202
 -- database: BDPdv_Ventas
 DROP TABLE IF EXISTS data;
 DROP TABLE IF EXISTS pdvcta;
-DROP TABLE IF EXISTS vwCdxFecVta;
+DROP VIEW IF EXISTS vwCdxFecVta;
 DELETE FROM salestotals;
 CREATE TABLE data (data_id INT, data_salesdate DATETIME, data_createdon DATETIME, data_lastupdatedon DATETIME);
 INSERT INTO data VALUES (1, '2026-01-10', '2026-01-11 02:00:00', '2026-01-11 02:00:00'), (2, '2026-01-11', '2026-01-12 02:00:00', '2026-01-12 02:00:00');
@@ -44,6 +41,10 @@ CREATE TABLE pdvcta (pdvcta_fol BIGINT, pdvcta_fechaventa DATETIME, pdvcta_con I
     pdvcta_subcalc DECIMAL(18,4), pdvcta_ivacalc DECIMAL(18,4), pdvcta_iepscalc DECIMAL(18,4), pdvcta_dsccalc DECIMAL(18,4));
 INSERT INTO pdvcta (pdvcta_fol, pdvcta_fechaventa, pdvcta_con, pdvcta_cta, pdvcta_pos, pdvcta_tip, pdvcta_p93) VALUES
     (5, '2026-01-10', 1, 101, '01', 1, 0), (6, '2026-01-10', 2, 102, '01', 1, 0), (6, '2026-01-11', 3, 103, '01', 2, 0), (8, '2026-01-11', 4, 104, '02', 1, 0);
+-- The numbers table the web API's start-up fills (1..n).
+DROP TABLE IF EXISTS Numeros;
+CREATE TABLE Numeros (Numero BIGINT PRIMARY KEY);
+WITH RECURSIVE n(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM n WHERE x < 100) INSERT INTO Numeros SELECT x FROM n;
 CREATE TABLE vwCdxFecVta (aPtr INT, aVod CHAR(1), aFecVta DATETIME, aSubCalc DECIMAL(18,4), aIvaCalc DECIMAL(18,4), aIepsCalc DECIMAL(18,4), adscCalc DECIMAL(18,4));
 INSERT INTO vwCdxFecVta VALUES (1, ' ', '2026-01-10', 50, 8, 0, 0), (1, ' ', '2026-01-10', 25, 4, 0, 0), (1, 'V', '2026-01-10', 99, 9, 0, 0);
 ";

@@ -297,6 +297,10 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         Set(() => Ctl<TextBox>("txbMinFol", pdv).Text = "5");
         Press("btnValFol", pdv);
         Assert.Contains("BDPdv_Ventas> DECLARE @folio_inicial BIGINT = 5", fx.SqlLog(10, "@folio_inicial BIGINT = 5"));
+        // Folio 7 is missing between 6 and 8.
+        UiThread.WaitUntil(() => Ctl<DataGridView>("dataGridView1", pdv).Columns.Contains("FolioFaltante"));
+        Assert.Equal((7L, 6L, 8L), UiThread.Run(() => Ctl<DataGridView>("dataGridView1", pdv).Rows.Cast<DataGridViewRow>().Select(r =>
+            ((long)r.Cells["FolioFaltante"].Value, (long)r.Cells["FolioAnterior"].Value, (long)r.Cells["FolioSiguiente"].Value)).Single()));
     }
 
     [Fact]
