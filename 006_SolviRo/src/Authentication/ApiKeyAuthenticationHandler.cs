@@ -20,7 +20,8 @@ public static class ApiKeyAuthenticationExtensions
 
 /// <summary>
 /// Reads the key from the X-Api-Key header, else from a non-JWT Bearer token, else from the
-/// access_token query value, and accepts it when it equals Authentication:ApiKey. The caller becomes "apikeyuser" with the admin role.
+/// access_token query value, and accepts it when it equals Authentication:ApiKey. The caller
+/// becomes "apikeyuser" with the admin role.
 /// </summary>
 public class ApiKeyAuthenticationHandler(
     IOptionsMonitor<ApiKeyAuthenticationOptions> options,
