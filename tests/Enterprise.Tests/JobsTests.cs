@@ -176,7 +176,8 @@ public class JobsTests(WebApi web)
             Assert.Equal(("11101", "V", "MARIA LOPEZ", "ERROR DE CAPTURA"), (line.GetProperty("pdvcdxplu").GetString(), line.GetProperty("pdvcdxvod").GetString(),
                 line.GetProperty("pdvcdxgtecancname").GetString(), line.GetProperty("pdvcdxmcades").GetString()));
             Assert.Matches("^[0-9a-f]{64}$", line.GetProperty("keyhash").GetString());
-            Assert.Contains("@ids = '[" + line.GetProperty("outboxid").GetInt64() + "]' (table)", web.Sql.Log("RPC dbo.pdvcdxvoidoutbox_marksent"));
+            var ids = "@ids = '[" + line.GetProperty("outboxid").GetInt64() + "]' (table)";
+            Assert.Contains(ids, web.Sql.Log("RPC dbo.pdvcdxvoidoutbox_marksent", ids));
         }
         finally
         {
