@@ -863,16 +863,16 @@ namespace TestOrdersAPIv1
                 {
                     if (e.RowIndex >= 0)
                     {
-                        string str = Conversions.ToString(DGVData.SelectedRows[0].Cells["id"].Value);
-                        string mstrTxDes = Conversions.ToString(DGVData.SelectedRows[0].Cells["nombre_largo"].Value);
-                        decimal d = Conversions.ToDecimal(DGVData.SelectedRows[0].Cells["precio1"].Value);
+                        string str = Conversions.ToString(DGVData.Rows[e.RowIndex].Cells["id"].Value);
+                        string mstrTxDes = Conversions.ToString(DGVData.Rows[e.RowIndex].Cells["nombre_largo"].Value);
+                        decimal d = Conversions.ToDecimal(DGVData.Rows[e.RowIndex].Cells["precio1"].Value);
                         int salesCant;
                         if (Operators.CompareString(strCant, "", false) == 0)
                             salesCant = 1;
                         else
                             salesCant = Conversions.ToInteger(strCant);
                         decimal mdblTxTot = decimal.Multiply(d, new decimal(salesCant));
-                        string str2 = Conversions.ToString(DGVData.SelectedRows[0].Cells["mod"].Value);
+                        string str2 = Conversions.ToString(DGVData.Rows[e.RowIndex].Cells["mod"].Value);
                         Label1.Text = str;
                         Label2.Text = mstrTxDes;
                         Label3.Text = Conversions.ToString(salesCant);
@@ -909,6 +909,8 @@ namespace TestOrdersAPIv1
         /// </summary>
         private void DGVData_CellDoubleClick(object sender, System.Windows.Forms.DataGridViewCellEventArgs e)
         {
+            if (e.RowIndex < 0)
+                return;
             TestOrdersAPIv1.My.MyProject.Forms.FrmMain.TriggerFlagChange();
             strCant = string.Empty;
             LblCant.Text = string.Empty;
