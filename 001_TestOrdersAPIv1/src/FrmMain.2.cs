@@ -25,7 +25,7 @@ namespace TestOrdersAPIv1
 			SubsVars.mStrAPIUser = "1070";
 			SubsVars.mStrAPIPass = "";
 			SubsVars.mStrAbr = "1072";
-			SubsVars.mStrAbr = "1071";
+			SubsVars.mStrCaj = "1071";
 			SubsVars.mStrTerminal = "05";
 			// Runs after the defaults above, so any value it loads for the same fields replaces
 			// them before they are copied into the text boxes.
@@ -121,8 +121,8 @@ namespace TestOrdersAPIv1
 			this.lstPlusOrden = new List<PluOrden>();
 			this.lstCliente = new List<ClienteOrden>();
 			this.PrepDataTables();
-			this.TxbAbr.Text = "1072";
-			this.TxbCaj.Text = "1071";
+			this.TxbAbr.Text = SubsVars.mStrAbr;
+			this.TxbCaj.Text = SubsVars.mStrCaj;
 		}
 
 		/// <summary>

@@ -262,6 +262,8 @@ public partial class FrmMain : Form
         // including the validation return.
         BtnPrepData.Enabled = false;
         BtnPrepData.Text = "Cancelar";
+        SubsVars.mStrAbr = TxbAbr.Text;
+        SubsVars.mStrCaj = TxbCaj.Text;
         SubsVars.SaveSettingsDat();
         LstResults.Items.Clear();
         dtPlusCat = new DataTable();

@@ -115,6 +115,7 @@ public sealed class TestClientTests : IClassFixture<FrmMainFixture>, IDisposable
     [Fact]
     public void Iniciar_LoadsTheSixCataloguesWithTheSavedApiKey()
     {
+        UiThread.Run(() => { Ctl<TextBox>("TxbAbr").Text = "1071"; Ctl<TextBox>("TxbCaj").Text = "1072"; });
         Iniciar();
 
         Assert.Equal(new[] { "tables/salestype", "tables/ordertype", "plus", "tables/tax", "employees", "store" }.Select(p => "/api/v1/" + p),
@@ -123,6 +124,8 @@ public sealed class TestClientTests : IClassFixture<FrmMainFixture>, IDisposable
         var ui = UiThread.Run(() => (Ctl<ComboBox>("CboTpoVta").Items.Count, Ctl<ComboBox>("CboOrderType").Items.Count, Ctl<ComboBox>("CboAbr").Items.Count, Ctl<Button>("BtnAdd").Enabled, Ctl<Button>("BtnGetLocOrd").Enabled, Ctl<TextBox>("TxbCta").Text));
         Assert.Equal((2, 2, 3, true, true), (ui.Item1, ui.Item2, ui.Item3, ui.Item4, ui.Item5));
         Assert.Matches(@"^\d{4}$", ui.Item6);
+        // The server and cashier chosen before stay for the order.
+        Assert.Equal(("1071", "1072"), UiThread.Run(() => (Ctl<TextBox>("TxbAbr").Text, Ctl<TextBox>("TxbCaj").Text)));
     }
 
     [Fact]
