@@ -618,10 +618,10 @@ public partial class FrmMain : System.Windows.Forms.Form
             // timeout expires.
             result = Conversions.ToString(httpClient.PostAsync("", stringContent).Result.Content.ReadAsStringAsync().Result);
         }
-        catch (WebException ex)
+        catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            WebException ex2 = ex;
+            Exception ex2 = ex;
             result = ex2.Message;
             ProjectData.ClearProjectError();
         }
