@@ -402,9 +402,12 @@ public partial class FrmMain : Form
             }
 
             DgvLocalOrd.DataSource = dataTable;
-            DgvLocalOrd.Columns[0].Width = 228;
-            DgvLocalOrd.Columns[1].Width = 120;
-            DgvLocalOrd.Columns[2].Width = 100;
+            if (DgvLocalOrd.Columns.Count >= 3)
+            {
+                DgvLocalOrd.Columns[0].Width = 228;
+                DgvLocalOrd.Columns[1].Width = 120;
+                DgvLocalOrd.Columns[2].Width = 100;
+            }
             // After a reload, the row whose Folio equals the previously chosen uniqueId is
             // selected again. The comparison is ordinal and case-sensitive, and without a match
             // nothing is selected.
@@ -553,12 +556,12 @@ public partial class FrmMain : Form
     /// </summary>
     private void DgvLocalOrd_RowEnter(object sender, DataGridViewCellEventArgs e)
     {
-        if (DgvLocalOrd.SelectedRows.Count > 0 && e.RowIndex >= 0)
+        if (e.RowIndex >= 0 && e.RowIndex < DgvLocalOrd.Rows.Count)
         {
-            uniqueId = Conversions.ToString(DgvLocalOrd.SelectedRows[0].Cells["Folio"].Value);
+            uniqueId = Conversions.ToString(DgvLocalOrd.Rows[e.RowIndex].Cells["Folio"].Value);
             TxbUuid.Text = uniqueId;
-            server = DgvLocalOrd.SelectedRows[0].Cells["Server"].Value;
-            sta = DgvLocalOrd.SelectedRows[0].Cells["OrderStatus"].Value;
+            server = DgvLocalOrd.Rows[e.RowIndex].Cells["Server"].Value;
+            sta = DgvLocalOrd.Rows[e.RowIndex].Cells["OrderStatus"].Value;
             if (server == DBNull.Value)
             {
                 server = string.Empty;
