@@ -166,7 +166,14 @@ namespace TestOrdersAPIv1
         {
             SubsVars.SaveSettingsDat();
 
-            await PostAsync("123");
+            try
+            {
+                await PostAsync("123");
+            }
+            catch (Exception ex)
+            {
+                LstAddText("Error in GET: " + ex.Message);
+            }
         }
 
         private async Task PostAsync(string data)
