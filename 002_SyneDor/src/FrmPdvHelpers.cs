@@ -646,8 +646,9 @@ partial class FrmPdv
                )
                SELECT pdvcta_fechaventa, pdvcta_con
                INTO #ToCleanup
-               FROM Duplicados
-               WHERE rn > 1;
+               FROM Duplicados d
+               WHERE d.rn > 1
+                 AND NOT EXISTS (SELECT 1 FROM Duplicados k WHERE k.rn = 1 AND k.pdvcta_con = d.pdvcta_con AND k.pdvcta_fechaventa = d.pdvcta_fechaventa);
 
                -- Borrar de tablas dependientes
                DELETE x
@@ -667,6 +668,20 @@ partial class FrmPdv
                DELETE c
                FROM dbo.pdvcta c
                INNER JOIN #ToCleanup t ON c.pdvcta_con = t.pdvcta_con AND c.pdvcta_fechaventa = t.pdvcta_fechaventa;
+
+               -- Borrar copias idénticas (mismo folio, pointer y fecha), conservando una
+               WITH Copias AS (
+                   SELECT
+                       ROW_NUMBER() OVER (
+                           PARTITION BY pdvcta_fol, pdvcta_con, pdvcta_fechaventa
+                           ORDER BY pdvcta_fechaventa ASC
+                       ) AS rn
+                   FROM dbo.pdvcta
+                   WHERE pdvcta_fol IS NOT NULL
+                     AND pdvcta_fol <> 0
+               )
+               DELETE FROM Copias
+               WHERE rn > 1;
 
                DROP TABLE #ToCleanup;
             """;

@@ -386,6 +386,9 @@ sealed class SqlSession(Store store, Action<string> log) : IDisposable
         // DELETE alias FROM table alias JOIN …: the rows of that table the join finds.
         sql = Regex.Replace(sql, @"^DELETE\s+(?<a>\w+)\s+FROM\s+(?<t>[\w\[\].]+)\s+(?:AS\s+)?\k<a>(?<r>\s+(?:INNER\s+|LEFT\s+)?JOIN\b[\s\S]*)$",
             m => $"DELETE FROM {m.Groups["t"].Value} WHERE rowid IN (SELECT {m.Groups["a"].Value}.rowid FROM {m.Groups["t"].Value} AS {m.Groups["a"].Value}{m.Groups["r"].Value})", I);
+        // WITH c AS (SELECT … FROM table …) DELETE FROM c [WHERE …]: the rows of that table the expression gives so.
+        sql = Regex.Replace(sql, @"^WITH\s+(?<c>\w+)\s+AS\s*\(\s*SELECT\s+(?<s>[\s\S]*?)\s+FROM\s+(?<t>[\w\[\].]+)(?<r>[\s\S]*)\)\s*DELETE\s+(?:FROM\s+)?\k<c>(?<w>\s+WHERE\s+[\s\S]*)?$",
+            m => $"DELETE FROM {m.Groups["t"].Value} WHERE rowid IN (SELECT rowid FROM (SELECT rowid, {m.Groups["s"].Value} FROM {m.Groups["t"].Value}{m.Groups["r"].Value}){m.Groups["w"].Value})", I);
         sql = Regex.Replace(sql, $@"\s+WITH\s*\(\s*{Hint}(\s*,\s*{Hint})*\s*\)", "", I);
         sql = Regex.Replace(sql, @"\bTOP\s*\(\s*100\s*\)\s*PERCENT\b", "", I);
         // OUTER APPLY of the first row of one table: a LEFT JOIN on that row's rowid.

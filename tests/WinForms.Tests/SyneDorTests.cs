@@ -321,11 +321,14 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
         FrmPdv pdv = OpenPdv();
         Press("btnDups", pdv);
         UiThread.WaitUntil(() => Ctl<Button>("btnDelDups", pdv).Visible);
+        // Folio 5 captured twice with the same pointer and date: one of the two stays.
+        Scalar("BDPdv_Ventas", "INSERT INTO pdvcta (pdvcta_fol, pdvcta_fechaventa, pdvcta_con, pdvcta_cta, pdvcta_pos, pdvcta_tip, pdvcta_p93) VALUES (5, '2026-01-10', 1, 101, '01', 1, 0)");
         Press("btnDelDups", pdv);
 
         Assert.Equal("Eliminar Duplicados: Se van a eliminar 1 registros, ¿desea continuar?", Next());
         Assert.StartsWith("Información: Se eliminaron", Next());
         Assert.Contains("BDPdv_Ventas> DELETE c FROM dbo.pdvcta c INNER JOIN #ToCleanup t", fx.SqlLog(0));
+        Assert.Equal((1L, 1L), (Count("BDPdv_Ventas.pdvcta WHERE pdvcta_fol = 5"), Count("BDPdv_Ventas.pdvcta WHERE pdvcta_fol = 6")));
     }
 
     [Fact]
