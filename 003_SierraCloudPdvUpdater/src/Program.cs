@@ -161,8 +161,7 @@ internal class Program
             try
             {
                 logger.LogInformation("Installing service {servicename}.", serviceName);
-                // Install does not throw when sc.exe reports a failure, so Start still runs. The
-                // catch only sees failures to launch sc.exe.
+                // Install throws when sc.exe reports a failure, so Start then does not run.
                 sm.Install(serviceName, filePathWebApp, false);
 
                 logger.LogInformation("Starting service {servicename}.", serviceName);

@@ -6,7 +6,8 @@ using Microsoft.Extensions.Logging;
 namespace Sierra_Cloud_Pdv_Updater;
 
 /// <summary>
-/// Runs sc.exe synchronously for each service action and logs anything it writes to stderr.
+/// Runs sc.exe synchronously for each service action, logs anything it writes to stderr and,
+/// except for stop, throws when it exits with a failure code.
 /// </summary>
 public class ServiceManager
 {
@@ -51,11 +52,17 @@ public class ServiceManager
 
             process.WaitForExit();
 
-            // Only stderr text is treated as an error. Stdout and the exit code are not checked,
-            // so the success message below is logged whatever sc.exe reported.
+            // Stderr text is logged as an error. A nonzero exit code is logged with stdout and
+            // thrown, so the success message below is only logged when sc.exe succeeded.
             if (!string.IsNullOrEmpty(errors))
             {
                 _logger.LogCritical($"Error: " + errors);
+            }
+
+            if (process.ExitCode != 0)
+            {
+                _logger.LogCritical("Error: " + output);
+                throw new InvalidOperationException($"sc.exe create exited with code {process.ExitCode}.");
             }
         }
 
@@ -94,6 +101,12 @@ public class ServiceManager
             {
                 _logger.LogCritical($"Error: " + errors);
             }
+
+            if (process.ExitCode != 0)
+            {
+                _logger.LogCritical("Error: " + output);
+                throw new InvalidOperationException($"sc.exe start exited with code {process.ExitCode}.");
+            }
         }
 
         _logger.LogInformation("Service Started.");
@@ -105,7 +118,8 @@ public class ServiceManager
     }
 
     /// <summary>
-    /// Same pattern as Install, sending "stop" and the service name.
+    /// Same pattern as Install, sending "stop" and the service name. A failure code is not thrown,
+    /// since a restart stops a service that may not be running.
     /// </summary>
     public void Stop(string name, bool closes = false)
     {
@@ -167,6 +181,12 @@ public class ServiceManager
             if (!string.IsNullOrEmpty(errors))
             {
                 _logger.LogCritical($"Error: " + errors);
+            }
+
+            if (process.ExitCode != 0)
+            {
+                _logger.LogCritical("Error: " + output);
+                throw new InvalidOperationException($"sc.exe delete exited with code {process.ExitCode}.");
             }
         }
 

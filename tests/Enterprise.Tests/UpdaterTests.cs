@@ -56,6 +56,19 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void Install_of_a_registered_service_fails_and_does_not_start_it()
+    {
+        Run("/install");
+        Run("/stop");
+
+        string output = Run("/install");
+
+        Assert.Contains("Error on Service Install TestSvc", output);
+        Assert.DoesNotContain("Service Registered.", output);
+        Assert.Equal("STOPPED", Service()[1]);
+    }
+
+    [Fact]
     public void Stop_start_and_remove_act_on_the_registered_service()
     {
         Run("/install");
