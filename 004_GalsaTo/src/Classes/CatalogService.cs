@@ -118,6 +118,8 @@ namespace GalsaTo.Classes
                     // Builds from the cached catalog, so an index can outlive the table it came
                     // from; the two entries expire independently.
                     var dt = await GetCatalogAsync(name, ct);
+                    if (dt.Columns.Count == 0)
+                        throw new InvalidOperationException($"Catalog {table} could not be loaded.");
                     return SubsFuncsGeneric.BuildIndex(dt, keyColumnIndex);
                 });
 
