@@ -40,7 +40,7 @@ namespace GalsaTo.Classes
                     return exact;
 
                 // ISO con DateTime completo, convertir a solo fecha
-                if (DateTime.TryParse(
+                if (DateTimeOffset.TryParse(
                     value,
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.AllowLeadingWhite
@@ -48,7 +48,7 @@ namespace GalsaTo.Classes
                     | DateTimeStyles.AllowInnerWhite
                     | DateTimeStyles.AssumeLocal,
                     out var dateTime))
-                    return DateOnly.FromDateTime(dateTime);
+                    return DateOnly.FromDateTime(dateTime.DateTime);
 
                 // Último intento
                 if (DateOnly.TryParse(value, CultureInfo.InvariantCulture,
