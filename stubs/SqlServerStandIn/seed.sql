@@ -277,7 +277,7 @@ FROM BDPdv.dbo.PdvCdx c
 LEFT JOIN BDPdv.dbo.PdvMca mca ON mca.PdvMca_Cve = c.PdvCdx_Mca
 LEFT JOIN BDPdv.dbo.PdvEmp ord ON ord.PdvEmp_Cve = c.PdvCdx_Ord
 LEFT JOIN BDPdv.dbo.PdvEmp gtecanc ON gtecanc.PdvEmp_Cve = c.PdvCdx_GteCanc
-WHERE c.PdvCdx_Vod = 'V' ORDER BY c.PdvCdx_HorCanc LIMIT @maxrows;
+WHERE c.PdvCdx_Vod = 'V' AND keyhash NOT IN (SELECT keyhash FROM pdvcdxvoidoutbox) ORDER BY c.PdvCdx_HorCanc LIMIT @maxrows;
 UPDATE pdvcdxvoidoutbox SET pdvcdxcve = s.pdvcdx_cve, pdvcdxptr = s.pdvcdx_ptr, pdvcdxcta = s.pdvcdx_cta, pdvcdxcan = s.pdvcdx_can, pdvcdxuni = s.pdvcdx_uni,
     pdvcdxsub = s.pdvcdx_sub, pdvcdxvod = s.pdvcdx_vod, pdvcdxgtecanc = s.pdvcdx_gtecanc, pdvcdxord = s.pdvcdx_ord, pdvcdxhorcanc = s.pdvcdx_horcanc,
     pdvcdxplu = s.pdvcdx_plu, pdvcdxiva = s.pdvcdx_iva, pdvcdxmca = s.pdvcdx_mca, pdvcdxmcades = s.pdvcdx_mca_des, pdvcdxnoml = s.pdvcdx_noml,

@@ -67,6 +67,16 @@ BEGIN
     LEFT JOIN dbo.pdvemp AS ord ON ord.PdvEmp_Cve = pdvcdx_ord
     LEFT JOIN dbo.pdvemp AS gtecanc ON gtecanc.PdvEmp_Cve = pdvcdx_gtecanc
     WHERE pdvcdx_vod = 'V'
+      AND NOT EXISTS (
+          SELECT 1 FROM dbo.pdvcdxvoidoutbox AS ob
+          WHERE ob.keyhash = LOWER(CONVERT(VARCHAR(64), HASHBYTES('SHA2_256',
+              ISNULL(CONVERT(NVARCHAR(50), pdvcdx_cve),'') + '|' +
+              ISNULL(CONVERT(NVARCHAR(50), pdvcdx_ptr),'') + '|' +
+              ISNULL(pdvcdx_cta,'') + '|' +
+              ISNULL(pdvcdx_plu,'') + '|' +
+              ISNULL(pdvcdx_horcanc,'')
+          ), 2))
+      )
     ORDER BY pdvcdx_horcanc;
 
     UPDATE o
