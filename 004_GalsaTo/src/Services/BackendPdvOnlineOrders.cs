@@ -434,6 +434,7 @@ namespace GalsaTo.Services
                     // button 50 on tab 2 are never shown.
                     if ( boton > minLimit & boton <= maxLimit )
                     {
+                        int posicion = boton - minLimit;
                         switch ( aspecto )
                         {
                             case '3':
@@ -441,7 +442,7 @@ namespace GalsaTo.Services
                                 // That is why the last button of each column (10, 20, 30) and
                                 // every button from 40 up are skipped for it, since its span would
                                 // run off the grid.
-                                if ( (config != 'e') & boton != 10 & boton != 20 & boton != 30 & boton < 40 )
+                                if ( (config != 'e') & posicion != 10 & posicion != 20 & posicion != 30 & posicion < 40 )
                                 {
                                     lstTableroWrapper.Add( CreateCuadro( boton, lstItemTableroVista[ i ], 3 ) );
                                 }
@@ -450,7 +451,7 @@ namespace GalsaTo.Services
                             case '2':
                                 // A 2x1 cell spans two rows, so it is not placed on the last row
                                 // of any column (10, 20, 30, 40, 50).
-                                if ( (config != 'e') & boton != 10 & boton != 20 & boton != 30 & boton != 40 & boton != 50 )
+                                if ( (config != 'e') & posicion != 10 & posicion != 20 & posicion != 30 & posicion != 40 & posicion != 50 )
                                 {
                                     lstTableroWrapper.Add( CreateCuadro( boton, lstItemTableroVista[ i ], 2 ) );
                                 }
@@ -459,7 +460,7 @@ namespace GalsaTo.Services
                             case '1':
                                 // A 1x2 cell spans two columns, so it is only placed in the first
                                 // four columns (buttons up to 40) and cannot run past the fifth.
-                                if ( (config != 'e') & boton <= 40 )
+                                if ( (config != 'e') & posicion <= 40 )
                                 {
                                     lstTableroWrapper.Add( CreateCuadro( boton, lstItemTableroVista[ i ], 1 ) );
                                 }
@@ -709,7 +710,7 @@ SELECT [PdvTbt_Cve] as id
       ,LTRIM(RTRIM([PdvTbt_Des])) AS descripcion
       ,[PdvTbt_Exh] AS cuadro_config
       ,[PdvTbt_Cua] AS cuadro_aspecto
-  FROM [BDPdv].[dbo].[PdvTbt]";
+  FROM [dbo].[PdvTbt]";
 
                 string? tableroIdParam = null;
 
