@@ -13,8 +13,8 @@ namespace GalsaTo.Services
 	public class EmployeesOnlineOrders : IEmployeesOnlineOrders, Interfaces.PdvData.IEmployees
 	{
 		/// <summary>
-		/// Employee records are read from the vwEmp view, with the database name fixed in the
-		/// query.
+		/// Employee records are read from the vwEmp view in the database chosen by the
+		/// connection.
 		/// </summary>
 		private readonly ILogger<PlusOnlineOrders> _logger;
 		private readonly IConfiguration _configuration;
@@ -68,7 +68,7 @@ namespace GalsaTo.Services
     [aVecEmpPos] AS vec_pmp_pos,
     [aMaxCta] AS max_orders
 FROM
-    [BDPdv].[dbo].[vwEmp]
+    [dbo].[vwEmp]
 WHERE
     [aCve] LIKE @emp;", connection);
 
