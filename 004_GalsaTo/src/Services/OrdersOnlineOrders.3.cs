@@ -444,6 +444,7 @@ namespace GalsaTo.Services
                     // Payment amounts are grouped by the second digit of the plu. For example,
                     // payments "910" at 100 and "915" at 50 give pdvPag[1] = 150. The LIKE filter
                     // needs a PLU column in the payments table.
+                    if (plusTicket.Columns.Contains("Plu") && plusTicket.Columns.Contains("UnitPrice"))
                     for (int tipo9X = 1; tipo9X <= 9; tipo9X++)
                     {
                         object computedValue = plusTicket.Compute("Sum(UnitPrice)", "PLU like '9" + tipo9X + "%'");
