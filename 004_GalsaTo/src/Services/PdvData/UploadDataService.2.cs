@@ -14,9 +14,9 @@ public partial class UploadDataService : IUploadDataService
         // TrimEnd avoids a double semicolon before the appended Database setting.
         var baseCs = _contextService.MsSqlConn?.TrimEnd(';');
         var cs = baseCs + ";Database=" + _contextService.PdvSalesDbName;
-        // The cache key is database plus table name; the lookup runs once per key, and later calls
-        // reuse the first table's ordinals.
-        var cacheKey = _contextService.PdvSalesDbName + "." + tableName;
+        // The cache key is database plus table name plus the DataTable column layout; the lookup runs
+        // once per key, and later calls with the same layout reuse its ordinals.
+        var cacheKey = _contextService.PdvSalesDbName + "." + tableName + "|" + string.Join(",", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName + ":" + c.DataType.Name));
 
         if (!_stringLenCache.TryGetValue(cacheKey, out var lenPairs))
         {
@@ -121,7 +121,7 @@ WHERE c.object_id = OBJECT_ID(@tbl);";
     /// </summary>
     public async Task BulkInsertAsync(string tableName, DataTable dt, SqlConnection connection, SqlTransaction transaction)
     {
-        var cacheKey = connection.Database + "." + tableName;
+        var cacheKey = connection.Database + "." + tableName + "|" + string.Join(",", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName + ":" + c.DataType.Name));
 
         if (!_stringLenCache.TryGetValue(cacheKey, out var lenPairs))
         {
