@@ -138,7 +138,7 @@ INNER JOIN (
               var orderDir = desc ? "DESC" : "ASC";
               // Rows that share a folio are ordered by sale date in the same direction, which
               // keeps their order the same from page to page.
-              stringBuilder.Append($" ORDER BY {sortColumn} {orderDir}, c.pdvcta_fechaventa {orderDir}");
+              stringBuilder.Append($" ORDER BY {sortColumn} {orderDir}" + (sortColumn == "c.pdvcta_fechaventa" ? "" : $", c.pdvcta_fechaventa {orderDir}"));
 
               // For example, page 3 with a page size of 20 skips 40 rows. A page number of 0 or
               // below is clamped to an offset of 0.

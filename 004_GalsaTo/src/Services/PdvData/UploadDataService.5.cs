@@ -137,7 +137,7 @@ FROM dbo.pdvcta");
                 // The second key makes rows with equal sort values come back in a set order, so
                 // pages neither overlap nor skip rows. ORDER BY can use the SELECT aliases here,
                 // which is why the sort map returns aliases and [order] is bracketed.
-                sb.Append($" ORDER BY {sortColumn} {order}, invoice {order}");
+                sb.Append($" ORDER BY {sortColumn} {order}" + (sortColumn == "invoice" ? "" : $", invoice {order}"));
 
                 // Example: page 3 with size 20 skips 40 rows. A page number of 0 or less gives an
                 // offset of 0, so the first page is returned.
@@ -311,7 +311,7 @@ FROM dbo.pdvfp");
                 string order = desc ? "DESC" : "ASC";
                 // Sorting next by invoice in the same direction breaks ties, so paging is
                 // repeatable across calls.
-                sb.Append($" ORDER BY {sortColumn} {order}, invoice {order}");
+                sb.Append($" ORDER BY {sortColumn} {order}" + (sortColumn == "invoice" ? "" : $", invoice {order}"));
 
                 // Example: page 2 with size 50 skips 50 rows. Non-positive page numbers clamp to
                 // an offset of 0.
