@@ -130,9 +130,13 @@ namespace SolviRo.Controllers.v1
             // Uses the same base URL rules as the notification proxy.
             var pdvBackendUrl = _configuration["PdvBackendUrl"] ?? "http://localhost:8080";
             pdvBackendUrl = pdvBackendUrl.TrimEnd('/');
-            // mesaNum is inserted into the path without escaping, so a value containing '/' or '?'
-            // changes the path or query sent to the backend.
-            var url = $"{pdvBackendUrl}/api/cuenta/getAllCuentaByMesa/{mesaNum}";
+            // mesaNum is escaped as a single path segment; dot segments are not accepted.
+            var mesaSegment = Uri.EscapeDataString(mesaNum ?? string.Empty);
+            if (mesaSegment == "." || mesaSegment == "..")
+            {
+                return BadRequest();
+            }
+            var url = $"{pdvBackendUrl}/api/cuenta/getAllCuentaByMesa/{mesaSegment}";
             
             try
             {
