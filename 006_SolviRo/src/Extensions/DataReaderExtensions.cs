@@ -24,7 +24,7 @@ namespace SolviRo.Extensions
                 }
             }
         }
-        public static int ReadNullAsZeroInteger(this IDataReader reader, string fieldName, int returnData = 1)
+        public static int ReadNullAsZeroInteger(this IDataReader reader, string fieldName, int returnData = 0)
         {
             {
                 var withBlock = reader;
