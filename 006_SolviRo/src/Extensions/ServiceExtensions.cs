@@ -9,7 +9,7 @@ namespace SolviRo.Extensions
             services.AddCors(options =>
             {
                 options.AddPolicy("CorsPolicy", builder => builder
-                .SetIsOriginAllowed(origin => true) // MUDANÇA: Aceita qualquer URL
+                .WithOrigins(frontendOrigin) // Aceita apenas a origem configurada
                 .AllowAnyHeader()
                 .AllowAnyMethod()
                 .AllowCredentials());
