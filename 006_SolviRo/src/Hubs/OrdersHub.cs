@@ -60,17 +60,18 @@ namespace SolviRo.Hubs
 
         public override async Task OnDisconnectedAsync(Exception? exception)
         {
-            // Removes the connection from the first display set that holds it, then stops. A
-            // connection subscribed to several displays stays listed under the others.
+            // Removes the connection from every display set that holds it, each under its lock.
             foreach (var group in _displayGroups)
             {
-                if (group.Value.Remove(Context.ConnectionId))
+                lock (group.Value)
                 {
-                    // Empty sets are dropped so that HasListeners and GetConnectedDisplayIds show
-                    // only displays that have live connections.
-                    if (group.Value.Count == 0)
-                        _displayGroups.TryRemove(group.Key, out _);
-                    break;
+                    if (group.Value.Remove(Context.ConnectionId))
+                    {
+                        // Empty sets are dropped so that HasListeners and GetConnectedDisplayIds show
+                        // only displays that have live connections.
+                        if (group.Value.Count == 0)
+                            _displayGroups.TryRemove(group.Key, out _);
+                    }
                 }
             }
 
