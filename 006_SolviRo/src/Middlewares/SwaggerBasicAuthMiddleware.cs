@@ -48,7 +48,10 @@ namespace SolviRo.Middlewares
                             string password = decodedUsernamePassword.Substring(separatorIndex + 1);  
                      
                             // Check if login is correct  
-                            if (username.Equals("swagger") && password.Equals("swagger"))  
+                            string? expectedUsername = _configuration["SwaggerAuth:Username"];
+                            string? expectedPassword = _configuration["SwaggerAuth:Password"];
+                            if (!string.IsNullOrEmpty(expectedUsername) && !string.IsNullOrEmpty(expectedPassword)
+                                && username.Equals(expectedUsername) && password.Equals(expectedPassword))  
                             {  
                                 await next.Invoke(context).ConfigureAwait(false);  
                                 return;  
