@@ -127,20 +127,23 @@ public class JobsTests(WebApi web)
             .WithUrl($"{server.BaseAddress}orders/hub?access_token={WebApi.Key}", o => o.HttpMessageHandlerFactory = _ => server.CreateHandler())
             .Build();
         var received = new TaskCompletionSource<List<KdsOrderDetail>>();
-        hub.On<List<KdsOrderDetail>>("ReceiveOrders", orders => received.TrySetResult(orders));
+        var second = new TaskCompletionSource<List<KdsOrderDetail>>();
+        hub.On<List<KdsOrderDetail>>("ReceiveOrders", orders => { if (!received.TrySetResult(orders)) second.TrySetResult(orders); });
         await hub.StartAsync();
         await hub.InvokeAsync("SubscribeToDisplay", "1");
 
-        await using (var pdv = new SqlConnection(web.Sql.ConnectionString("BDPdv")))
-        {
-            await pdv.OpenAsync();
-            await new SqlCommand("INSERT INTO PdvCmc (PdvCmc_Cve, PdvCmc_Cta, PdvCmc_Pos, PdvCmc_Imp, PdvCmc_Fec, PdvCmc_Sta, PdvCmc_Hor, PdvCmc_Tip, PdvCmc_Son1, " +
-                "PdvCmc_Arc1, PdvCmc_Emp, PdvCmc_NomC) VALUES (77, '40', '01', '1', GETDATE(), 0, '14:00', 1, 0, 'C:\\Sonidos\\campana.wav', '1070', 'JUAN')", pdv).ExecuteNonQueryAsync();
-        }
+        await using var pdv = new SqlConnection(web.Sql.ConnectionString("BDPdv"));
+        await pdv.OpenAsync();
+        Task Order(int id) => new SqlCommand("INSERT INTO PdvCmc (PdvCmc_Cve, PdvCmc_Cta, PdvCmc_Pos, PdvCmc_Imp, PdvCmc_Fec, PdvCmc_Sta, PdvCmc_Hor, PdvCmc_Tip, PdvCmc_Son1, " +
+            $"PdvCmc_Arc1, PdvCmc_Emp, PdvCmc_NomC) VALUES ({id}, '40', '01', '1', GETDATE(), 0, '14:00', 1, 0, 'C:\\Sonidos\\campana.wav', '1070', 'JUAN')", pdv).ExecuteNonQueryAsync();
+        await Order(77);
 
         var orders = await received.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Contains(orders, o => o.OrderId == 77 && o.DisplayId == "1");
         Assert.All(orders, o => Assert.Equal("1", o.DisplayId));
+        // A change right after a push is sent once the half-second window ends.
+        await Order(78);
+        Assert.Contains(await second.Task.WaitAsync(TimeSpan.FromSeconds(30)), o => o.OrderId == 78);
     }
 
     [Fact]

@@ -29,6 +29,7 @@ namespace SolviRo.Services
         private static DateTime _lastNotification = DateTime.MinValue;
         private static readonly TimeSpan _minInterval = TimeSpan.FromMilliseconds(500);
         private static bool? _previousHasClients = null;
+        private int _pendingTrailing = 0;
         private readonly IConfiguration _configuration;
 
         public SqlNotifier(IHubContext<OrdersHub> hubContext, IServiceScopeFactory scopeFactory,
@@ -149,7 +150,14 @@ namespace SolviRo.Services
                         // made before notifying; otherwise changes during the notify call would be
                         // missed and later changes never seen.
                         SubscribeToChanges(); // re-subscribe after event
-                        await NotifyClientsAsync();
+                        try
+                        {
+                            await NotifyClientsAsync();
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError(ex, "Error notifying clients of order changes.");
+                        }
                     };
 
                     conn.Open();
@@ -189,12 +197,18 @@ namespace SolviRo.Services
 
             _previousHasClients = true;
 
-            // Changes within 500 ms of the last sent notification are dropped, not delayed; e.g.
-            // sends at 0 ms and 400 ms result in only the first being processed.
-            if (DateTime.UtcNow - _lastNotification < _minInterval)
+            // Changes within 500 ms of the last sent notification are delayed until the window
+            // ends; further changes while one is already waiting are covered by that send.
+            var elapsed = DateTime.UtcNow - _lastNotification;
+            if (elapsed < _minInterval)
             {
-                _logger.LogInformation("⏱️ Event ignored by debounce.");
-                return;
+                if (System.Threading.Interlocked.Exchange(ref _pendingTrailing, 1) == 1)
+                {
+                    _logger.LogInformation("⏱️ Event ignored by debounce.");
+                    return;
+                }
+                await Task.Delay(_minInterval - elapsed);
+                System.Threading.Interlocked.Exchange(ref _pendingTrailing, 0);
             }
 
             _lastNotification = DateTime.UtcNow;
