@@ -217,7 +217,7 @@ public sealed class StartupInitializationService : BackgroundService
             "AuthSeed created initial user '{Username}' with role '{Role}'. CHANGE THE PASSWORD ASAP.",
             username,
             role);
-        _logger.LogWarning("User '{Username}' generated password: {Password}", username, password);
+        _logger.LogWarning("User '{Username}' was created with its initial password.", username);
 
         await authService.AuditLog(
             userId: user.UserId,
