@@ -74,8 +74,7 @@ namespace GalsaTo.Services.PdvData
                 "SessionID: {Guid} {ClientIp} {StatusCode} {RequestMethod} {RequestPath} User: {UserName} - CleanupDBPdvAsync // {Client} {Site} - Starting cleanup with monthsToKeep: {MonthsToKeep}",
                 guid, ip, 200, method, path, user, client, site, monthsToKeep);
 
-            // The database is chosen here from configuration, while CreateBdPdvSalesUserAsync
-            // always uses the fixed name BDPdv_Ventas.
+            // The database is chosen here from configuration, as in CreateBdPdvSalesUserAsync.
             var salesDatabaseName = _configuration["PdvSalesDbName"] ?? "BDPdv_Ventas";
             connectionString += $"Database={salesDatabaseName};";
 
@@ -334,6 +333,7 @@ SELECT
             var safeUser = userName.Replace("]", "]]");
             // Single quotes are doubled so the password stays inside its N'..' literal.
             var safeLogin = password.Replace("'", "''");
+            var salesDb = (_configuration["PdvSalesDbName"] ?? "BDPdv_Ventas").Replace("]", "]]");
 
             // The script runs as one batch that switches databases with USE. It creates or updates
             // the server login, denies CONNECT in master and msdb only where a user of that name
@@ -361,7 +361,7 @@ END
 
 -- Base de datos por defecto
 ALTER LOGIN [{safeUser}]
-    WITH DEFAULT_DATABASE = [BDPdv_Ventas];
+    WITH DEFAULT_DATABASE = [{salesDb}];
 
 --------------------------------------------------
 -- B) Restringir acceso en master y msdb
@@ -382,7 +382,7 @@ END
 --------------------------------------------------
 -- C) Usuario de solo lectura en BDPdv_Ventas
 --------------------------------------------------
-USE [BDPdv_Ventas];
+USE [{salesDb}];
 
 -- Crear USER si no existe
 IF NOT EXISTS (SELECT 1 FROM sys.database_principals WHERE name = N'{safeUser}')
