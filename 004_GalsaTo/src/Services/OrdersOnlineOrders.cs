@@ -376,8 +376,8 @@ public partial class OrdersOnlineOrders : IOrdersOnlineOrders
     }
 
     /// <summary>
-    /// Thin pass-through to the sale insert of OrdersOnlineOrders.3; Orders overrides it with its
-    /// fuller copy. insertNewLocalOrderPdv defaults to false.
+    /// Thin pass-through to the sale insert of OrdersOnlineOrders.InsertOrder.cs; Orders overrides
+    /// it with its fuller copy. insertNewLocalOrderPdv defaults to false.
     /// </summary>
     private protected virtual async Task<OrderResponse?> InsertOrder(OrderTicket orderTicket, bool insertNewLocalOrderPdv = false)
     {
