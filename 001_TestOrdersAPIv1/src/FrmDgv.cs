@@ -652,7 +652,6 @@ namespace TestOrdersAPIv1
             {
                 // Load errors are swallowed, so the form still opens, possibly with an empty grid.
                 ProjectData.SetProjectError(ex);
-                Exception projectError = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -801,7 +800,6 @@ namespace TestOrdersAPIv1
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception projectError = ex;
                 strCant = "";
                 ProjectData.ClearProjectError();
             }
@@ -845,7 +843,6 @@ namespace TestOrdersAPIv1
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception projectError = ex;
                     ProjectData.ClearProjectError();
                 }
             }
@@ -883,7 +880,6 @@ namespace TestOrdersAPIv1
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception projectError = ex;
                     ProjectData.ClearProjectError();
                 }
             }

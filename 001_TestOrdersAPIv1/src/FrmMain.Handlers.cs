@@ -327,8 +327,7 @@ public partial class FrmMain : Form
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                LstAddText(string.Format("Error general: {0}", exception.Message));
+                LstAddText(string.Format("Error general: {0}", ex.Message));
                 ProjectData.ClearProjectError();
             }
         }
@@ -430,8 +429,7 @@ public partial class FrmMain : Form
         catch (Exception ex3)
         {
             ProjectData.SetProjectError(ex3);
-            Exception exception = ex3;
-            Interaction.MsgBox("Error - Orders: " + exception.Message);
+            Interaction.MsgBox("Error - Orders: " + ex3.Message);
             ProjectData.ClearProjectError();
         }
     }

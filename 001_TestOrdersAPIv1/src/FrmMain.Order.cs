@@ -55,7 +55,6 @@ public partial class FrmMain : System.Windows.Forms.Form
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
             LstResults.Items.Add((object)(str + " Error"));
             ProjectData.ClearProjectError();
         }
@@ -144,7 +143,6 @@ public partial class FrmMain : System.Windows.Forms.Form
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
             ProjectData.ClearProjectError();
         }
     }
@@ -367,8 +365,7 @@ public partial class FrmMain : System.Windows.Forms.Form
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception ex2 = ex;
-                            Interaction.MsgBox("PLUS: " + ex2.Message);
+                            Interaction.MsgBox("PLUS: " + ex.Message);
                             ProjectData.ClearProjectError();
                         }
                     }
@@ -575,8 +572,7 @@ public partial class FrmMain : System.Windows.Forms.Form
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            Interaction.MsgBox(ex2.Message);
+            Interaction.MsgBox(ex.Message);
             ProjectData.ClearProjectError();
         }
     }
@@ -621,8 +617,7 @@ public partial class FrmMain : System.Windows.Forms.Form
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            result = ex2.Message;
+            result = ex.Message;
             ProjectData.ClearProjectError();
         }
 
@@ -683,7 +678,6 @@ public partial class FrmMain : System.Windows.Forms.Form
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
             result = false;
             ProjectData.ClearProjectError();
         }
@@ -735,8 +729,7 @@ public partial class FrmMain : System.Windows.Forms.Form
                     catch (Exception ex3)
                     {
                         ProjectData.SetProjectError(ex3);
-                        Exception ex4 = ex3;
-                        strError = "No se puede crear la orden en el restaurant." + Environment.NewLine + ex4.Message;
+                        strError = "No se puede crear la orden en el restaurant." + Environment.NewLine + ex3.Message;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -759,8 +752,7 @@ public partial class FrmMain : System.Windows.Forms.Form
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            Exception ex2 = ex;
-            LstAddText(ex2.Message);
+            LstAddText(ex.Message);
             ProjectData.ClearProjectError();
         }
     }

@@ -136,8 +136,7 @@ namespace TestOrdersAPIv1
                 }
                 catch (Exception ex)
                 {
-                    Exception er = ex;
-                    Interaction.MsgBox(er.Message, MsgBoxStyle.ApplicationModal);
+                    Interaction.MsgBox(ex.Message, MsgBoxStyle.ApplicationModal);
                     ReadSettingsDatRet = false;
                 }
             }
@@ -166,8 +165,7 @@ namespace TestOrdersAPIv1
                 }
                 catch (Exception ex)
                 {
-                    Exception er = ex;
-                    Interaction.MsgBox(er.Message, MsgBoxStyle.ApplicationModal);
+                    Interaction.MsgBox(ex.Message, MsgBoxStyle.ApplicationModal);
                     ReadSettingsDatRet = false;
                     return ReadSettingsDatRet;
                 }
@@ -200,8 +198,7 @@ namespace TestOrdersAPIv1
                 }
                 catch (Exception ex)
                 {
-                    Exception er = ex;
-                    Interaction.MsgBox(er.Message, MsgBoxStyle.ApplicationModal);
+                    Interaction.MsgBox(ex.Message, MsgBoxStyle.ApplicationModal);
                     ReadSettingsDatRet = false;
                 }
             }
@@ -234,8 +231,7 @@ namespace TestOrdersAPIv1
             {
                 // Errors are only shown to the user. The caller gets no result, so a failed save
                 // looks like a success.
-                Exception er = ex;
-                Interaction.MsgBox(er.Message, MsgBoxStyle.ApplicationModal);
+                Interaction.MsgBox(ex.Message, MsgBoxStyle.ApplicationModal);
             }
         }
 
