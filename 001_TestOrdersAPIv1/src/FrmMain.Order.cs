@@ -30,7 +30,7 @@ public partial class FrmMain : System.Windows.Forms.Form
         }
 
         string text = DateTime.Now.ToString("HH:mm:ss.ffffff");
-        LstResults.Items.Add((object)(text + " //> " + str));
+        LstResults.Items.Add(text + " //> " + str);
         // Scrolling to the last item keeps the newest line visible.
         LstResults.TopIndex = LstResults.Items.Count - 1;
     }
@@ -44,7 +44,7 @@ public partial class FrmMain : System.Windows.Forms.Form
         }
 
         string text = DateTime.Now.ToString("HH:mm:ss.ffffff");
-        LstResults.Items.Add((object)(text + " //>"));
+        LstResults.Items.Add(text + " //>");
         try
         {
             // Multi-line text is split so that each line becomes its own list item under a single
@@ -55,7 +55,7 @@ public partial class FrmMain : System.Windows.Forms.Form
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            LstResults.Items.Add((object)(str + " Error"));
+            LstResults.Items.Add(str + " Error");
             ProjectData.ClearProjectError();
         }
     }

@@ -95,40 +95,40 @@ public class FrmTxb : Form
 		Label1 = new Label();
 		RtbJSON = new RichTextBox();
 		btnResaltar = new Button();
-		((Control)this).SuspendLayout();
-		((Control)Label1).AutoSize = true;
-		((Control)Label1).Location = new Point(137, 400);
-		((Control)Label1).Name = "Label1";
-		((Control)Label1).Size = new Size(0, 13);
-		((Control)Label1).TabIndex = 0;
-		((Control)Label1).Visible = false;
-		((Control)RtbJSON).Location = new Point(7, 7);
-		((Control)RtbJSON).Name = "RtbJSON";
-		((Control)RtbJSON).Size = new Size(703, 466);
-		((Control)RtbJSON).TabIndex = 2;
-		((TextBoxBase)RtbJSON).Text = "";
-		((Control)btnResaltar).Location = new Point(629, 479);
-		((Control)btnResaltar).Name = "btnResaltar";
-		((Control)btnResaltar).Size = new Size(75, 23);
-		((Control)btnResaltar).TabIndex = 3;
-		((Control)btnResaltar).Text = "Resaltar";
-		((ButtonBase)btnResaltar).UseVisualStyleBackColor = true;
-		((ContainerControl)this).AutoScaleDimensions = new SizeF(6f, 13f);
-		((ContainerControl)this).AutoScaleMode = AutoScaleMode.Font;
-		((Form)this).ClientSize = new Size(716, 507);
-		((Control)this).Controls.Add((Control)(object)btnResaltar);
-		((Control)this).Controls.Add((Control)(object)RtbJSON);
-		((Control)this).Controls.Add((Control)(object)Label1);
-		((Control)this).Font = new Font("Consolas", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
-		((Form)this).FormBorderStyle = FormBorderStyle.FixedSingle;
-		((Form)this).Icon = (Icon)resources.GetObject("$this.Icon");
-		((Form)this).MaximizeBox = false;
-		((Form)this).MinimizeBox = false;
-		((Control)this).Name = "FrmTxb";
-		((Form)this).ShowIcon = false;
-		((Form)this).StartPosition = FormStartPosition.CenterScreen;
-		((Control)this).ResumeLayout(false);
-		((Control)this).PerformLayout();
+		this.SuspendLayout();
+		Label1.AutoSize = true;
+		Label1.Location = new Point(137, 400);
+		Label1.Name = "Label1";
+		Label1.Size = new Size(0, 13);
+		Label1.TabIndex = 0;
+		Label1.Visible = false;
+		RtbJSON.Location = new Point(7, 7);
+		RtbJSON.Name = "RtbJSON";
+		RtbJSON.Size = new Size(703, 466);
+		RtbJSON.TabIndex = 2;
+		RtbJSON.Text = "";
+		btnResaltar.Location = new Point(629, 479);
+		btnResaltar.Name = "btnResaltar";
+		btnResaltar.Size = new Size(75, 23);
+		btnResaltar.TabIndex = 3;
+		btnResaltar.Text = "Resaltar";
+		btnResaltar.UseVisualStyleBackColor = true;
+		this.AutoScaleDimensions = new SizeF(6f, 13f);
+		this.AutoScaleMode = AutoScaleMode.Font;
+		this.ClientSize = new Size(716, 507);
+		this.Controls.Add(btnResaltar);
+		this.Controls.Add(RtbJSON);
+		this.Controls.Add(Label1);
+		this.Font = new Font("Consolas", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
+		this.FormBorderStyle = FormBorderStyle.FixedSingle;
+		this.Icon = (Icon)resources.GetObject("$this.Icon");
+		this.MaximizeBox = false;
+		this.MinimizeBox = false;
+		this.Name = "FrmTxb";
+		this.ShowIcon = false;
+		this.StartPosition = FormStartPosition.CenterScreen;
+		this.ResumeLayout(false);
+		this.PerformLayout();
 	}
 
 	internal virtual Label Label1
@@ -172,13 +172,13 @@ public class FrmTxb : Form
 			Button btnResaltar = _btnResaltar;
 			if (btnResaltar != null)
 			{
-				((Control)btnResaltar).Click -= value2;
+				btnResaltar.Click -= value2;
 			}
 			_btnResaltar = value;
 			btnResaltar = _btnResaltar;
 			if (btnResaltar != null)
 			{
-				((Control)btnResaltar).Click += value2;
+				btnResaltar.Click += value2;
 			}
 		}
 	}
@@ -231,9 +231,9 @@ public class FrmTxb : Form
 	/// </summary>
 	public FrmTxb(int type = 0)
 	{
-		((Form)this).Load += FrmTxb_Load;
-		((Form)this).Shown += FrmTxb_Shown;
-		((Form)this).FormClosing += new FormClosingEventHandler(FrmTxb_FormClosing);
+		this.Load += FrmTxb_Load;
+		this.Shown += FrmTxb_Shown;
+		this.FormClosing += new FormClosingEventHandler(FrmTxb_FormClosing);
 		// Starts empty so Shown does nothing if Load never sets it.
 		_pendingRaw = "";
 		InitializeComponent();
@@ -275,7 +275,7 @@ public class FrmTxb : Form
 		case 4:
 			return SubsVars.mStrCatPluJSON;
 		case 5:
-			return JsonConvert.SerializeObject((object)new ApiKey
+			return JsonConvert.SerializeObject(new ApiKey
 			{
 				eb = SubsVars.mApiKey
 			}, Formatting.Indented);
@@ -294,14 +294,14 @@ public class FrmTxb : Form
 
 	private void ConfigureViewer()
 	{
-		((TextBoxBase)RtbJSON).ReadOnly = true;
-		((TextBoxBase)RtbJSON).HideSelection = true;
+		RtbJSON.ReadOnly = true;
+		RtbJSON.HideSelection = true;
 		// Links are not detected, so text inside JSON strings is never turned into a link.
 		RtbJSON.DetectUrls = false;
-		((TextBoxBase)RtbJSON).WordWrap = false;
+		RtbJSON.WordWrap = false;
 		RtbJSON.ScrollBars = RichTextBoxScrollBars.Both;
 		RtbJSON.Font = new Font("Consolas", 9.5f);
-		((TextBoxBase)RtbJSON).BackColor = Color.White;
+		RtbJSON.BackColor = Color.White;
 		RtbJSON.ForeColor = Color.Black;
 	}
 
@@ -328,7 +328,7 @@ public class FrmTxb : Form
 		BeginUpdate(RtbJSON);
 		try
 		{
-			((TextBoxBase)RtbJSON).Clear();
+			RtbJSON.Clear();
 			RtbJSON.Text = prettyText;
 			// Same limit as COLORIZE_MAX_CHARS; a text of 250000 characters is still coloured,
 			// 250001 is not.
@@ -336,19 +336,19 @@ public class FrmTxb : Form
 			{
 				ColorizeJson_NoScrollBreak(RtbJSON);
 				_lastWasColorized = true;
-				((Control)this).Text = "JSON";
+				this.Text = "JSON";
 			}
 			else
 			{
 				_lastWasColorized = false;
-				((TextBoxBase)RtbJSON).SelectAll();
+				RtbJSON.SelectAll();
 				RtbJSON.SelectionColor = Color.Black;
 				RtbJSON.SelectionLength = 0;
-				((Control)this).Text = "JSON (muy grande: sin colores; usa Resaltar selección)";
+				this.Text = "JSON (muy grande: sin colores; usa Resaltar selección)";
 			}
-			((TextBoxBase)RtbJSON).SelectionStart = 0;
+			RtbJSON.SelectionStart = 0;
 			RtbJSON.SelectionLength = 0;
-			((TextBoxBase)RtbJSON).ScrollToCaret();
+			RtbJSON.ScrollToCaret();
 		}
 		finally
 		{
@@ -365,16 +365,16 @@ public class FrmTxb : Form
 	{
 		// Colouring moves the selection, so the caller's selection is saved and restored
 		// afterwards.
-		int selStart = ((TextBoxBase)rtb).SelectionStart;
+		int selStart = rtb.SelectionStart;
 		int selLen = rtb.SelectionLength;
-		((TextBoxBase)rtb).Select(0, rtb.TextLength);
+		rtb.Select(0, rtb.TextLength);
 		rtb.SelectionColor = Color.Black;
 		Highlight(rtb, "\"([^\"\\\\]|\\\\.)*\"(?=\\s*:)", Color.DarkBlue);
 		Highlight(rtb, "\"([^\"\\\\]|\\\\.)*\"", Color.Brown);
 		Highlight(rtb, "\\b-?\\d+(\\.\\d+)?\\b", Color.DarkCyan);
 		Highlight(rtb, "\\btrue\\b|\\bfalse\\b", Color.DarkGreen);
 		Highlight(rtb, "\\bnull\\b", Color.DarkRed);
-		((TextBoxBase)rtb).SelectionStart = selStart;
+		rtb.SelectionStart = selStart;
 		rtb.SelectionLength = selLen;
 	}
 
@@ -420,7 +420,7 @@ public class FrmTxb : Form
 	/// </summary>
 	private void ColorizeSelection(RichTextBox rtb)
 	{
-		int baseIndex = ((TextBoxBase)rtb).SelectionStart;
+		int baseIndex = rtb.SelectionStart;
 		int len = rtb.SelectionLength;
 		if (len <= 0)
 		{
@@ -432,7 +432,7 @@ public class FrmTxb : Form
 		HighlightRange(rtb, baseIndex, text, "\\b-?\\d+(\\.\\d+)?\\b", Color.DarkCyan);
 		HighlightRange(rtb, baseIndex, text, "\\btrue\\b|\\bfalse\\b", Color.DarkGreen);
 		HighlightRange(rtb, baseIndex, text, "\\bnull\\b", Color.DarkRed);
-		((TextBoxBase)rtb).SelectionStart = baseIndex;
+		rtb.SelectionStart = baseIndex;
 		rtb.SelectionLength = len;
 		rtb.SelectionLength = 0;
 	}
@@ -446,7 +446,7 @@ public class FrmTxb : Form
 			while (enumerator.MoveNext())
 			{
 				Match match = (Match)enumerator.Current;
-				((TextBoxBase)rtb).Select(checked(baseIndex + match.Index), match.Length);
+				rtb.Select(checked(baseIndex + match.Index), match.Length);
 				rtb.SelectionColor = color;
 			}
 		}
@@ -468,7 +468,7 @@ public class FrmTxb : Form
 			while (enumerator.MoveNext())
 			{
 				Match match = (Match)enumerator.Current;
-				((TextBoxBase)rtb).Select(match.Index, match.Length);
+				rtb.Select(match.Index, match.Length);
 				rtb.SelectionColor = color;
 			}
 		}
@@ -494,30 +494,30 @@ public class FrmTxb : Form
 	{
 		e.Cancel = true;
 		MyProject.Forms.FrmMain.isFrmTxbVisible = false;
-		((Form)this).Hide();
+		this.Hide();
 	}
 
 	private void BeginUpdate(RichTextBox rtb)
 	{
 		// WM_SETREDRAW with wParam 0 stops painting; each BeginUpdate needs a matching EndUpdate.
-		SendMessage(((Control)rtb).Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
+		SendMessage(rtb.Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
 	}
 
 	private void EndUpdate(RichTextBox rtb)
 	{
 		// Turns painting back on and invalidates, since nothing was drawn while it was off.
-		SendMessage(((Control)rtb).Handle, WM_SETREDRAW, new IntPtr(1), IntPtr.Zero);
-		((Control)rtb).Invalidate();
+		SendMessage(rtb.Handle, WM_SETREDRAW, new IntPtr(1), IntPtr.Zero);
+		rtb.Invalidate();
 	}
 
 	private void RestoreScroll(RichTextBox rtb, int hPos, int vPos)
 	{
-		SetScrollPos(((Control)rtb).Handle, 0, hPos, true);
-		SetScrollPos(((Control)rtb).Handle, 1, vPos, true);
+		SetScrollPos(rtb.Handle, 0, hPos, true);
+		SetScrollPos(rtb.Handle, 1, vPos, true);
 		// wParam puts SB_THUMBPOSITION (4) in the low word and the position in the high word, e.g.
 		// position 3 gives 4 + 196608 = 196612; a position of 32768 or more overflows the checked
 		// shift sum.
-		PostMessage(((Control)rtb).Handle, WM_HSCROLL, new IntPtr(checked(4 + (hPos << 16))), IntPtr.Zero);
-		PostMessage(((Control)rtb).Handle, WM_VSCROLL, new IntPtr(checked(4 + (vPos << 16))), IntPtr.Zero);
+		PostMessage(rtb.Handle, WM_HSCROLL, new IntPtr(checked(4 + (hPos << 16))), IntPtr.Zero);
+		PostMessage(rtb.Handle, WM_VSCROLL, new IntPtr(checked(4 + (vPos << 16))), IntPtr.Zero);
 	}
 }
