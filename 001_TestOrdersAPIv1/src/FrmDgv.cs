@@ -818,9 +818,9 @@ namespace TestOrdersAPIv1
             {
                 try
                 {
-                    string str = Conversions.ToString(DGVData.SelectedRows[0].Cells["id"].Value);
+                    string strPlu = Conversions.ToString(DGVData.SelectedRows[0].Cells["id"].Value);
                     string mstrTxDes = Conversions.ToString(DGVData.SelectedRows[0].Cells["nombre_largo"].Value);
-                    decimal d = Conversions.ToDecimal(DGVData.SelectedRows[0].Cells["precio1"].Value);
+                    decimal decPrecio = Conversions.ToDecimal(DGVData.SelectedRows[0].Cells["precio1"].Value);
                     int salesCant;
                     // CompareString treats null as equal to "", so when no digits have been
                     // entered, including before the first key press, the quantity defaults to 1.
@@ -829,16 +829,16 @@ namespace TestOrdersAPIv1
                     else
                         salesCant = Conversions.ToInteger(strCant);
                     // The line total is price times quantity, for example 12.50 × 3 = 37.50.
-                    decimal mdblTxTot = decimal.Multiply(d, new decimal(salesCant));
-                    string str2 = Conversions.ToString(DGVData.SelectedRows[0].Cells["mod"].Value);
-                    Label1.Text = str;
+                    decimal mdblTxTot = decimal.Multiply(decPrecio, new decimal(salesCant));
+                    string strMod = Conversions.ToString(DGVData.SelectedRows[0].Cells["mod"].Value);
+                    Label1.Text = strPlu;
                     Label2.Text = mstrTxDes;
                     Label3.Text = Conversions.ToString(salesCant);
                     Label4.Text = Conversions.ToString(mdblTxTot);
                     // The selection is stored as the comma-joined id, unit price, quantity and
                     // mod, in that order. The main screen reads this string when TriggerFlagChange
                     // is raised.
-                    SubsVars.mStrPluAdd = str + "," + Conversions.ToString(d) + "," + Conversions.ToString(salesCant) + "," + str2;
+                    SubsVars.mStrPluAdd = strPlu + "," + Conversions.ToString(decPrecio) + "," + Conversions.ToString(salesCant) + "," + strMod;
                 }
                 catch (Exception ex)
                 {
@@ -860,21 +860,21 @@ namespace TestOrdersAPIv1
                 {
                     if (e.RowIndex >= 0)
                     {
-                        string str = Conversions.ToString(DGVData.Rows[e.RowIndex].Cells["id"].Value);
+                        string strPlu = Conversions.ToString(DGVData.Rows[e.RowIndex].Cells["id"].Value);
                         string mstrTxDes = Conversions.ToString(DGVData.Rows[e.RowIndex].Cells["nombre_largo"].Value);
-                        decimal d = Conversions.ToDecimal(DGVData.Rows[e.RowIndex].Cells["precio1"].Value);
+                        decimal decPrecio = Conversions.ToDecimal(DGVData.Rows[e.RowIndex].Cells["precio1"].Value);
                         int salesCant;
                         if (Operators.CompareString(strCant, "", false) == 0)
                             salesCant = 1;
                         else
                             salesCant = Conversions.ToInteger(strCant);
-                        decimal mdblTxTot = decimal.Multiply(d, new decimal(salesCant));
-                        string str2 = Conversions.ToString(DGVData.Rows[e.RowIndex].Cells["mod"].Value);
-                        Label1.Text = str;
+                        decimal mdblTxTot = decimal.Multiply(decPrecio, new decimal(salesCant));
+                        string strMod = Conversions.ToString(DGVData.Rows[e.RowIndex].Cells["mod"].Value);
+                        Label1.Text = strPlu;
                         Label2.Text = mstrTxDes;
                         Label3.Text = Conversions.ToString(salesCant);
                         Label4.Text = Conversions.ToString(mdblTxTot);
-                        SubsVars.mStrPluAdd = str + "," + Conversions.ToString(d) + "," + Conversions.ToString(salesCant) + "," + str2;
+                        SubsVars.mStrPluAdd = strPlu + "," + Conversions.ToString(decPrecio) + "," + Conversions.ToString(salesCant) + "," + strMod;
                     }
                 }
                 catch (Exception ex)
