@@ -66,70 +66,62 @@ public partial class FrmMain : System.Windows.Forms.Form
         {
             // mStrPluAdd is read as "plu,price,quantity,flag" separated by commas. Fewer than four
             // fields throws, and the catch below drops the entry silently.
-            string index = SubsVars.mStrPluAdd.Split(",")[0];
-            decimal d = Conversions.ToDecimal(SubsVars.mStrPluAdd.Split(",")[1]);
-            int num = Conversions.ToInteger(SubsVars.mStrPluAdd.Split(",")[2]);
-            string text = SubsVars.mStrPluAdd.Split(",")[3];
-            decimal d2 = decimal.Multiply(num, d);
+            string strPlu = SubsVars.mStrPluAdd.Split(",")[0];
+            decimal decPrecio = Conversions.ToDecimal(SubsVars.mStrPluAdd.Split(",")[1]);
+            int intCant = Conversions.ToInteger(SubsVars.mStrPluAdd.Split(",")[2]);
+            string strMod = SubsVars.mStrPluAdd.Split(",")[3];
+            decimal decSubTotal = decimal.Multiply(intCant, decPrecio);
             // An unknown PLU falls back to tax table "0".
-            string s = idxPluCat.TryGetValue(index, out rwPlu) ? rwPlu["tabla_iva"].ToString() : Conversions.ToString(0);
-            int num2;
+            string strTablaIva = idxPluCat.TryGetValue(strPlu, out rwPlu) ? rwPlu["tabla_iva"].ToString() : Conversions.ToString(0);
+            int intTablaIva;
             // An empty or null tax table is treated as table 0.
-            if (Operators.CompareString(s, "", TextCompare: false) == 0 || Operators.CompareString(s, null, TextCompare: false) == 0 || Operators.CompareString(s, string.Empty, TextCompare: false) == 0)
+            if (Operators.CompareString(strTablaIva, "", TextCompare: false) == 0 || Operators.CompareString(strTablaIva, null, TextCompare: false) == 0 || Operators.CompareString(strTablaIva, string.Empty, TextCompare: false) == 0)
             {
-                num2 = 0;
+                intTablaIva = 0;
             }
             else
             {
-                num2 = Conversions.ToInteger(s);
+                intTablaIva = Conversions.ToInteger(strTablaIva);
             }
 
             // The rate is taken from the second column of the IVA row. An unknown table gives a
             // rate of 0.
-            decimal num3 = (idxIVA.TryGetValue(Conversions.ToString(num2), out rwPlu) ? Conversions.ToDecimal(rwPlu[1]) : 0m);
-            decimal value;
+            decimal decTasaIva = (idxIVA.TryGetValue(Conversions.ToString(intTablaIva), out rwPlu) ? Conversions.ToDecimal(rwPlu[1]) : 0m);
+            decimal decIva;
             if (bolIvaInc)
             {
-                value = 0m;
+                decIva = 0m;
             }
             else
             {
-                value = decimal.Multiply(d2, decimal.Divide(num3, 100m));
+                decIva = decimal.Multiply(decSubTotal, decimal.Divide(decTasaIva, 100m));
             }
 
             // A flag of "1" records quantity 0 in the row. Subtotal and tax were already computed
             // from the original quantity, so they still count toward the totals.
-            if (Operators.CompareString(text, "1", TextCompare: false) == 0)
+            if (Operators.CompareString(strMod, "1", TextCompare: false) == 0)
             {
-                num = 0;
+                intCant = 0;
             }
 
             DataRow dataRow = dtPlus.NewRow();
-            dataRow["plu"] = index;
-            dataRow["quantity"] = num;
-            dataRow["unitprice"] = d;
-            dataRow["subtotal"] = d2;
-            dataRow["tax"] = value;
-            dataRow["taxtable"] = num2;
+            dataRow["plu"] = strPlu;
+            dataRow["quantity"] = intCant;
+            dataRow["unitprice"] = decPrecio;
+            dataRow["subtotal"] = decSubTotal;
+            dataRow["tax"] = decIva;
+            dataRow["taxtable"] = intTablaIva;
             dtPlus.Rows.Add(dataRow);
-            decimal d5 = decTotSub;
-            decimal d7 = decimal.Add(d5, d2);
-            decTotSub = d7;
-            decimal d4 = decTotIva;
-            decimal d6 = decimal.Add(d4, value);
-            decTotIva = d6;
+            decTotSub = decimal.Add(decTotSub, decSubTotal);
+            decTotIva = decimal.Add(decTotIva, decIva);
             // The header line is written only before the first item.
             if (intCountPlus == 0)
             {
                 strPlus = " 0. PLU   Can  Unitario  Subtotal    Iva\r\n";
             }
 
-            int num4 = intCountPlus;
-            num4++;
-            intCountPlus = num4;
-            string value2 = strPlus;
-            value2 += (intCountPlus.ToString().PadLeft(2, ' ') ?? "") + ". " + Conversions.ToString(dataRow["plu"]) + "  " + num.ToString() + "  " + d.ToString("N2").PadLeft(8, ' ') + "  " + d2.ToString("N2").PadLeft(8, ' ') + "  " + value.ToString("N2").PadLeft(8, ' ') + "\r\n";
-            strPlus = value2;
+            intCountPlus++;
+            strPlus += (intCountPlus.ToString().PadLeft(2, ' ') ?? "") + ". " + Conversions.ToString(dataRow["plu"]) + "  " + intCant.ToString() + "  " + decPrecio.ToString("N2").PadLeft(8, ' ') + "  " + decSubTotal.ToString("N2").PadLeft(8, ' ') + "  " + decIva.ToString("N2").PadLeft(8, ' ') + "\r\n";
             TxbCuenta.Text = TxbPref.Text + TxbCta.Text;
             TxbPlus.Text = strPlus;
             TxbPagos.Text = strPagos;
@@ -219,16 +211,14 @@ public partial class FrmMain : System.Windows.Forms.Form
                     VBMath.Randomize();
                     num = RandomNumberSimple(maximum);
                     strPlus = " 0. PLU   Can  Unitario  Subtotal    Iva\r\n";
-                    int num2 = num;
-                    int num3 = num2;
                     // The loop runs from 0 through num inclusive, so it adds num + 1 items. A draw
                     // of 3 gives four items.
-                    for (int i = 0; i <= num3; i = checked(i + 1))
+                    for (int i = 0; i <= num; i = checked(i + 1))
                     {
                         try
                         {
-                            string text = string.Empty;
-                            List<SubPluOrder> list = new List<SubPluOrder>();
+                            string strComentario = string.Empty;
+                            List<SubPluOrder> lstSubPlus = new List<SubPluOrder>();
                             // A new extras table is made for each item, so extras from one item
                             // never carry over to the next.
                             dtSubPlus = new DataTable
@@ -239,8 +229,8 @@ public partial class FrmMain : System.Windows.Forms.Form
                             dtSubPlus.Columns.Add("subtotal", Type.GetType("System.Decimal"));
                             dtSubPlus.Columns.Add("tax", Type.GetType("System.Decimal"));
                             dtSubPlus.Columns.Add("taxtable", Type.GetType("System.String"));
-                            int num4 = RandomNumberSimple(dtPlusCat.Rows.Count);
-                            if (Operators.ConditionalCompareObjectEqual(dtPlusCat.Rows[num4]["Mod"], "1", TextCompare: false))
+                            int intRenglon = RandomNumberSimple(dtPlusCat.Rows.Count);
+                            if (Operators.ConditionalCompareObjectEqual(dtPlusCat.Rows[intRenglon]["Mod"], "1", TextCompare: false))
                             {
                                 // Decrementing i before continue retries this slot, so a skipped
                                 // catalog row does not reduce the item count. The loop only
@@ -250,10 +240,10 @@ public partial class FrmMain : System.Windows.Forms.Form
                                 continue;
                             }
 
-                            string s = Conversions.ToString(dtPlusCat.Rows[num4]["id"]);
-                            decimal d = (idxPluCat.TryGetValue(s, out rwPlu) ? Conversions.ToDecimal(rwPlu["precio1"]) : 0m);
-                            string value = (idxPluCat.TryGetValue(s, out rwPlu) ? rwPlu["tabla_iva"].ToString() : Conversions.ToString(0));
-                            if (decimal.Compare(d, 0m) == 0)
+                            string strPlu = Conversions.ToString(dtPlusCat.Rows[intRenglon]["id"]);
+                            decimal decPrecio = (idxPluCat.TryGetValue(strPlu, out rwPlu) ? Conversions.ToDecimal(rwPlu["precio1"]) : 0m);
+                            string strTablaIva = (idxPluCat.TryGetValue(strPlu, out rwPlu) ? rwPlu["tabla_iva"].ToString() : Conversions.ToString(0));
+                            if (decimal.Compare(decPrecio, 0m) == 0)
                             {
                                 // Items with a price of zero are skipped the same way and their
                                 // slot is retried.
@@ -261,56 +251,51 @@ public partial class FrmMain : System.Windows.Forms.Form
                                 continue;
                             }
 
-                            int num5 = ((Operators.CompareString(value, "", TextCompare: false).Equals(0) || Operators.CompareString(value, null, TextCompare: false).Equals(0) || Operators.CompareString(value, string.Empty, TextCompare: false).Equals(0)) ? 0 : Conversions.ToInteger(value));
-                            decimal d2 = (idxIVA.TryGetValue(Conversions.ToString(num5), out rwPlu) ? Conversions.ToDecimal(rwPlu[1]) : 0m);
+                            int intTablaIva = ((Operators.CompareString(strTablaIva, "", TextCompare: false).Equals(0) || Operators.CompareString(strTablaIva, null, TextCompare: false).Equals(0) || Operators.CompareString(strTablaIva, string.Empty, TextCompare: false).Equals(0)) ? 0 : Conversions.ToInteger(strTablaIva));
+                            decimal decTasaIva = (idxIVA.TryGetValue(Conversions.ToString(intTablaIva), out rwPlu) ? Conversions.ToDecimal(rwPlu[1]) : 0m);
                             // Rnd returns a value in [0, 1), so Int(5 * Rnd + 1) gives a quantity
                             // from 1 to 5. For example, Rnd = 0.83 gives Int(5.15) = 5.
-                            int num6 = checked((int)Math.Round(Conversion.Int(5f * VBMath.Rnd() + 1f)));
-                            decimal d3 = decimal.Multiply(num6, d);
-                            decimal value2;
+                            int intCant = checked((int)Math.Round(Conversion.Int(5f * VBMath.Rnd() + 1f)));
+                            decimal decSubTotal = decimal.Multiply(intCant, decPrecio);
+                            decimal decIva;
                             if (bolIvaInc)
                             {
-                                value2 = 0m;
+                                decIva = 0m;
                             }
                             else
                             {
                                 // Tax is the subtotal times the rate as a percentage. For example,
                                 // 3 units at 40.00 give 120.00, and at a rate of 16 that is 120.00
                                 // * 0.16 = 19.20. When prices already include IVA, tax stays 0.
-                                value2 = decimal.Multiply(d3, decimal.Divide(d2, 100m));
+                                decIva = decimal.Multiply(decSubTotal, decimal.Divide(decTasaIva, 100m));
                             }
 
                             if (RandomNumberSimple(3) == 1)
                             {
-                                text = GenerarFraseRandom(sustantivos, adjetivos, verbos);
+                                strComentario = GenerarFraseRandom(sustantivos, adjetivos, verbos);
                             }
 
                             if (RandomNumberSimple(4) == 1)
                             {
-                                int num7 = RandomNumberSimple(5);
-                                int num8 = num7;
-                                for (int j = 0; j <= num8; j = checked(j + 1))
+                                int intExtras = RandomNumberSimple(5);
+                                for (int j = 0; j <= intExtras; j = checked(j + 1))
                                 {
                                     // These constructors build 0.00 and 50.01, using a scale of 2
                                     // decimal places. Each extra gets a random price in that
                                     // range.
-                                    decimal d4 = RandomDecimal(new decimal(0, 0, 0, isNegative: false, 2), new decimal(5001, 0, 0, isNegative: false, 2));
+                                    decimal decExtra = RandomDecimal(new decimal(0, 0, 0, isNegative: false, 2), new decimal(5001, 0, 0, isNegative: false, 2));
                                     // An extra is taxed at its parent item's rate and tax table,
                                     // and it also adds to the order totals.
-                                    decimal value3 = ((!bolIvaInc) ? decimal.Multiply(d4, decimal.Divide(d2, 100m)) : 0m);
-                                    string text2 = GenerarFraseRandom(sustantivos, adjetivos, verbos);
+                                    decimal decIvaExtra = ((!bolIvaInc) ? decimal.Multiply(decExtra, decimal.Divide(decTasaIva, 100m)) : 0m);
+                                    string strExtra = GenerarFraseRandom(sustantivos, adjetivos, verbos);
                                     DataRow dataRow2 = dtSubPlus.NewRow();
-                                    dataRow2["description"] = text2;
-                                    dataRow2["subtotal"] = d4;
-                                    dataRow2["tax"] = value3;
-                                    dataRow2["taxtable"] = num5;
+                                    dataRow2["description"] = strExtra;
+                                    dataRow2["subtotal"] = decExtra;
+                                    dataRow2["tax"] = decIvaExtra;
+                                    dataRow2["taxtable"] = intTablaIva;
                                     dtSubPlus.Rows.Add(dataRow2);
-                                    decimal d5 = decTotSub;
-                                    decimal d7 = decimal.Add(d5, d4);
-                                    decTotSub = d7;
-                                    decimal d6 = decTotIva;
-                                    decimal d8 = decimal.Add(d6, value3);
-                                    decTotIva = d8;
+                                    decTotSub = decimal.Add(decTotSub, decExtra);
+                                    decTotIva = decimal.Add(decTotIva, decIvaExtra);
                                 }
 
                                 IEnumerator enumerator = null;
@@ -327,7 +312,7 @@ public partial class FrmMain : System.Windows.Forms.Form
                                             TaxTable = dataRow2.Field<string>("taxtable"),
                                             Description = dataRow2.Field<string>("description")
                                         };
-                                        list.Add(item);
+                                        lstSubPlus.Add(item);
                                     }
                                 }
                                 finally
@@ -340,27 +325,21 @@ public partial class FrmMain : System.Windows.Forms.Form
                             }
 
                             DataRow dataRow3 = dtPlus.NewRow();
-                            dataRow3["plu"] = s;
-                            dataRow3["quantity"] = num6;
-                            dataRow3["unitprice"] = d;
-                            dataRow3["subtotal"] = d3;
-                            dataRow3["tax"] = value2;
-                            dataRow3["taxtable"] = num5;
+                            dataRow3["plu"] = strPlu;
+                            dataRow3["quantity"] = intCant;
+                            dataRow3["unitprice"] = decPrecio;
+                            dataRow3["subtotal"] = decSubTotal;
+                            dataRow3["tax"] = decIva;
+                            dataRow3["taxtable"] = intTablaIva;
                             // A blank comment is stored as null rather than an empty string.
-                            dataRow3["comments"] = (string.IsNullOrWhiteSpace(text) ? ((string)null) : text);
+                            dataRow3["comments"] = (string.IsNullOrWhiteSpace(strComentario) ? ((string)null) : strComentario);
                             // The list is stored as an object in the row. It is read back later
                             // with a type check.
-                            dataRow3["subplus"] = list;
+                            dataRow3["subplus"] = lstSubPlus;
                             dtPlus.Rows.Add(dataRow3);
-                            decimal d9 = decTotSub;
-                            decimal d10 = decimal.Add(d9, d3);
-                            decTotSub = d10;
-                            decimal d11 = decTotIva;
-                            decimal d12 = decimal.Add(d11, value2);
-                            decTotIva = d12;
-                            string value4 = strPlus;
-                            value4 += checked(i + 1).ToString().PadLeft(2, ' ') + ". " + Conversions.ToString(dataRow3["plu"]) + "  " + num6.ToString() + "  " + d.ToString("N2").PadLeft(8, ' ') + "  " + d3.ToString("N2").PadLeft(8, ' ') + "  " + value2.ToString("N2").PadLeft(8, ' ') + "\r\n";
-                            strPlus = value4;
+                            decTotSub = decimal.Add(decTotSub, decSubTotal);
+                            decTotIva = decimal.Add(decTotIva, decIva);
+                            strPlus += checked(i + 1).ToString().PadLeft(2, ' ') + ". " + Conversions.ToString(dataRow3["plu"]) + "  " + intCant.ToString() + "  " + decPrecio.ToString("N2").PadLeft(8, ' ') + "  " + decSubTotal.ToString("N2").PadLeft(8, ' ') + "  " + decIva.ToString("N2").PadLeft(8, ' ') + "\r\n";
                         }
                         catch (Exception ex)
                         {
@@ -391,9 +370,7 @@ public partial class FrmMain : System.Windows.Forms.Form
                     array[num11] = d13;
                     if (ChkPagos.Checked)
                     {
-                        int num13 = num11;
-                        int num14 = num13;
-                        for (int l = 1; l <= num14; l = checked(l + 1))
+                        for (int l = 1; l <= num11; l = checked(l + 1))
                         {
                             // A random catalog row supplies the payment method id for each
                             // payment.
@@ -403,20 +380,16 @@ public partial class FrmMain : System.Windows.Forms.Form
                             dataRow4["plu"] = text3;
                             dataRow4["unitprice"] = array[l];
                             dtPagos.Rows.Add(dataRow4);
-                            string index = strPagos;
-                            string value2 = (l.ToString().PadLeft(2, ' ') ?? "") + ". " + Conversions.ToString(dataRow4["plu"]) + "  " + array[l].ToString("N2").PadLeft(8, ' ') + "\r\n";
-                            strPagos = index + value2;
+                            strPagos += (l.ToString().PadLeft(2, ' ') ?? "") + ". " + Conversions.ToString(dataRow4["plu"]) + "  " + array[l].ToString("N2").PadLeft(8, ' ') + "\r\n";
                         }
 
                         decCambio = 0m;
-                        decimal d6 = decimal.Add(decTotSub, decTotIva);
-                        decCreditos = d6;
+                        decCreditos = decimal.Add(decTotSub, decTotIva);
                     }
 
                     // Credits are set to the order total whether or not payment rows were
                     // generated.
-                    decimal d14 = decimal.Add(decTotSub, decTotIva);
-                    decCreditos = d14;
+                    decCreditos = decimal.Add(decTotSub, decTotIva);
                 }
 
                 // About one order in four gets an allergy note. The note is written to the text
@@ -498,9 +471,7 @@ public partial class FrmMain : System.Windows.Forms.Form
             else
             {
                 strFolioPayment = GenerateString(17);
-                string value4 = strPagos;
-                value4 = value4 + "\r\nfolioPago: " + strFolioPayment;
-                strPagos = value4;
+                strPagos += "\r\nfolioPago: " + strFolioPayment;
             }
 
             // A checked box means status 0, and an unchecked box means status 1.
