@@ -434,6 +434,7 @@ namespace GalsaTo.Services
                     // button 50 on tab 2 are never shown.
                     if ( boton > minLimit & boton <= maxLimit )
                     {
+                        // The span rules below count the button's place within its tab, 1 to 50.
                         int posicion = boton - minLimit;
                         switch ( aspecto )
                         {
