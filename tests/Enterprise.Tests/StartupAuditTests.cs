@@ -1,6 +1,9 @@
 using System.Net;
+using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using SolviRo.Interfaces;
 using SolviRo.Services;
@@ -66,5 +69,29 @@ public class StartupAuditTests(WebApi web)
         for (var until = DateTime.UtcNow.AddSeconds(10); !Regex.IsMatch(log = web.Sql.Log(), payload) && DateTime.UtcNow < until;) await Task.Delay(50);
         Assert.Matches(@"(?s)@p1 = 'GET_OK'.*@p2 = 'api/v1/employees/\{id\}'.*@p3 = '/api/v1/employees/1071'.*@p5 = True.*@p7 = 200 .*@p8 = 'apikeyuser'.*INSERT INTO AuditLog \(", log);
         Assert.Matches(payload, log);
+    }
+
+    [Fact]
+    public async Task A_json_body_cut_at_the_capture_limit_is_stored_with_its_secrets_masked()
+    {
+        await ReadyAsync(web.Services);
+        var json = JsonSerializer.Serialize(new { password = "MUY-SECRETO", pad = new string('x', 250_000) });
+
+        var response = await web.Api().PostAsync("/api/v1/maintenance/audit/cleanup?daysToKeep=30", new StringContent(json, Encoding.UTF8, "application/json"));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        await using var auth = new SqlConnection(web.Sql.ConnectionString("BDAuth_Pdv"));
+        await auth.OpenAsync();
+        byte[]? body = null;
+        for (var until = DateTime.UtcNow.AddSeconds(10); body == null && DateTime.UtcNow < until; await Task.Delay(50))
+        {
+            await using var read = new SqlCommand("SELECT RequestBody FROM AuditLogPayload WHERE RequestQuery = @query", auth);
+            read.Parameters.AddWithValue("@query", "?daysToKeep=30");
+            body = await read.ExecuteScalarAsync() as byte[];
+        }
+        using var scope = web.Services.CreateScope();
+        var stored = scope.ServiceProvider.GetRequiredService<IAuthService>().ReadAuditPayload(true, body, null);
+        Assert.StartsWith("{\"raw\":", stored);
+        Assert.DoesNotContain("MUY-SECRETO", stored);
     }
 }

@@ -310,7 +310,13 @@ public sealed class RequestAuditCaptureFilter : IAsyncResourceFilter
         catch
         {
             // Bodies that are not valid JSON, including truncated ones, are wrapped as {"raw":
-            // ...} without redaction.
+            // ...}; the values of sensitive keys are masked first, a string cut short included.
+            foreach (var sensitiveKey in SensitiveKeys)
+            {
+                var pattern = $@"(""{Regex.Escape(sensitiveKey)}""\s*:\s*)(""(?:[^""\\]|\\.)*""?|[^,}}\]\s]*)";
+                body = Regex.Replace(body, pattern, "$1\"***\"", RegexOptions.IgnoreCase);
+            }
+
             return JsonSerializer.Serialize(new { raw = body });
         }
     }
