@@ -66,7 +66,7 @@ public class Program
         string seqUrl = "http://ip_of_seq_service:function_app_port";
         string seqKey = "";
         string hUrl = "http://localhost:6003/health";
-        bool kdsLogRequests = false; var keyHex = "0000000000000000000000000000000000000000000000000000000000000000"; var key = Convert.FromHexString(keyHex);
+        bool kdsLogRequests = false;
         bool logBatch = false;
         string rootDataPath = "C:\\Temp\\";
         int daysHistory = 7;
@@ -113,6 +113,8 @@ public class Program
         hUrl = builder.Configuration["HealthUrl"] ?? hUrl;
         rootDataPath = Path.Combine(AppContext.BaseDirectory, builder.Configuration["RootDataPath"] ?? rootDataPath);
         daysHistory = builder.Configuration.GetValue("LogDaysHistory", daysHistory);
+        // JWT signing key (hex) from the Jwt settings.
+        var key = Convert.FromHexString(builder.Configuration["Jwt:Key"]!);
         // <RootDataPath>data/settings.json: the settings SyneDor writes (the Audit section).
         builder.Configuration.AddJsonFile(Path.Combine(rootDataPath, "data", "settings.json"), optional: true, reloadOnChange: true);
 

@@ -278,7 +278,7 @@ public class WebApiTests(WebApi web)
     {
         var token = new JwtSecurityToken(Config["Jwt:Issuer"], Config["Jwt:Audience"], [new Claim(ClaimTypes.Name, "tester")],
             expires: DateTime.UtcNow.AddMinutes(5),
-            signingCredentials: new SigningCredentials(new SymmetricSecurityKey(new byte[32]), SecurityAlgorithms.HmacSha256));
+            signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Convert.FromHexString(Config["Jwt:Key"]!)), SecurityAlgorithms.HmacSha256));
         return new JwtSecurityTokenHandler().WriteToken(token);
     }
 
