@@ -15,6 +15,8 @@ public class KitchenDisplayOrders : IKitchenDisplayOrders, Interfaces.Kds.IKitch
     private readonly PublicVariables _publicVariables;
     private readonly IContextService _contextService;
     private readonly IDbOrdersOperations _dbOrdersOperations;
+    // Set once ReadKdsOrdersAsync has retried after a PdvCmxX failure, so it retries only once.
+    private bool _pdvCmxXRetried;
 
     public KitchenDisplayOrders(
         ILogger<KitchenDisplayOrders> logger,
@@ -285,10 +287,11 @@ ORDER BY
         catch (Exception ex)
         {
             // Check if the failure is due to missing PdvCmxX table
-            if (ex.Message.Contains("PdvCmxX"))
+            if (ex.Message.Contains("PdvCmxX") && !_pdvCmxXRetried)
             {
                 try
                 {
+                    _pdvCmxXRetried = true;
                     _publicVariables.PdvCmxXTableExists = false;
 
                     var retry = await CheckBDSalesDateAsync();
