@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
@@ -160,10 +161,17 @@ public class WebApiTests(WebApi web)
     [Fact]
     public async Task Kds_orders_lists_the_pending_orders_with_their_plus()
     {
+        await using var pdv = new SqlConnection(web.Sql.ConnectionString("BDPdv"));
+        await pdv.OpenAsync();
+        // An order whose sound file is a bare name, without a folder.
+        await new SqlCommand("INSERT INTO PdvCmc (PdvCmc_Cve, PdvCmc_Cta, PdvCmc_Pos, PdvCmc_Imp, PdvCmc_Fec, PdvCmc_Sta, PdvCmc_Hor, PdvCmc_Tip, PdvCmc_Son1, " +
+            "PdvCmc_Arc1, PdvCmc_Emp, PdvCmc_NomC) VALUES (90, '41', '01', '1', GETDATE(), 0, '14:00', 1, 1, 'timbre.wav', '1070', 'JUAN')", pdv).ExecuteNonQueryAsync();
+
         var (status, body, sql) = await Get("/api/v1/kds/orders?displayId=1", "FROM PdvCmc");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Contains("\"orderId\":1,", body);
         Assert.Contains("TACO DE BISTEC", body);
+        Assert.Contains("\"soundFile\":\"timbre.wav\"", body);
         Assert.Contains("@DisplayId = '1'", sql);
         Assert.Contains("@Status = '0'", sql);
     }

@@ -81,7 +81,7 @@ public class KitchenDisplayOrders : IKitchenDisplayOrders, Interfaces.Kds.IKitch
   CAST(SUBSTRING(PdvImp_Vec, 6, 1) AS INT) AS EnableSound,
   CASE
     WHEN SUBSTRING(PdvImp_Vec, 6, 1) = '1' THEN
-    RIGHT(RTRIM(PdvImp_Rec), CHARINDEX('\', REVERSE(RTRIM(PdvImp_Rec))) - 1)
+    RIGHT(RTRIM(PdvImp_Rec), CHARINDEX('\', REVERSE(CONCAT('\', RTRIM(PdvImp_Rec)))) - 1)
     ELSE NULL
   END AS SoundFile
 FROM
@@ -168,7 +168,7 @@ ORDER BY
                     cmc.PdvCmc_Hor AS Hour,
                     cmc.PdvCmc_Tip AS SalesType,
                     cmc.PdvCmc_Son1 AS SoundStatus,
-                    RIGHT(RTRIM(cmc.PdvCmc_Arc1), CHARINDEX('\', REVERSE(RTRIM(cmc.PdvCmc_Arc1))) - 1) AS SoundFile,
+                    RIGHT(RTRIM(cmc.PdvCmc_Arc1), CHARINDEX('\', REVERSE(CONCAT('\', RTRIM(cmc.PdvCmc_Arc1)))) - 1) AS SoundFile,
                     RTRIM(cmc.PdvCmc_Emp) AS Employee,
                     RTRIM(cmc.PdvCmc_NomC) AS EmployeeName,
                     PdvPrm.PdvPrm_FecVta AS SalesDate,
