@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -167,10 +168,15 @@ public class WebApiTests(WebApi web)
         await new SqlCommand("INSERT INTO PdvCmc (PdvCmc_Cve, PdvCmc_Cta, PdvCmc_Pos, PdvCmc_Imp, PdvCmc_Fec, PdvCmc_Sta, PdvCmc_Hor, PdvCmc_Tip, PdvCmc_Son1, " +
             "PdvCmc_Arc1, PdvCmc_Emp, PdvCmc_NomC) VALUES (90, '41', '01', '1', GETDATE(), 0, '14:00', 1, 1, 'timbre.wav', '1070', 'JUAN')", pdv).ExecuteNonQueryAsync();
 
+        // A second parameter row: the orders keep the sales date of row '0001', once each.
+        await new SqlCommand("INSERT INTO PdvPrm (PdvPrm_Cve, PdvPrm_FecVta) VALUES ('0002', '2020-01-01')", pdv).ExecuteNonQueryAsync();
         var (status, body, sql) = await Get("/api/v1/kds/orders?displayId=1", "FROM PdvCmc");
+        await new SqlCommand("DELETE FROM PdvPrm WHERE PdvPrm_Cve = '0002'", pdv).ExecuteNonQueryAsync();
+
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Contains("\"orderId\":1,", body);
-        Assert.Contains("TACO DE BISTEC", body);
+        Assert.Single(Regex.Matches(body, "TACO DE BISTEC"));
+        Assert.DoesNotContain("2020-01-01", body);
         Assert.Contains("\"soundFile\":\"timbre.wav\"", body);
         Assert.Contains("@DisplayId = '1'", sql);
         Assert.Contains("@Status = '0'", sql);

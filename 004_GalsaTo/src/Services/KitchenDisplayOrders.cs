@@ -152,8 +152,8 @@ ORDER BY
 
             // Rows come back one per item and are sorted by order id then item, so the loop below
             // can group them by watching for a change of order id. The LEFT JOINs keep orders that
-            // have no items; for those the item columns are NULL. PdvPrm is cross joined so each
-            // row carries the current sales date.
+            // have no items; for those the item columns are NULL. PdvPrm's row '0001' is cross
+            // joined so each row carries the current sales date.
             const string query = @"
                 SELECT
                     cmc.PdvCmc_Cve AS Orderid,
@@ -210,6 +210,7 @@ ORDER BY
                   AND (@Status IS NULL OR cmc.PdvCmc_Sta = @Status)
                   AND (@orderid IS NULL OR cmc.PdvCmc_Cve = @orderid)
                   AND (@PluIsVoid IS NULL OR (CASE WHEN cmx.PdvCmx_NomL LIKE '%** CANCELADO **' THEN 1 ELSE 0 END) = @PluIsVoid)
+                  AND PdvPrm.PdvPrm_Cve = '0001'
                 ORDER BY cmc.PdvCmc_Cve, cmx.PdvCmx_Con";
             
             await using var command = new SqlCommand(query, connection);
