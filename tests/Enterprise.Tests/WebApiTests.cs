@@ -256,6 +256,17 @@ public class WebApiTests(WebApi web)
         Assert.Contains("'2026-01-12 00:00:00.000', 1, 0, 1, 100.5, 16.08, 116.58", sql);
         Assert.Contains("-> 1 row(s) inserted into [salestotals]", sql);
         Assert.Contains("@tablename = 'salestotals'", sql);
+
+        // Columns that already carry the table prefix, the status among them.
+        json = """{"Client":7,"Site":3,"SalesDate":"2026-01-13T00:00:00","Now":0,"Data":{"salestotals":[{"salestotals_subtotal":50.0,"salestotals_status":1}]}}""";
+        using var prefixed = new MemoryStream();
+        using (var gzip = new GZipStream(prefixed, CompressionLevel.Fastest)) gzip.Write(Encoding.UTF8.GetBytes(json));
+        (status, body, sql) = await Send(new HttpRequestMessage(HttpMethod.Post, "/api/v2/data")
+        {
+            Content = JsonContent.Create(new { status = "200", salesDate = "2026-01-13", data = Convert.ToBase64String(prefixed.ToArray()) })
+        }, "INSERT INTO datahashes");
+        Assert.Contains("Procesados - 2026-01-13", body);
+        Assert.Contains("-> 1 row(s) inserted into [salestotals]", sql);
     }
 
     [Fact]

@@ -117,6 +117,16 @@ public partial class UploadDataService : IUploadDataService
                     table.TableName = table.TableName.Replace("_", "");
                 }
             
+                // Columns that already carry the table prefix are taken bare, so the checks below
+                // find them and the prefix is not added twice.
+                foreach (DataColumn col in table.Columns)
+                {
+                    if (col.ColumnName.StartsWith($"{table.TableName}_", StringComparison.OrdinalIgnoreCase))
+                    {
+                        col.ColumnName = col.ColumnName.Substring(table.TableName.Length + 1).ToLowerInvariant();
+                    }
+                }
+
                 // Standardize
                 if (!table.Columns.Contains("status"))
                 {
