@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using Microsoft.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -80,6 +81,34 @@ public class OnlineOrdersRoutesTests(WebApi web)
         Reached("BDPdv> MERGE PdvCli", "@Cve = '5551234     '", "EXEC dbo.sp_FolioSat", "SELECT PdvVersion_Vector FROM PdvVersion", "INSERT INTO PdvCta",
             "@PdvCta_Abr = '1070'", "@PdvCta_Caj = '1071'", "@PdvCta_91 = 51.04", "@PdvCdx_IepsCalc", "INSERT INTO PdvCdx", "@PdvCdx_Plu = '21101'",
             "@PdvCdx_NomL = '   EXTRA QUESO'", "INSERT INTO PdvPag", "@PdvPag_Plu = '91001'");
+    }
+
+    [Fact]
+    public async Task Order_priced_without_tax_splits_each_line_at_the_rate()
+    {
+        await using var pdv = new SqlConnection(web.Sql.ConnectionString("BDPdv"));
+        await pdv.OpenAsync();
+        var vector = (string)(await new SqlCommand("SELECT PdvPrm_VecPdv FROM PdvPrm WHERE PdvPrm_Cve = '0001'", pdv).ExecuteScalarAsync())!;
+        async Task SetVector(string value)
+        {
+            await using var update = new SqlCommand("UPDATE PdvPrm SET PdvPrm_VecPdv = @vector WHERE PdvPrm_Cve = '0001'", pdv);
+            update.Parameters.AddWithValue("@vector", value);
+            await update.ExecuteNonQueryAsync();
+        }
+        // Flag 38 of the parameter vector: prices do not include the tax.
+        await SetVector(vector[..37] + "1" + vector[38..]);
+        try
+        {
+            var (status, _) = await Send(HttpMethod.Post, "/api/v1/orders", Order001("W-9005", "ORDEN WEB ONLINE", "91001"));
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            // 36 + 5.76 at 16 %: 36 net and 5.76 tax.
+            Reached("@PdvCdx_Plu = '21101'", "@PdvCdx_SubCalc = 36 (decimal)", "@PdvCdx_IvaCalc = 5.76 (decimal)");
+        }
+        finally
+        {
+            await SetVector(vector);
+        }
     }
 
     [Fact]

@@ -721,6 +721,7 @@ namespace GalsaTo.Services.OnlineOrders
                     }
                     else
                     {
+                        decPdvPrm_Iva /= 100;
                         foreach (var plus in orderTicket.Plus)
                         {
                             subTotalCalc += plus.SubTotal;
