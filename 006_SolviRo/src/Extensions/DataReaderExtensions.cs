@@ -41,7 +41,7 @@ namespace SolviRo.Extensions
                 }
             }
         }
-        public static int ReadNullAsZeroDecimal(this IDataReader reader, string fieldName, int returnData = 0)
+        public static decimal ReadNullAsZeroDecimal(this IDataReader reader, string fieldName, decimal returnData = 0)
         {
             {
                 var withBlock = reader;
@@ -50,7 +50,7 @@ namespace SolviRo.Extensions
                     if (withBlock[fieldName] is DBNull)
                         return returnData;
                     else
-                        return Conversions.ToInteger(withBlock[fieldName]);
+                        return Conversions.ToDecimal(withBlock[fieldName]);
                 }
                 catch (Exception)
                 {
