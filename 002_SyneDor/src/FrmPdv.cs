@@ -60,8 +60,7 @@ public partial class FrmPdv : Form
       {
          await ReadDataFromBdAsync(_dbName);
 
-         // Runs after the grid load, so its lblCount write replaces the row count shown by
-         // ReadDataFromBdAsync with "0", since its own DataTable is never filled.
+         // Runs after the grid load; its lblCount write shows the grid's row count again.
          await Read1stFolFromBdAsync(_dbName);
       }
       else
@@ -228,7 +227,7 @@ public partial class FrmPdv : Form
       // DateTime.MinValue stands for "no date found"; a successful read shows the date as
       // month/day/year.
       lblMinFol.Text = minFolDate == DateTime.MinValue ? "No hay fecha" : minFolDate.ToString("MM/dd/yyyy");
-      lblCount.Text = dt.Rows.Count.ToString("N0");
+      lblCount.Text = dataGridView1.Rows.Count.ToString("N0");
       return bRet;
    }
 

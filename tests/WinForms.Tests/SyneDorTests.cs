@@ -265,7 +265,7 @@ public sealed class SyneDorTests : IClassFixture<SyneDorFixture>, IDisposable
     public void RevisarBdVentas_LoadsDataThenSalesTotalsAndTheFirstFolio()
     {
         FrmPdv pdv = OpenPdv();
-        Assert.Equal((2, "01/10/2026"), UiThread.Run(() => (Ctl<DataGridView>("dataGridView1", pdv).Rows.Count, Text("lblMinFol", pdv))));
+        Assert.Equal((2, "01/10/2026", "2"), UiThread.Run(() => (Ctl<DataGridView>("dataGridView1", pdv).Rows.Count, Text("lblMinFol", pdv), Text("lblCount", pdv))));
 
         Set(() => Ctl<CheckBox>("chkSales", pdv).Checked = true);
         Press("btnLoad", pdv);
