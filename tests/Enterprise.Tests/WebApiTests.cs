@@ -243,14 +243,20 @@ public class WebApiTests(WebApi web)
     [Fact]
     public async Task Data_upload_stores_the_compressed_sales_tables()
     {
-        var json = """{"Client":7,"Site":3,"SalesDate":"2026-01-12T00:00:00","Now":0,"Data":{"salestotals":[{"subtotal":100.5,"tax":16.08,"totalsales":116.58}]}}""";
-        using var packed = new MemoryStream();
-        using (var gzip = new GZipStream(packed, CompressionLevel.Fastest)) gzip.Write(Encoding.UTF8.GetBytes(json));
-        var request = new HttpRequestMessage(HttpMethod.Post, "/api/v2/data")
+        // The PDV's upload: the gzip+base64 JSON of a StatsResponse.
+        Task<(HttpStatusCode Status, string Body, string Sql)> Upload(string salesDate, string json)
         {
-            Content = JsonContent.Create(new { status = "200", salesDate = "2026-01-12", data = Convert.ToBase64String(packed.ToArray()) })
-        };
-        var (status, body, sql) = await Send(request, "INSERT INTO datahashes");
+            using var packed = new MemoryStream();
+            using (var gzip = new GZipStream(packed, CompressionLevel.Fastest)) gzip.Write(Encoding.UTF8.GetBytes(json));
+            var request = new HttpRequestMessage(HttpMethod.Post, "/api/v2/data")
+            {
+                Content = JsonContent.Create(new { status = "200", salesDate, data = Convert.ToBase64String(packed.ToArray()) })
+            };
+            return Send(request, "INSERT INTO datahashes");
+        }
+
+        var (status, body, sql) = await Upload("2026-01-12",
+            """{"Client":7,"Site":3,"SalesDate":"2026-01-12T00:00:00","Now":0,"Data":{"salestotals":[{"subtotal":100.5,"tax":16.08,"totalsales":116.58}]}}""");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Contains("Procesados - 2026-01-12", body);
         Assert.Contains("'2026-01-12 00:00:00.000', 1, 0, 1, 100.5, 16.08, 116.58", sql);
@@ -258,13 +264,8 @@ public class WebApiTests(WebApi web)
         Assert.Contains("@tablename = 'salestotals'", sql);
 
         // Columns that already carry the table prefix, the status among them.
-        json = """{"Client":7,"Site":3,"SalesDate":"2026-01-13T00:00:00","Now":0,"Data":{"salestotals":[{"salestotals_subtotal":50.0,"salestotals_status":1}]}}""";
-        using var prefixed = new MemoryStream();
-        using (var gzip = new GZipStream(prefixed, CompressionLevel.Fastest)) gzip.Write(Encoding.UTF8.GetBytes(json));
-        (status, body, sql) = await Send(new HttpRequestMessage(HttpMethod.Post, "/api/v2/data")
-        {
-            Content = JsonContent.Create(new { status = "200", salesDate = "2026-01-13", data = Convert.ToBase64String(prefixed.ToArray()) })
-        }, "INSERT INTO datahashes");
+        (status, body, sql) = await Upload("2026-01-13",
+            """{"Client":7,"Site":3,"SalesDate":"2026-01-13T00:00:00","Now":0,"Data":{"salestotals":[{"salestotals_subtotal":50.0,"salestotals_status":1}]}}""");
         Assert.Contains("Procesados - 2026-01-13", body);
         Assert.Contains("-> 1 row(s) inserted into [salestotals]", sql);
     }
